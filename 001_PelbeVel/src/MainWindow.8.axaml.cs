@@ -1,0 +1,34 @@
+/*
+ * When the window closes while the switcher client is connected, sends a JSON set command with id
+ * "live", then moves focus to the status text.
+ */
+using PelbeVel.Controls;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Threading;
+using System;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.Json;
+
+using Avalonia.Media.Imaging;
+using Avalonia.Media;
+using PelbeVel.ViewModels;
+using Avalonia.Interactivity;
+
+namespace PelbeVel;
+public partial class MainWindow : Window
+{
+    private async void OnWindowClosing(object? sender,
+        WindowClosingEventArgs e)
+    {
+        if (client.IsConnected)
+        {
+            // The handler returns to the closing logic at this await without setting Cancel, so
+            // closing goes on while the send runs.
+            await client.SendJsonAsync("{\"id\":\"live\",\"type\":\"set\"}");
+
+            StatusText.Focus();
+        }
+    }
+}

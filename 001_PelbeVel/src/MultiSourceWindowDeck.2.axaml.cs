@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace PelbeVel
+{
+    public partial class MultiSourceWindowDeck : Window
+    {
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace PelbeVel;
+
+public partial class StillsMemoryWindow : Window
+{
+}

@@ -1,0 +1,37 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using WebApiHost;
+
+namespace PelbeVel
+{
+    [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+    [JsonSerializable(typeof(JsonElement))]
+    [JsonSerializable(typeof(WsBusMessage))]
+    [JsonSerializable(typeof(WsInputsMessage))]
+    [JsonSerializable(typeof(WsPlayerItemsMessage))]
+    [JsonSerializable(typeof(WsPlayerActiveMessage))]
+    [JsonSerializable(typeof(InputItem[]))]
+    [JsonSerializable(typeof(PlayerItem[]))]
+    [JsonSerializable(typeof(WsMacroItemsMessage))]
+    [JsonSerializable(typeof(WsMacroStateMessage))]
+    [JsonSerializable(typeof(MacroItem[]))]
+    [JsonSerializable(typeof(MacroRunRequest))]
+    [JsonSerializable(typeof(WsMsAnimationMessage))]
+    [JsonSerializable(typeof(MsAnimationItem[]))]
+    [JsonSerializable(typeof(MsAnimationPlayRequest))]
+    [JsonSerializable(typeof(WsMsAnimationActiveMessage))]
+    [JsonSerializable(typeof(WsAudioChannelsMessage))]
+    [JsonSerializable(typeof(WsAudioMetersMessage))]
+    [JsonSerializable(typeof(AudioChannelItem[]))]
+    [JsonSerializable(typeof(AudioFaderRequest))]
+    [JsonSerializable(typeof(AudioEnableRequest))]
+    [JsonSerializable(typeof(AudioChannelRequest))]
+    [JsonSerializable(typeof(ControlResponse))]
+    [JsonSerializable(typeof(ControlCatalog))]
+    [JsonSerializable(typeof(WsPlayoutItemsMessage))]
+    [JsonSerializable(typeof(WsPlayoutStateMessage))]
+    [JsonSerializable(typeof(PlayoutPlayRequest))]
+    internal partial class WebJsonContext : JsonSerializerContext
+    {
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
+
+namespace PelbeVel
+{
+    // CamelCase naming policy so e.g. WsBusMessage.Type maps to "type".
+    [JsonSerializable(typeof(JsonElement))]
+    [JsonSerializable(typeof(WebApiHost.WsBusMessage))]
+    [JsonSerializable(typeof(WebApiHost.WsInputsMessage))]
+    [JsonSerializable(typeof(WebApiHost.WsPlayerItemsMessage))]
+    [JsonSerializable(typeof(WebApiHost.WsPlayerActiveMessage))]
+    [JsonSerializable(typeof(WebApiHost.InputItem[]))]
+    [JsonSerializable(typeof(WebApiHost.PlayerItem[]))]
+    [JsonSerializable(typeof(WebApiHost.WsMacroItemsMessage))]
+    [JsonSerializable(typeof(WebApiHost.WsMacroStateMessage))]
+    [JsonSerializable(typeof(WebApiHost.MacroItem[]))]
+    [JsonSerializable(typeof(WebApiHost.MacroRunRequest))]
+    [JsonSerializable(typeof(WebApiHost.WsMsAnimationMessage))]
+    [JsonSerializable(typeof(WebApiHost.MsAnimationItem[]))]
+    [JsonSerializable(typeof(WebApiHost.MsAnimationPlayRequest))]
+    [JsonSerializable(typeof(WebApiHost.WsMsAnimationActiveMessage))]
+    [JsonSerializable(typeof(WebApiHost.WsAudioChannelsMessage))]
+    [JsonSerializable(typeof(WebApiHost.WsAudioMetersMessage))]
+    [JsonSerializable(typeof(WebApiHost.AudioChannelItem[]))]
+    [JsonSerializable(typeof(WebApiHost.AudioFaderRequest))]
+    [JsonSerializable(typeof(WebApiHost.AudioEnableRequest))]
+    [JsonSerializable(typeof(WebApiHost.AudioChannelRequest))]
+    [JsonSerializable(typeof(WebApiHost.ControlResponse))]
+    [JsonSerializable(typeof(WebApiHost.ControlCatalog))]
+    [JsonSerializable(typeof(WebApiHost.WsPlayoutItemsMessage))]
+    [JsonSerializable(typeof(WebApiHost.WsPlayoutStateMessage))]
+    [JsonSerializable(typeof(WebApiHost.PlayoutPlayRequest))]
+    [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+    internal partial class WebJsonContext : JsonSerializerContext
+    {
+    }
+}
