@@ -11,21 +11,6 @@ using Avalonia.Interactivity;
 
 namespace PelbeVel
 {
-    public partial class AudioSettingsWindow : Window
-    {
-        /// <summary>
-        /// Static, so one template instance serves every window. It ignores both the item and the
-        /// parent and builds a fresh AudioParamRow each time it is applied.
-        /// </summary>
-        private static readonly IDataTemplate AudioParamRowTemplate =
-            new FuncDataTemplate<object>((_, _) => new PelbeVel.Controls.AudioParamRow());
-
-        public AudioSettingsWindow()
-        {
-            InitializeComponent();
-        }
-    }
-
     public sealed class BottomBarItemGroup
     {
         /// <summary>

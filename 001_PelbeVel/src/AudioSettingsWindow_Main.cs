@@ -15,7 +15,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using PelbeVel.Services;
 
 namespace PelbeVel
 {

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Text.Json;
 using ValsaRo.Licensing;
-using PelbeVel.Core;
 
 namespace PelbeVel
 {

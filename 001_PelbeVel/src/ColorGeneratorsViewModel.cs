@@ -5,7 +5,6 @@
  */
 using System;
 using ValsaRo.Licensing;
-using PelbeVel.Core;
 
 namespace PelbeVel
 {

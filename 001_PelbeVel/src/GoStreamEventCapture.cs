@@ -171,7 +171,7 @@ namespace PelbeVel
             if (_ignoredIds.Contains(msg.Id)) return;
 
             var result = GoStreamProtocol.TryResolve(msg.Id, msg.Value, out var resolved);
-            if (result == ProtocolMatchResult.Match && resolved != null)
+            if (result == ProtocolMatchResult.Ok && resolved != null)
             {
                 // Scalar and list packets land under the same kind of key that GetLastValue and
                 // SetLastValue build.

@@ -56,13 +56,13 @@ public partial class MainWindow : Window
 
         // Media Player is hidden on viewer-only devices; rebuild the bar
         // whenever the device capabilities change that.
-        bool mediaPlayerAvailable = DeviceCapabilities.Current.DeviceType != DeviceType.ViewerOnly;
+        bool mediaPlayerAvailable = DeviceCapabilities.Current.DeviceType != DeviceTypes.ViewerOnly;
         // The handler posts to the UI thread because the rebuild touches controls. It compares
         // against the captured flag, so it rebuilds only when the ViewerOnly state actually flips;
         // switching between two non-viewer device types does nothing.
         DeviceCapabilities.Changed += () => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
-            bool available = DeviceCapabilities.Current.DeviceType != DeviceType.ViewerOnly;
+            bool available = DeviceCapabilities.Current.DeviceType != DeviceTypes.ViewerOnly;
             if (available == mediaPlayerAvailable) return;
             mediaPlayerAvailable = available;
             RebuildBottomBar();
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
     /// Only "Media Player" depends on the device; every other module is always available.
     /// </summary>
     private static bool IsBottomBarModuleAvailable(BottomBarModule module) =>
-        module.Title != "Media Player" || DeviceCapabilities.Current.DeviceType != DeviceType.ViewerOnly;
+        module.Title != "Media Player" || DeviceCapabilities.Current.DeviceType != DeviceTypes.ViewerOnly;
 
     private bool IsBottomBarModuleShown(BottomBarModule module) =>
         IsBottomBarModuleAvailable(module) && IsBottomBarModuleEnabled(module);

@@ -26,7 +26,6 @@ using System.Net.WebSockets;
 using System.Runtime.Loader;
 using System.Text.Json;
 using System.Threading.Channels;
-using ValsaRo.Core;
 
 namespace PelbeVel
 {

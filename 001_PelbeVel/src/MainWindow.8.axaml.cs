@@ -13,7 +13,6 @@ using System.Text.Json;
 
 using Avalonia.Media.Imaging;
 using Avalonia.Media;
-using PelbeVel.ViewModels;
 using Avalonia.Interactivity;
 
 namespace PelbeVel;

@@ -79,7 +79,6 @@ namespace PelbeVel
         public MultiSourceWindowDeck? GetMultiSourceWindowDeck() => multiSourceWindowDeck;
         public PlayerWindow? GetPlayerWindow() => _playerWindow;
         public SwitcherControlWindow? GetSwitcherControlWindow() => _switcherControlWindow;
-        private bool isHandlingDisconnect = false;
 
         private GoStreamCommandBridge? commandBridge;
         /// <summary>
@@ -139,48 +138,6 @@ namespace PelbeVel
         private DispatcherTimer? _markerFlashTimer;
 
         private bool _applyingBottomBarSettingsItems = false;
-
-        /// <summary>
-        /// Identifies the bottom bar modules held in _bottomBarModules and paired with their
-        /// controls in _bottomBarItems.
-        /// </summary>
-        private enum BottomBarModule
-        {
-            Switcher,
-            MultiSource,
-            Animation,
-            Player,
-            Stills,
-            Files,
-            Snapshot,
-            Audio,
-            Web,
-            QrCode,
-            Macros,
-            Video,
-            Dsk,
-            Key,
-            Settings,
-            Transitions,
-            Colors,
-            AutoSwitching,
-            IoSetup,
-            Device,
-            Ndi,
-            Multiview,
-            Buttons,
-            MediaPlayer,
-            Midi,
-            Record,
-            Replay,
-            Stream,
-            Remote,
-            Playout,
-            Ptz,
-            Triggers,
-            More,
-            About
-        }
 
         /// <summary>
         /// Vector path data for the bottom bar icons, one constant per module.

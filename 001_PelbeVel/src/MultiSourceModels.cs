@@ -18,17 +18,3 @@ public sealed class MultiSourcePreset
 
     public VideoInputSnapshot[]? Windows { get; set; }
 }
-
-/// <summary>
-/// Settings for the multi-source preset browser and animations.
-/// </summary>
-public sealed class MultiSourceSettings
-{
-    public string? PresetBrowserPath { get; set; }
-
-    public int AnimationDuration { get; set; }
-
-    public string? AnimationListPath { get; set; }
-
-    public bool AnimationApplySources { get; set; }
-}

@@ -42,7 +42,7 @@ public partial class MultiviewWindow : Window
         // Without this cleanup, a closed window would keep reacting to device events.
         Closed += OnWindowClosed;
 
-        if(DeviceCapabilities.Current.DeviceType == DeviceType.IPRO)
+        if(DeviceCapabilities.Current.DeviceType == DeviceTypes.IPRO)
         {
             Width = 1120;
             Height = 700;

@@ -17,7 +17,6 @@ using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using PelbeVel.Controls;
 using ValsaRo.Licensing;
-using PelbeVel.Services;
 
 namespace PelbeVel
 {

@@ -20,7 +20,6 @@ using Avalonia.Styling;
 using System;
 using System.IO;
 using System.Linq;
-using ValsaRo.Core.Models;
 using Avalonia.Input;
 using PelbeVel.Controls;
 

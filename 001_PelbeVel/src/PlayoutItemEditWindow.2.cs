@@ -61,7 +61,7 @@ public partial class PlayoutItemEditWindow : Window
         _item.HardStart = StartModeBox.SelectedIndex == 1;
         _item.Kind = isVideoItem ? PlayoutItemKind.Video : PlayoutItemKind.Action;
         _item.Label = (LabelBox.Text ?? "").Trim();
-        _item.Follow = FollowBox.SelectedIndex == 1 ? PlayoutFollow.WithNext : PlayoutFollow.No;
+        _item.Follow = FollowBox.SelectedIndex == 1 ? PlayoutFollow.PlayNext : PlayoutFollow.CueNext;
         _item.ShowOnWeb = ShowOnWebBox.IsChecked == true;
 
         if (isVideoItem && VideoBox.SelectedItem is PlayoutVideoOption video)

@@ -27,7 +27,6 @@ using System.Runtime.CompilerServices;
 using Avalonia.Controls.ApplicationLifetimes;
 using System.IO;
 using Avalonia.Platform.Storage;
-using ValsaRo.Core;
 using IOPath = System.IO.Path;
 using Avalonia.Styling;
 

@@ -614,18 +614,18 @@ namespace PelbeVel
             var choice = CommandFilterBox.SelectedItem as string;
             if (choice == FilterController)
             {
-                return info.Group == ScriptCommandGroup.Control
+                return info.Group == ScriptCommandGroup.Controller
                     || info.Group == ScriptCommandGroup.Script;
             }
             if (choice == FilterTitler)
             {
-                return info.Group == ScriptCommandGroup.TitlerOutput
-                    || info.Group == ScriptCommandGroup.PlayoutList;
+                return info.Group == ScriptCommandGroup.Titler
+                    || info.Group == ScriptCommandGroup.Playout;
             }
             if (choice == FilterPlayout)
             {
-                return info.Group == ScriptCommandGroup.PlayoutList
-                    || info.Group == ScriptCommandGroup.PlayoutPlayer;
+                return info.Group == ScriptCommandGroup.Playout
+                    || info.Group == ScriptCommandGroup.Playout;
             }
 
             return true;

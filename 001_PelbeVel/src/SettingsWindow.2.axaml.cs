@@ -18,16 +18,12 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using PelbeVel.Services;
 using PelbeVel.Controls;
-using PelbeVel.ViewModels;
 using System.IO;
 using System.ComponentModel;
 using System.Text.Json;
 using System.Threading;
 using System.Linq;
-using PelbeVel.Models;
-using PelbeVel.Commands;
 
 namespace PelbeVel;
 
@@ -520,7 +516,7 @@ public partial class SettingsWindow : Window
         // the matched text is preselected, or else the first entry, or nothing when the list is
         // empty. If several names match, the last one wins because the loop keeps overwriting the
         // index.
-        var inputDevices = Services.MidiService.GetInputDeviceNames();
+        var inputDevices = MidiService.GetInputDeviceNames();
         ComboBox_MidiIn.Items.Clear();
         int apc_index_in = -1;
         for (int i = 0; i < inputDevices.Count; ++i)
@@ -534,7 +530,7 @@ public partial class SettingsWindow : Window
         else if (ComboBox_MidiIn.ItemCount > 0)
             ComboBox_MidiIn.SelectedIndex = 0;
 
-        var outputDevices = Services.MidiService.GetOutputDeviceNames();
+        var outputDevices = MidiService.GetOutputDeviceNames();
         ComboBox_MidiOut.Items.Clear();
         int apc_index_out = -1;
         for (int i = 0; i < outputDevices.Count; ++i)
@@ -550,15 +546,15 @@ public partial class SettingsWindow : Window
 
         // MidiService is static, so these handlers are removed on Closed to stop it calling into
         // this window afterwards.
-        Services.MidiService.LogMessage += OnMidiLogMessage;
-        Services.MidiService.ConnectionChanged += OnMidiConnectionChanged;
+        MidiService.LogMessage += OnMidiLogMessage;
+        MidiService.ConnectionChanged += OnMidiConnectionChanged;
         Closed += (_, _) =>
         {
-            Services.MidiService.LogMessage -= OnMidiLogMessage;
-            Services.MidiService.ConnectionChanged -= OnMidiConnectionChanged;
+            MidiService.LogMessage -= OnMidiLogMessage;
+            MidiService.ConnectionChanged -= OnMidiConnectionChanged;
         };
 
-        if (Services.MidiService.IsInputConnected || Services.MidiService.IsOutputConnected)
+        if (MidiService.IsInputConnected || MidiService.IsOutputConnected)
             AppendMidiLog("APC mini automatically connected");
         else
             AppendMidiLog("Select the devices and click Connect.");
@@ -593,8 +589,8 @@ public partial class SettingsWindow : Window
 
     private void RefreshMidiConnectionUi()
     {
-        bool inConnected = Services.MidiService.IsInputConnected;
-        bool outConnected = Services.MidiService.IsOutputConnected;
+        bool inConnected = MidiService.IsInputConnected;
+        bool outConnected = MidiService.IsOutputConnected;
 
         if (Button_ConnectMidiIn != null)
         {
@@ -622,7 +618,7 @@ public partial class SettingsWindow : Window
         bool apcConnected = inConnected || outConnected;
         // The APC panels need some connection, and only the connected input's name is checked by
         // IsApcMini.
-        bool isApcInput = Services.MidiService.IsApcMini(Services.MidiService.ConnectedInputName);
+        bool isApcInput = MidiService.IsApcMini(MidiService.ConnectedInputName);
         bool showApcControls = apcConnected && isApcInput;
 
         // Reflect the persisted flag without firing PropertyChanged back into
@@ -704,7 +700,7 @@ public partial class SettingsWindow : Window
             AppendMidiLog("Please select an input MIDI device!");
             return;
         }
-        Services.MidiService.ConnectInput(selected);
+        MidiService.ConnectInput(selected);
     }
 
     private void Button_ConnectMidiOut_Click(object? sender, RoutedEventArgs e)
@@ -714,13 +710,13 @@ public partial class SettingsWindow : Window
             AppendMidiLog("Please select an output MIDI device!");
             return;
         }
-        Services.MidiService.ConnectOutput(selected);
+        MidiService.ConnectOutput(selected);
     }
 
     private void Button_Disconnect_Click(object? sender, RoutedEventArgs e)
     {
         // Both directions are closed in one call, matching the single Disconnect button.
-        Services.MidiService.DisconnectAll();
+        MidiService.DisconnectAll();
     }
 
     private void Button_MidiMapping_Click(object? sender, RoutedEventArgs e)

@@ -43,7 +43,7 @@ namespace PelbeVel
             // descriptor has at least one characteristic.
             var descriptors = _devices.EnumerateDescriptors()
                                       .Where(d => d.Characteristics.Length > 0)
-                                      .Where(d => d.DeviceType != DeviceTypes.VideoForWindows)
+                                      .Where(d => d.DeviceType != FlashCap.DeviceTypes.VideoForWindows)
                                       .ToArray();
             CameraCombo.ItemsSource = descriptors;
 

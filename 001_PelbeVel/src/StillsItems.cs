@@ -255,7 +255,7 @@ namespace PelbeVel
         /// Player 1".
         /// </summary>
         private static string TitleOf(int index)
-            => DeviceCapabilities.Current.DeviceType == GoXLRUtility.DeviceType.Full
+            => DeviceCapabilities.Current.DeviceType == DeviceTypes.Full
                 ? $"GFX {index + 1} Selection"
                 : $"Media Player {index + 1}";
 

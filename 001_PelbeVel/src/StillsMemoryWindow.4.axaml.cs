@@ -25,7 +25,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using PelbeVel.Controls;
-using PelbeVel.Protocol;
 
 namespace PelbeVel
 {

@@ -26,7 +26,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using PelbeVel.Services;
 
 
 namespace PelbeVel {

@@ -11,7 +11,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text.Json;
 using ValsaRo.Licensing;
-using PelbeVel.Core;
 
 namespace PelbeVel
 {

@@ -391,7 +391,7 @@ namespace PelbeVel
             app.MapPost("/api/cut", async () =>
             {
                 await ButtonActionGate.RunAsync(
-                    ButtonActionTrigger.CutButton,
+                    ButtonActionTrigger.Cut,
                     null,
                     () => client.SendJsonAsync("{\"id\":\"cutTransition\",\"type\":\"set\"}"));
                 return Results.Ok();
@@ -401,7 +401,7 @@ namespace PelbeVel
             app.MapPost("/api/auto", async () =>
             {
                 await ButtonActionGate.RunAsync(
-                    ButtonActionTrigger.AutoButton,
+                    ButtonActionTrigger.Auto,
                     null,
                     () => client.SendJsonAsync("{\"id\":\"autoTransition\",\"type\":\"set\"}"));
                 return Results.Ok();

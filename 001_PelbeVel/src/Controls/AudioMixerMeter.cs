@@ -9,7 +9,7 @@ using Avalonia.Markup.Xaml;
 
 namespace PelbeVel.Controls;
 
-public class AudioMixerMeter : UserControl
+public partial class AudioMixerMeter : UserControl
 {
     public static readonly StyledProperty<double> LeftLevelProperty =
         AvaloniaProperty.Register<AudioMixerMeter, double>(nameof(LeftLevel));
@@ -59,15 +59,5 @@ public class AudioMixerMeter : UserControl
     public AudioMixerMeter()
     {
         InitializeComponent();
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.3.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
     }
 }
