@@ -201,6 +201,25 @@ namespace PelbeVel
         }
 
         /// <summary>
+        /// Appends an entry unless the list already holds MaxPresets entries, so without
+        /// activation a fourth entry is refused and only a status is reported.
+        /// </summary>
+        public static bool AddPreset(AnimationPresetItem item)
+        {
+            if (Presets.Count >= MaxPresets)
+            {
+                SetStatus(VuLicense.IsActivated
+                    ? $"The list is full ({MaxPresets} presets)."
+                    : $"Without activation the list holds {FreePresetLimit} presets.");
+                return false;
+            }
+            Presets.Add(item);
+            MarkDirty();
+            NotifyListChanged();
+            return true;
+        }
+
+        /// <summary>
         /// Because a change to the list can shift which number matches, the active preset is
         /// checked again after listeners are told.
         /// </summary>
