@@ -1,6 +1,6 @@
 /*
  * The editor's remaining event handlers: on load the window takes the device's last known
- * multi-source state from MultiSourceStateMonitor without sending anything back; the border colour
+ * window layout from MultiSourceStateMonitor without sending anything back; the border colour
  * swatch follows the selected window; and a rectangle drag started in OnVideoRectPointerPressed
  * moves every selected window by the pointer offset, turning canvas pixels back into the 32x18
  * position grid, so each move goes to the device as multiSourceWindowXPosition/YPosition. Shift
@@ -22,9 +22,10 @@ namespace PelbeVel;
 public partial class MultiSourceWindow : Window
 {
     /// <summary>
-    /// Shows the device state that MultiSourceStateMonitor already holds. The values are written
-    /// silently, so they record no undo step and are not sent back; the window's own requests
-    /// refresh them as the replies arrive.
+    /// Shows the window layout that MultiSourceStateMonitor already holds for the device. The
+    /// values are written silently, so they record no undo step and are not sent back. Sources
+    /// and the fill source are left to the device's replies, which arrive after their lists: a
+    /// combo box given a value before its list would not show it.
     /// </summary>
     private void OnWindowLoaded(object? sender, RoutedEventArgs e)
     {
@@ -33,11 +34,11 @@ public partial class MultiSourceWindow : Window
         try
         {
             _viewModel.SetPlaceInFromRemote(state.PlaceIn ?? "Background");
-            _viewModel.SetFillSourceFromRemote(MultiSourceViewModel.CanonicalSourceName(state.FillSource ?? "Black"));
             for (int i = 0; i < 4 && state.Windows != null && i < state.Windows.Length; i++)
             {
-                if (state.Windows[i] != null)
-                    ApplySnapshotSilent(_viewModel.VideoInputs[i], state.Windows[i]);
+                if (state.Windows[i] == null) continue;
+                state.Windows[i].VideoSource = _viewModel.VideoInputs[i].VideoSource;
+                ApplySnapshotSilent(_viewModel.VideoInputs[i], state.Windows[i]);
             }
         }
         finally
