@@ -634,7 +634,7 @@ public partial class MultiSourceWindow : Window
 	/// <param name="e">The event args</param>
 	private void OnResetScale(object? sender, RoutedEventArgs e)
 	{
-		// 100 is the top of the 15 to 100 scale range, the same default OnReset uses.
+		// 100 is the top of the 15 to 100 scale range, the same default the Reset button uses.
 		ScaleNumeric.Value = 100;
 	}
 
@@ -645,8 +645,7 @@ public partial class MultiSourceWindow : Window
 	/// <param name="e">The event args</param>
 	private void OnResetCropLeft(object? sender, RoutedEventArgs e)
 	{
-		// Removing the left crop frees the full 480 for the right side the next time NormalizeCrop
-		// runs.
+		// Removing the left crop raises the right crop's maximum (MaxCropRight) back to 100.
 		CropLeftNumeric.Value = 0;
 	}
 
@@ -657,8 +656,7 @@ public partial class MultiSourceWindow : Window
 	/// <param name="e">The event args</param>
 	private void OnResetCropRight(object? sender, RoutedEventArgs e)
 	{
-		// Removing the right crop frees the full 480 for the left side the next time NormalizeCrop
-		// runs.
+		// Removing the right crop raises the left crop's maximum (MaxCropLeft) back to 100.
 		CropRightNumeric.Value = 0;
 	}
 
@@ -669,8 +667,7 @@ public partial class MultiSourceWindow : Window
 	/// <param name="e">The event args</param>
 	private void OnResetCropTop(object? sender, RoutedEventArgs e)
 	{
-		// Removing the top crop frees the full 270 for the bottom the next time NormalizeCrop
-		// runs.
+		// Removing the top crop raises the bottom crop's maximum (MaxCropBottom) back to 100.
 		CropTopNumeric.Value = 0;
 	}
 
@@ -681,8 +678,7 @@ public partial class MultiSourceWindow : Window
 	/// <param name="e">The event args</param>
 	private void OnResetCropBottom(object? sender, RoutedEventArgs e)
 	{
-		// Removing the bottom crop frees the full 270 for the top the next time NormalizeCrop
-		// runs.
+		// Removing the bottom crop raises the top crop's maximum (MaxCropTop) back to 100.
 		CropBottomNumeric.Value = 0;
 	}
 
@@ -693,7 +689,7 @@ public partial class MultiSourceWindow : Window
 	/// <param name="e">The event args</param>
 	private void OnResetCornerRadius(object? sender, RoutedEventArgs e)
 	{
-		// 8 is the same corner default OnReset applies.
+		// The corner reset gives 8, while the Reset button clears the corner to 0.
 		CornerRadiusNumeric.Value = 8;
 	}
 
@@ -704,8 +700,7 @@ public partial class MultiSourceWindow : Window
 	/// <param name="e">The event args</param>
 	private void OnResetBorderWidth(object? sender, RoutedEventArgs e)
 	{
-		// Border width has its own default of 5; OnReset and the undo snapshots do not touch this
-		// input.
+		// Border width has its own default of 5, while the Reset button clears it to 0.
 		BorderWidthNumeric.Value = 5;
 	}
 
@@ -716,8 +711,8 @@ public partial class MultiSourceWindow : Window
 	/// <param name="e">The event args</param>
 	private void OnResetBorderHue(object? sender, RoutedEventArgs e)
 	{
-		// Hue, saturation and brightness reset separately; the preview only changes when
-		// UpdateBorderPreview runs.
+		// Hue, saturation and brightness reset separately; the swatch follows through the
+		// selected window's change event (UpdateBorderColorPreview).
 		BorderHueNumeric.Value = 0;
 	}
 
