@@ -58,8 +58,8 @@ public class GoStreamClientTests
         Assert.Equal(expected, buffer);
 
         // A frame with a wrong CRC is dropped whole; the good one behind it still arrives.
-        await stream.WriteAsync(Frame("{\"id\":\"pgmIndex\",\"value\":[3]}", breakCrc: true));
-        await stream.WriteAsync(Frame("{\"id\":\"pvwIndex\",\"value\":[4]}"));
+        await stream.WriteAsync(Frame("{\"id\":\"pgmIndex\",\"type\":\"status\",\"value\":[3]}", breakCrc: true));
+        await stream.WriteAsync(Frame("{\"id\":\"pvwIndex\",\"type\":\"status\",\"value\":[4]}"));
         await gotGood.Task.WaitAsync(TimeSpan.FromSeconds(5));
         lock (received) Assert.Equal(new[] { "pvwIndex" }, received);
         listener.Stop();
