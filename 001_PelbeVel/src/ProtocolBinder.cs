@@ -64,7 +64,10 @@ public sealed class ProtocolBinder : IDisposable
         if (requestsGroup) AddRequest(groupId, subIndices);
     }
 
-    /// <summary>Reads a model from one more id without sending or requesting anything.</summary>
+    /// <summary>
+    /// Reads a model from one more id without sending or requesting anything. A choice takes an
+    /// option text or an index either way, so <paramref name="byName"/> changes nothing here.
+    /// </summary>
     public void Listen(INotifyPropertyChanged model, string id, int position, int[] subIndices, bool byName)
     {
         if (model is not (AudioParam or AudioToggle or KeySourceSelector or KeyChoiceSelector or TextSetting))
@@ -89,7 +92,7 @@ public sealed class ProtocolBinder : IDisposable
     public void RequestAll()
     {
         if (_disposed) return;
-        foreach (var request in _requests.ToList())
+        foreach (var request in _requests)
             _send(request);
     }
 
@@ -103,8 +106,11 @@ public sealed class ProtocolBinder : IDisposable
     {
         if (_disposed) return;
         List<JsonElement>? values = null;
-        foreach (var binding in _bindings.ToList())
+        // Index loops: no copy per message (meters arrive many times a second), and a binding a
+        // handler adds meanwhile is simply visited too.
+        for (int b = 0; b < _bindings.Count; b++)
         {
+            var binding = _bindings[b];
             if (binding.ReadId != msg.Id) continue;
             values ??= Flatten(msg.Value);
             int at = binding.SubIndices.Length + binding.Position;
@@ -117,8 +123,8 @@ public sealed class ProtocolBinder : IDisposable
             try { binding.Apply(values[at]); }
             finally { _applying = false; }
         }
-        foreach (var (id, handler) in _lists.ToList())
-            if (id == msg.Id) handler(values ??= Flatten(msg.Value));
+        for (int l = 0; l < _lists.Count; l++)
+            if (_lists[l].Id == msg.Id) _lists[l].Handler(values ??= Flatten(msg.Value));
     }
 
     /// <summary>Unhooks every model; later messages and requests are ignored.</summary>
