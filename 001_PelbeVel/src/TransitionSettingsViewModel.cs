@@ -76,7 +76,7 @@ namespace PelbeVel
             IReadOnlyList<string> fixedPatterns = DeviceCapabilities.Current.FixedWipePatterns;
             // With a fixed list, the patterns are appended once and no handler for
             // transitionWipePatternList is registered by this view model.
-            if (fixedPatterns != null)
+            if (fixedPatterns is { Count: > 0 })
             {
                 foreach (string pattern in fixedPatterns)
                     WipePatterns.Add(pattern);
