@@ -162,7 +162,7 @@ namespace PelbeVel
                 return;
             }
 
-            if (AutoSaveToggle.IsChecked)
+            if (AutoSaveToggle.IsChecked == true)
             {
                 if (string.IsNullOrEmpty(_saveFolderPath))
                 {

@@ -165,7 +165,7 @@ namespace PelbeVel
             _holdImageDownloads++;
             try
             {
-                var result = await RunStillSequenceCoreAsync(items, target);
+                var result = await LoadItemsAsync(items, target);
                 // Runs after the sequence so the slots show images only once the result says which
                 // loads succeeded.
                 await ApplyLoadedImagesAsync(items, result, imageSource);
@@ -638,7 +638,7 @@ namespace PelbeVel
                 $"recording: {(IsRecordingActive() ? "yes" : "no")}");
             // The target text is only used for status and diagnostics; the slots come from the
             // jobs.
-            await UploadStillsAsync(jobs, target);
+            await UploadJobsAsync(jobs, target);
         }
     }
 }

@@ -232,7 +232,7 @@ namespace PelbeVel
             // token on so a cancel can stop the read.
             var jobs = images.Select((path, i) => new StillUploadJob(_slots[firstSlot - 1 + i],
                 Path.GetFileName(path), path, ct => File.ReadAllBytesAsync(path, ct))).ToList();
-            await UploadStillsAsync(jobs, $"slots {firstSlot}-{endSlot}");
+            await UploadJobsAsync(jobs, $"slots {firstSlot}-{endSlot}");
         }
 
         /// <summary>
