@@ -242,7 +242,7 @@ public partial class DownloadWindow : Window
     /// 01.mp4" splits into size 1048576 (field 4), month "Mar", day "5", time "14:30" and name
     /// "clip 01.mp4" (fields 8 onwards).
     /// </summary>
-    private FtpFileInfo? ParseFtpLine(string line)
+    internal FtpFileInfo? ParseFtpLine(string line)
     {
         try
         {

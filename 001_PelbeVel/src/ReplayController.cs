@@ -468,7 +468,7 @@ public static class ReplayController
     private static async Task DeleteClipsAsync()
     {
         var vm = ControllerCommands.ViewModel;
-        var getHost = ControllerCommands.GetDeviceHost;
+        var getHost = ControllerCommands.GetDeviceHostAsync;
         if (vm?.IsConnected != true || getHost == null) return;
         string? host = await getHost();
         if (string.IsNullOrEmpty(host)) return;
