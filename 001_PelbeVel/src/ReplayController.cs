@@ -39,7 +39,7 @@ public static class ReplayController
     private static readonly string[] ClipFolders = { "player 1", "videos 1", "videos" };
     private const int Player = 0;
     /// <summary>Lets the switcher close the clip file before the player opens it.</summary>
-    private const int LoadDelayMs = 1500;
+    private const int LoadDelayMs = 1000;
 
     private static readonly SemaphoreSlim _gate = new(1, 1);
     private static readonly object _lock = new();
