@@ -11,6 +11,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -352,7 +353,12 @@ namespace PelbeVel
 
             // An ItemsControl with no items set here. It sits after the All button in the same
             // horizontal StackPanel, so anything it shows appears beside that button.
-            StorageButtons = new ItemsControl { Name = "StorageButtons" };
+            StorageButtons = new ItemsControl
+            {
+                Name = "StorageButtons",
+                ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 }),
+                ItemTemplate = new FuncDataTemplate<StillsStorageItem>((_, _) => BuildStorageButton())
+            };
             storagePanel.Children.Add(StorageButtons);
 
             // Placed in the Auto column 2 of the storage row, so the star column 1 with the
@@ -526,7 +532,9 @@ namespace PelbeVel
             ImageList = new ItemsControl
             {
                 Name = "ImageList",
-                Margin = new Thickness(6)
+                Margin = new Thickness(6),
+                ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel()),
+                ItemTemplate = new FuncDataTemplate<StillsImageItem>((_, _) => BuildImageTile())
             };
             // AllowDrop must be true on the border, or the DragOver and Drop events registered
             // below are not raised for it. Disabling horizontal scrolling makes the ScrollViewer
@@ -657,7 +665,12 @@ namespace PelbeVel
 
             // Placed in a ScrollViewer with horizontal scrolling disabled, so the slots get the
             // panel width and only the vertical bar appears when needed.
-            SlotList = new ItemsControl { Name = "SlotList" };
+            SlotList = new ItemsControl
+            {
+                Name = "SlotList",
+                ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel()),
+                ItemTemplate = new FuncDataTemplate<StillSlotItem>((_, _) => BuildSlotTile())
+            };
             slotGrid.Children.Add(new ScrollViewer
             {
                 [Grid.RowProperty] = 1,
@@ -706,7 +719,11 @@ namespace PelbeVel
             refreshPlayersButton.Click += OnRefreshPlayersClick;
             headerRow.Children.Add(refreshPlayersButton);
 
-            PlayerList = new ItemsControl { Name = "PlayerList" };
+            PlayerList = new ItemsControl
+            {
+                Name = "PlayerList",
+                ItemTemplate = new FuncDataTemplate<StillsPlayerItem>((_, _) => BuildSlotView())
+            };
             // The scroll viewer is kept in a field, PlayerScroll, and registered by name, unlike
             // the unnamed scroll viewers of the other panels.
             PlayerScroll = new ScrollViewer

@@ -4,11 +4,14 @@
  * preview frame and a caption. The header holds a title and an optional source toggle. The frame
  * layers an image or placeholder text under a badge and forwards drag-and-drop events to the
  * window's player drop handlers. No data context is set here, so all bindings resolve against
- * whatever context the returned control inherits.
+ * whatever context the returned control inherits. The player list shows its tiles with this view;
+ * the storage buttons, image cards and memory slots have their own small builders below, wired to
+ * the window's click, pointer, drag-and-drop and double-tap handlers.
  */
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -157,6 +160,130 @@ public partial class StillsMemoryWindow : Window {
         root.Children.Add(caption);
 
         return root;
+    }
+
+    #endregion
+
+    #region Storage buttons, image cards and memory slots
+
+    private static readonly IBrush TileText = new ImmutableSolidColorBrush(0xFFD8DEE9);
+    private static readonly IBrush BadgeBackground = new ImmutableSolidColorBrush(0xB0101014);
+    private static readonly IBrush BadgeText = new ImmutableSolidColorBrush(0xFF8FA0C0);
+
+    /// <summary>One storage button; the storage shown now has an accent border.</summary>
+    private Control BuildStorageButton()
+    {
+        var button = new Button { Height = 28, MinWidth = 50, HorizontalContentAlignment = HorizontalAlignment.Center };
+        button.Bind(ContentControl.ContentProperty, new ReflectionBinding("DisplayName"));
+        button.Bind(Button.BorderBrushProperty, new ReflectionBinding("IsSelected")
+        {
+            Converter = new FuncValueConverter<bool, IBrush?>(on => on ? new ImmutableSolidColorBrush(0xFF22D3EE) : null)
+        });
+        button.Click += OnStorageButtonClick;
+        return button;
+    }
+
+    /// <summary>
+    /// One card of the image list: the thumbnail (or "Folder"), the type badge and the name. A
+    /// click selects, a drag carries the image to a slot, a double click loads it or opens the folder.
+    /// </summary>
+    private Control BuildImageTile()
+    {
+        var tile = new Border { Margin = new Thickness(3), CornerRadius = new CornerRadius(3), Background = PanelBackground };
+        tile.Bind(Layoutable.WidthProperty, new ReflectionBinding("TileWidth"));
+        tile.Bind(Layoutable.HeightProperty, new ReflectionBinding("TileHeight"));
+        tile.Bind(Border.BorderBrushProperty, new ReflectionBinding("TileBorder"));
+        tile.Bind(Border.BorderThicknessProperty, new ReflectionBinding("TileBorderThickness"));
+        tile.Bind(ToolTip.TipProperty, new ReflectionBinding("Name"));
+
+        var grid = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
+        var image = new Image { Stretch = Stretch.Uniform, Margin = new Thickness(2) };
+        image.Bind(Image.SourceProperty, new ReflectionBinding("Thumbnail"));
+        grid.Children.Add(image);
+        var folder = new TextBlock
+        {
+            Text = "Folder", Foreground = LabelForeground, FontSize = 12,
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
+        };
+        folder.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsFolder"));
+        grid.Children.Add(folder);
+        var type = new TextBlock { Foreground = BadgeText, FontSize = 10 };
+        type.Bind(TextBlock.TextProperty, new ReflectionBinding("TypeText"));
+        var badge = new Border
+        {
+            Background = BadgeBackground, CornerRadius = new CornerRadius(2), Padding = new Thickness(3, 0, 3, 0),
+            Margin = new Thickness(2), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,
+            Child = type
+        };
+        badge.Bind(Visual.IsVisibleProperty, new ReflectionBinding("!IsFolder"));
+        grid.Children.Add(badge);
+        var name = new TextBlock
+        {
+            [Grid.RowProperty] = 1, Foreground = TileText, FontSize = 11, Margin = new Thickness(4, 0, 4, 2),
+            TextTrimming = TextTrimming.CharacterEllipsis, HorizontalAlignment = HorizontalAlignment.Center
+        };
+        name.Bind(TextBlock.TextProperty, new ReflectionBinding("Name"));
+        grid.Children.Add(name);
+        tile.Child = grid;
+
+        tile.PointerPressed += OnImagePointerPressed;
+        tile.PointerReleased += OnImagePointerReleased;
+        tile.PointerMoved += OnTilePointerMoved;
+        tile.DoubleTapped += OnImageDoubleTapped;
+        return tile;
+    }
+
+    /// <summary>
+    /// One slot of the GoStream memory: its image or name, the number badge and the remove button.
+    /// It takes dropped images and files, and a loaded slot can be dragged to a media player.
+    /// </summary>
+    private Control BuildSlotTile()
+    {
+        var tile = new Border
+        {
+            Margin = new Thickness(2), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(3),
+            ClipToBounds = true, [DragDrop.AllowDropProperty] = true
+        };
+        tile.Bind(Layoutable.WidthProperty, new ReflectionBinding("TileWidth"));
+        tile.Bind(Layoutable.HeightProperty, new ReflectionBinding("TileHeight"));
+        tile.Bind(Border.BackgroundProperty, new ReflectionBinding("Background"));
+        tile.Bind(Border.BorderBrushProperty, new ReflectionBinding("BorderBrush"));
+        tile.Bind(ToolTip.TipProperty, new ReflectionBinding("ToolTipText"));
+        tile.AddHandler(DragDrop.DragOverEvent, OnSlotDragOver);
+        tile.AddHandler(DragDrop.DropEvent, OnSlotDrop);
+        tile.PointerPressed += OnSlotPointerPressed;
+        tile.PointerMoved += OnTileSlotPointerMoved;
+        tile.PointerReleased += OnSlotPointerReleased;
+
+        var grid = new Grid();
+        var image = new Image { Stretch = Stretch.Uniform, Margin = new Thickness(1) };
+        image.Bind(Image.SourceProperty, new ReflectionBinding("Image"));
+        image.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasImage"));
+        grid.Children.Add(image);
+        var name = new TextBlock
+        {
+            Foreground = TileText, FontSize = 12, TextWrapping = TextWrapping.Wrap, MaxLines = 2,
+            TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(5, 15, 5, 0)
+        };
+        name.Bind(TextBlock.TextProperty, new ReflectionBinding("ShortName"));
+        name.Bind(Visual.IsVisibleProperty, new ReflectionBinding("!HasImage"));
+        grid.Children.Add(name);
+        var number = new TextBlock { Foreground = BadgeText, FontSize = 10 };
+        number.Bind(TextBlock.TextProperty, new ReflectionBinding("NumberText"));
+        grid.Children.Add(new Border
+        {
+            Background = BadgeBackground, CornerRadius = new CornerRadius(2), Padding = new Thickness(3, 0, 3, 0),
+            Margin = new Thickness(2), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,
+            Child = number
+        });
+        var remove = new Button { Content = "✕", [ToolTip.TipProperty] = "Clear this slot" };
+        remove.Classes.Add("slotRemove");
+        remove.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsLoaded"));
+        remove.Click += OnRemoveSlotClick;
+        grid.Children.Add(remove);
+        tile.Child = grid;
+        return tile;
     }
 
     #endregion
