@@ -261,6 +261,17 @@ public static class PlayerStateStore
 
     // === Playback status ===
 
+    /// <summary>
+    /// The status values a player reports in playStatus: 0 paused, 1 playing, 2 stopped at the
+    /// end of the video.
+    /// </summary>
+    public enum PlayStatus
+    {
+        Pausing = 0,
+        Playing = 1,
+        Stopped = 2,
+    }
+
     static readonly int[] _playStatus = { 0, 0 };
     /// <summary>
     /// One slot per panel index, written only by the Update methods and ResetPlayback and read by

@@ -112,6 +112,11 @@ public partial class PlayerWindow : Window
         _viewModel = viewModel;
         playGroup0.ItemsSource = PlayGroup0Items;
         playGroup1.ItemsSource = PlayGroup1Items;
+        // The file cards carry their player in Tag: the player 1 templates put "0" there, the
+        // player 2 templates "1". Their names are shown through NoExtConv.
+        Resources["NoExtConv"] = CreateFileNameWithoutExtensionConverter();
+        playGroup0.ItemTemplate = CreatePlayerGroupTemplate();
+        playGroup1.ItemTemplate = GroupItemTemplate;
         // Runs right after `InitializeComponent` so the named toggles exist before they are set.
         RestoreToggleStates();
 

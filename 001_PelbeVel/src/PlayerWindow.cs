@@ -166,7 +166,7 @@ public partial class PlayerWindow : Window
         var files = new ItemsControl
         {
             ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel { Orientation = Orientation.Horizontal }),
-            ItemTemplate = CreateGroupFileTemplate()
+            ItemTemplate = FileItemTemplate
         };
         files.Bind(ItemsControl.ItemsSourceProperty, new Binding("Files"));
         // The clip list and the empty hint use opposite bindings on IsEmpty, so only one is shown

@@ -407,7 +407,7 @@ public partial class PlayoutItemEditWindow : Window
         Button_WaitGoStream = named(scope, "Button_WaitGoStream", makeButton("Listen for GoStream event", 190, 28,
             "Start listening, then change the setting on the GoStream device or in this app that the step should do.", OnWaitGoStreamClick));
         Button_AddScript = named(scope, "Button_AddScript", makeButton("Add script…", 100, 28,
-            "Write a script: several commands for the GoStream, FENVONEX Titler and Playout, one per line. 'Save and close' adds it to the list with the Delay and 'Only if' set below.", OnAddScriptClick));
+            "Write a script: several commands for the GoStream, FENVONEX Titler and Playout, one per line. 'Save and close' adds it to the list with the Delay and 'Only if' set below.", OnCaptureScriptClick));
         ComboBox_DirectCommand = named(scope, "ComboBox_DirectCommand", makeComboBox(190,
             "Commands the device never reports back, so they cannot be captured by listening.", "pick a command…"));
         ComboBox_DirectCommand.SelectionChanged += OnDirectCommandSelected;

@@ -434,7 +434,7 @@ public partial class PlayoutItemEditWindow : Window
     /// </summary>
     private async Task EditScriptAsync(ButtonActionEntry entry)
     {
-        var dialog = new ScriptEditorWindow(entry.Script, "Script — " + _item.DisplayName, immediate: false, _vm)
+        var dialog = new ScriptEditorWindow(entry.Script, "Script — " + _item.DisplayName, false, _vm)
             { Topmost = Topmost };
         var result = await dialog.ShowDialog<string?>(this);
         if (result == null || result == entry.Script)

@@ -3,11 +3,17 @@
  * BeginEditStep sends script steps to the script editor and turns away wait-only steps. Any other
  * entry is loaded into the shared capture fields (_editing, _capturedEvent) and puts the Add
  * button into update mode. OnCaptureScriptClick keeps the edited script in _capturedScript and
- * passes it straight to OnAddClick.
+ * passes it straight to OnAddClick. The three step-list cells (on / off box, function, 'Only if'
+ * condition) are built here for the StepGrid columns.
  */
 using System.Globalization;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Data;
 using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
 
 namespace PelbeVel;
 
@@ -45,8 +51,8 @@ public partial class PlayoutItemEditWindow : Window
         // Toggle entry keeps its Toggle button.
         bool canToggle = _capturedEvent.SupportsToggle || entry.Mode == MidiMappingMode.Toggle;
         bool canRange = _capturedEvent.SupportsRange
-                        || entry.Mode == MidiMappingMode.Absolute
-                        || entry.Mode == MidiMappingMode.Relative;
+                        || entry.Mode == MidiMappingMode.Decrement
+                        || entry.Mode == MidiMappingMode.Increment;
         SetModeButtons(true, canRange, canToggle);
         SelectMode(entry.Mode);
 
@@ -89,5 +95,70 @@ public partial class PlayoutItemEditWindow : Window
         // The script is added at once, using whatever Delay and condition are set when the editor
         // closes.
         OnAddClick(sender, e);
+    }
+
+    // Step list cell: the step on / off box; the binding writes the change back and
+    // OnStepEnabledClick refreshes the list.
+    private Control buildOnCell()
+    {
+        var enabled = new CheckBox
+        {
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        enabled.Bind(CheckBox.IsCheckedProperty, new ReflectionBinding("Enabled") { Mode = BindingMode.TwoWay });
+        ToolTip.SetTip(enabled, "This step on / off");
+        enabled.Click += OnStepEnabledClick;
+        return enabled;
+    }
+
+    // Step list cell: the step's function; a double-tap anywhere in the cell (its background is
+    // transparent, not empty) opens the step for editing.
+    private Control buildFunctionCell()
+    {
+        var function = new TextBlock
+        {
+            Background = new ImmutableSolidColorBrush(0x00FFFFFF),
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(6, 0, 4, 0),
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        function.Bind(TextBlock.TextProperty, new ReflectionBinding("FunctionLabel"));
+        function.Bind(ToolTip.TipProperty, new ReflectionBinding("FunctionLabel"));
+        function.DoubleTapped += OnFunctionDoubleTapped;
+        return function;
+    }
+
+    // Step list cell: the step's 'Only if' condition, with its Edit… button docked right.
+    private Control buildOnlyIfCell()
+    {
+        var dock = new DockPanel { LastChildFill = true };
+        var edit = new Button
+        {
+            Content = "Edit…",
+            Width = 50,
+            Height = 22,
+            MinHeight = 22,
+            Padding = new Thickness(0),
+            Margin = new Thickness(2, 0, 2, 0),
+            FontSize = 12,
+            HorizontalContentAlignment = HorizontalAlignment.Center,
+            VerticalContentAlignment = VerticalAlignment.Center
+        };
+        DockPanel.SetDock(edit, Dock.Right);
+        ToolTip.SetTip(edit, "Edit the conditions of this step.");
+        edit.Click += OnEditConditionsClick;
+        dock.Children.Add(edit);
+
+        var condition = new TextBlock
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(6, 0, 4, 0),
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        condition.Bind(TextBlock.TextProperty, new ReflectionBinding("ConditionLabel"));
+        condition.Bind(ToolTip.TipProperty, new ReflectionBinding("ConditionLabel"));
+        dock.Children.Add(condition);
+        return dock;
     }
 }

@@ -478,6 +478,8 @@ namespace PelbeVel
         const string FileName = "playout.vuplayout";
         public const string ExportExtension = ".vuplayout";
         public const string ItemExtension = ".vuplayoutitem";
+        /// <summary>The item file extension without its dot, for the file picker pattern.</summary>
+        public const string FileExt = "vuplayoutitem";
         /// <summary>The unlicensed build plays this many items per rundown.</summary>
         public const int FreeItemLimit = 5;
 

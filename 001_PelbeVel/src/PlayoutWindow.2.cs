@@ -13,6 +13,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -23,6 +24,7 @@ using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace PelbeVel;
 
@@ -33,17 +35,11 @@ partial class PlayoutWindow
     /// share one name scope, so every named control has to pass through Reg before the scope is
     /// completed at the end of the method.
     /// </summary>
-    private static unsafe void PopulateLayout(IServiceProvider serviceProvider, PlayoutWindow window)
+    private static void PopulateLayout(PlayoutWindow window)
     {
-        // The context carries the service provider and the window's asset base address. It is
-        // handed to every Deferred template, and its BaseUri is used for the countdown font, so
-        // every part resolves against the same base.
-        var context = new CompiledAvaloniaXaml.XamlIlContext.Context<PlayoutWindow>(serviceProvider, new object[] { CompiledAvaloniaXaml.amq.any.Singleton }, "avares://PelbeVel/PlayoutWindow.axaml");
-        context.RootObject = window;
-        context.IntermediateRoot = window;
         // Every name registered below goes into this single scope; it is attached to the window
         // and sealed only after the last Reg call.
-        INameScope names = context.AvaloniaNameScope;
+        INameScope names = new NameScope();
 
         // Registers an element under its Name and returns it, so building and registering fit into
         // one expression. The Name must already be set in the initializer; an element without one
@@ -144,7 +140,7 @@ partial class PlayoutWindow
             (TemplatedControl.CornerRadiusProperty, new CornerRadius(4)),
             (ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch),
             (ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Stretch),
-            (TemplatedControl.TemplateProperty, new ControlTemplate { Content = Deferred(&XamlClosure_16.Build_1, context) })));
+            (TemplatedControl.TemplateProperty, new ControlTemplate { Content = Deferred(BuildTileFrame) })));
         // Every schedule cell keeps a two-pixel transparent border and background. Adding
         // hardStart therefore only recolors the border, and the cell neither shifts nor resizes.
         window.Styles.Add(Rule(s => s.OfType<Border>().Class("scheduleCell"),
@@ -597,7 +593,7 @@ partial class PlayoutWindow
             Classes = { "countdown" },
             FontSize = 56,
             FontWeight = FontWeight.Bold,
-            FontFamily = new FontFamily(context.BaseUri, "Consolas,Menlo,monospace"),
+            FontFamily = new FontFamily("Consolas,Menlo,monospace"),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(20, 0, 20, 0),
@@ -677,8 +673,8 @@ partial class PlayoutWindow
             Content = Reg(new ItemsControl
             {
                 Name = "TileList",
-                ItemsPanel = new ItemsPanelTemplate { Content = Deferred(&XamlClosure_16.Build_2, context) },
-                ItemTemplate = new DataTemplate { Content = Deferred(&XamlClosure_16.Build_3, context) }
+                ItemsPanel = new ItemsPanelTemplate { Content = Deferred(window.BuildItemsPanel) },
+                ItemTemplate = new DataTemplate { Content = Deferred(window.BuildItemTile) }
             })
         }));
 
@@ -730,7 +726,7 @@ partial class PlayoutWindow
             Header = "",
             Width = new DataGridLength(44),
             CanUserResize = false,
-            CellTemplate = new DataTemplate { Content = Deferred(&XamlClosure_16.Build_4, context) }
+            CellTemplate = new DataTemplate { Content = Deferred(window.BuildRowPlayButton) }
         });
         itemGrid.Columns.Add(new DataGridTextColumn { Header = "#", Binding = new ReflectionBinding("Number"), Width = new DataGridLength(55) });
         // The Start at column exists but is hidden at start.
@@ -739,7 +735,7 @@ partial class PlayoutWindow
             Header = "Start at",
             Width = new DataGridLength(130),
             IsVisible = false,
-            CellTemplate = new DataTemplate { Content = Deferred(&XamlClosure_16.Build_5, context) }
+            CellTemplate = new DataTemplate { Content = Deferred(window.BuildScheduleCell) }
         });
         // A 14-pixel unlabeled column, fixed in width, with its own deferred cell builder.
         itemGrid.Columns.Add(new DataGridTemplateColumn
@@ -747,7 +743,7 @@ partial class PlayoutWindow
             Header = "",
             Width = new DataGridLength(14),
             CanUserResize = false,
-            CellTemplate = new DataTemplate { Content = Deferred(&XamlClosure_16.Build_6, context) }
+            CellTemplate = new DataTemplate { Content = Deferred(window.BuildColorSwatch) }
         });
         // Name and Video are both 2-star columns, so they split the leftover width equally, each
         // at least 100 pixels; 600 spare pixels give 300 to each.
@@ -756,7 +752,7 @@ partial class PlayoutWindow
             Header = "Name",
             Width = new DataGridLength(2, DataGridLengthUnitType.Star),
             MinWidth = 100,
-            CellTemplate = new DataTemplate { Content = Deferred(&XamlClosure_16.Build_7, context) }
+            CellTemplate = new DataTemplate { Content = Deferred(window.BuildNameCell) }
         });
         // Text columns bind by reflection to the named properties of each row's item, and these
         // are resolved by name at runtime rather than checked when the grid is built.
@@ -774,7 +770,7 @@ partial class PlayoutWindow
         {
             Header = "State",
             Width = new DataGridLength(140),
-            CellTemplate = new DataTemplate { Content = Deferred(&XamlClosure_16.Build_8, context) }
+            CellTemplate = new DataTemplate { Content = Deferred(window.BuildStateCell) }
         });
         itemsArea.Children.Add(itemGrid);
 
@@ -796,7 +792,7 @@ partial class PlayoutWindow
             Name = "WaitList",
             VerticalAlignment = VerticalAlignment.Bottom,
             IsVisible = false,
-            ItemTemplate = new DataTemplate { Content = Deferred(&XamlClosure_16.Build_9, context) }
+            ItemTemplate = new DataTemplate { Content = Deferred(window.BuildWaitBanner) }
         }));
 
         // Program bar
@@ -827,8 +823,8 @@ partial class PlayoutWindow
                     {
                         [Grid.ColumnProperty] = 1,
                         Name = "ProgramButtonList",
-                        ItemsPanel = new ItemsPanelTemplate { Content = Deferred(&XamlClosure_16.Build_10, context) },
-                        ItemTemplate = new DataTemplate { Content = Deferred(&XamlClosure_16.Build_11, context) }
+                        ItemsPanel = new ItemsPanelTemplate { Content = Deferred(window.BuildItemsPanel) },
+                        ItemTemplate = new DataTemplate { Content = Deferred(BuildPlayoutButton) }
                     })
                 }
             }
@@ -867,9 +863,9 @@ partial class PlayoutWindow
     }
 
     /// <summary>
-    /// Casts a static builder's function pointer to an address and wraps it as deferred template
-    /// content, so the builder runs with this context when the template is applied, not now.
+    /// Wraps a builder as deferred template content, so the builder runs, in a name scope of its
+    /// own, when the template is applied, not now.
     /// </summary>
-    private static unsafe object Deferred(delegate*<IServiceProvider, object> build, IServiceProvider context)
-        => XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((IntPtr)build, context);
+    private static object Deferred(Func<Control> build)
+        => new Func<IServiceProvider?, object?>(_ => new TemplateResult<Control>(build(), new NameScope()));
 }

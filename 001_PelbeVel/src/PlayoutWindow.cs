@@ -105,7 +105,7 @@ namespace PelbeVel
                 SendToPgm = PlayoutPgmMode.Cut,
             };
 
-            var saved = await PlayoutItemEditWindow.ShowAsync(this, item, _vm, createNew: true);
+            var saved = await PlayoutItemEditWindow.ShowAsync(this, item, _vm, isNew: true);
             if (saved == null) return;
 
             // SelectedItem is null whenever ItemGrid is hidden, so in that view Add gets no place
@@ -402,7 +402,7 @@ namespace PelbeVel
 
         // The item under a point of the window: the tile or the row.
         private PlayoutItem? ItemAt(Point point) =>
-            VisualExtensions.GetVisualsAt(this, point)
+            Avalonia.VisualTree.VisualExtensions.GetVisualsAt(this, point)
                 .OfType<StyledElement>()
                 .Select(v => v.DataContext)
                 .OfType<PlayoutItem>()
@@ -744,7 +744,7 @@ namespace PelbeVel
             }
 
             // A copy is edited; OK replaces the item in place.
-            var saved = await PlayoutItemEditWindow.ShowAsync(this, item.Clone(false), _vm, createNew: false);
+            var saved = await PlayoutItemEditWindow.ShowAsync(this, item.Clone(false), _vm, isNew: false);
             if (saved == null) return;
 
             // Captured before Replace, comparing by reference, because the engine still refers to
