@@ -3,7 +3,7 @@
  * handlers and resources live alongside it. Top-level lists use FileItemTemplate and group lists
  * use GroupItemTemplate, and each group embeds its own wrapping list of tiles made by the same
  * CreateFileItem. All elements bind to their data context, so a group object must expose
- * IsExpanded, Name, DisplayName, IsRenaming, IsNotRenaming, Files and IsEmpty.
+ * IsExpanded, Name, HeaderText, IsRenaming, IsNotRenaming, Members and IsEmpty.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -82,7 +82,7 @@ public partial class PlayerWindow : Window
 			VerticalAlignment = VerticalAlignment.Center,
 			Cursor = new Cursor(StandardCursorType.Hand)
 		};
-		headerText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+		headerText.Bind(TextBlock.TextProperty, new Binding("HeaderText"));
 		// The label and the rename box share one grid cell, and only the IsNotRenaming and
 		// IsRenaming values decide which one shows.
 		headerText.Bind(Visual.IsVisibleProperty, new Binding("IsNotRenaming"));
@@ -114,7 +114,7 @@ public partial class PlayerWindow : Window
 			ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel { Orientation = Orientation.Horizontal }),
 			ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateFileItem("1"))
 		};
-		files.Bind(ItemsControl.ItemsSourceProperty, new Binding("Files"));
+		files.Bind(ItemsControl.ItemsSourceProperty, new Binding("Members"));
 		// The file list and the empty placeholder share one cell and are shown by opposite values
 		// of IsEmpty.
 		files.Bind(Visual.IsVisibleProperty, new Binding("!IsEmpty"));

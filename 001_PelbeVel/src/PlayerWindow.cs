@@ -140,7 +140,7 @@ public partial class PlayerWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Cursor = new Cursor(StandardCursorType.Hand)
         };
-        nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("HeaderText"));
         // The label and the rename box are bound to IsNotRenaming and IsRenaming, so the item's
         // renaming state decides which of the two is shown.
         nameText.Bind(Visual.IsVisibleProperty, new Binding("IsNotRenaming"));
@@ -168,7 +168,7 @@ public partial class PlayerWindow : Window
             ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel { Orientation = Orientation.Horizontal }),
             ItemTemplate = FileItemTemplate
         };
-        files.Bind(ItemsControl.ItemsSourceProperty, new Binding("Files"));
+        files.Bind(ItemsControl.ItemsSourceProperty, new Binding("Members"));
         // The clip list and the empty hint use opposite bindings on IsEmpty, so only one is shown
         // at a time.
         files.Bind(Visual.IsVisibleProperty, new Binding("!IsEmpty"));
