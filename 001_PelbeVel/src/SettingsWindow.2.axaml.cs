@@ -12,6 +12,7 @@ using System;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -870,7 +871,7 @@ public partial class SettingsWindow : Window
         // Keeps a single commands window. Unlike the other child windows, a minimized one is
         // activated but not restored.
         if (_commandsWindow != null) { _commandsWindow.Activate(); return; }
-        _commandsWindow = new ScriptEditorWindow("", "Try commands", showExamples: true, _vm) { Topmost = Topmost };
+        _commandsWindow = new ScriptEditorWindow("", "Try commands", consoleMode: true, _vm) { Topmost = Topmost };
         _commandsWindow.Closed += (_, _) => _commandsWindow = null;
         _commandsWindow.Show();
     }

@@ -65,6 +65,8 @@ public partial class SettingsWindow : Window
         // Any answer other than Yes, including closing the box, returns before the status is
         // refreshed.
         if (r != MessageBoxResult.Yes) return;
+        await VuLicense.DeactivateAsync();
+        VuLicense.NotifyStateChanged();
         RefreshLicenseStatus();
     }
 

@@ -65,7 +65,7 @@ public partial class SettingsWindow : Window
 
     // ── Drag & drop swap ──────────────────────────────────────────────────
     private Border? _dragSource;          // border being dragged
-    private InputDef? _dragItem;          // input item being dragged
+    private InputDef _dragItem;           // input item being dragged
     private Point _dragStartPoint;         // where drag began
     private bool _isPotentialDrag;         // waiting to see if drag starts
     private bool _isDragging;              // drag threshold exceeded
@@ -84,6 +84,7 @@ public partial class SettingsWindow : Window
     public SettingsWindow()
     {
         InitializeComponent();
+        AddBuiltTemplates();
     }
     /// <summary>
     /// Passes null callbacks, so the fader-mapping load in the main constructor is skipped.
@@ -96,6 +97,7 @@ public partial class SettingsWindow : Window
     {
         _loadingSchedule = true;
         InitializeComponent();
+        AddBuiltTemplates();
         _vm = vm;
         _saveSettingsCallback = saveSettings;
         _loadFaderMappingsCallback = loadFaderMappings;
