@@ -66,8 +66,8 @@ namespace PelbeVel
                 // unchanged and sends no notification.
                 if (string.IsNullOrWhiteSpace(value)) return;
 
-                // NumberStyles.Number with the invariant culture reads "1,234.5" as 1234.5 (later
-                // clamped to 50) and rejects "12,5", so text with a comma decimal is ignored.
+                // NumberStyles.Number with the invariant culture reads "1,234.5" as 1234.5 and
+                // "12,5" as 125 (commas are group separators; both are later clamped to 50).
                 if (!double.TryParse(
                         value,
                         NumberStyles.Number,

@@ -1,0 +1,76 @@
+using System.Net;
+using System.Net.Sockets;
+using PelbeVel;
+using Xunit;
+
+namespace PelbeVel.Tests;
+
+/// <summary>Settings that leave the program: the record bitrate to the switcher, the titler link.</summary>
+public class SettingsTests
+{
+    [Fact]
+    public async Task AnOutOfRangeBitrateIsClampedAndUnreadableTextIsRefused()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var client = new GoStreamClient();
+        Assert.True(await client.ConnectAsync("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
+        using var server = await listener.AcceptTcpClientAsync();
+
+        var vm = new MainViewModel(null!, null!);
+        new GoStreamCommandBridge(client, vm).RegisterRecordBitrateCommand();
+
+        vm.Settings.BitrateText = "80";
+        Assert.Equal(50, vm.Settings.Bitrate);
+        vm.Settings.BitrateText = "fast";
+        Assert.Equal("50.00", vm.Settings.BitrateText);
+        vm.Settings.CommitBitrate();
+
+        var json = await RecordSchedulerTests.ReadFrameAsync(server.GetStream(), TimeSpan.FromSeconds(5));
+        Assert.Contains("\"id\":\"recordVideoBitrate\"", json);
+        Assert.Contains("\"value\":[50000000]", json);
+        listener.Stop();
+    }
+
+    [Fact]
+    public async Task TheTitlerLinkConnectsAndACommandReachesTheTitler()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        var queries = new List<string>();
+        _ = Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                var context = await http.GetContextAsync();
+                lock (queries) queries.Add(context.Request.Url!.PathAndQuery);
+                var body = System.Text.Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath == "/json"
+                    ? "{\"templates\":[{\"name\":\"Lower Third\",\"visible\":false,\"modules\":[{\"name\":\"Name\"}]}]}"
+                    : "{\"ok\":true}");
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        });
+
+        var titler = new VUTitlerService { Address = "http://127.0.0.1:" + port + "/json" };
+        Assert.Equal("127.0.0.1:" + port, titler.Address);
+        // Nothing is sent before a check has found the titler.
+        Assert.Contains("not reachable", await titler.SendCommandAsync("Lower Third", "Name", "text", "Ann Smith"));
+
+        bool? changed = null;
+        titler.ConnectionChanged += ok => changed = ok;
+        Assert.True(await titler.CheckConnectionAsync());
+        Assert.True(titler.IsConnected);
+        Assert.True(changed);
+
+        Assert.Null(await titler.SendCommandAsync("Lower Third", "Name", "text", "Ann Smith"));
+        lock (queries)
+            Assert.Equal("/control?template=Lower%20Third&module=Name&action=text&value=Ann%20Smith", queries[^1]);
+        http.Stop();
+    }
+}
