@@ -103,6 +103,12 @@ namespace PelbeVel
 
         /// <summary>下方小列隱藏項目的自訂順序；null=預設排序。</summary>
         public List<string> BottomBarHiddenItems { get; set; }
+
+        /// <summary>Addresses Auto Search probes; null = 127.0.0.1.</summary>
+        public List<string> DiscoveryAddresses { get; set; }
+
+        /// <summary>Address of a text file holding the latest version number; null = no update check.</summary>
+        public string UpdateCheckUrl { get; set; }
     }
 
     /// <summary>影片下載設定。</summary>

@@ -608,7 +608,10 @@ namespace PelbeVel
             AutoCut,
             RandomCut,
             AutoMix,
-            RandomMix
+            RandomMix,
+            /// <summary>The names the preview command compares against: the two mix modes.</summary>
+            Mix = AutoMix,
+            MixRandom = RandomMix
         }
 
         /// <summary>
@@ -2713,6 +2716,23 @@ namespace PelbeVel
 
         public bool IsIsoActive =>
             CurrentRecordStatus == RecordStatus.RecordIso;
+
+        /// <summary>
+        /// True while the record time log is being written: from a device record start or a Live
+        /// press until the record stop or the next Live press.
+        /// </summary>
+        public bool IsRecording => VUWriteTimetoLog.IsActive;
+
+        /// <summary>
+        /// What the current session signed on with; the connect toggle stores the resolved device
+        /// host here.
+        /// </summary>
+        public SignOnInfo SignOn { get; } = new SignOnInfo();
+
+        public sealed class SignOnInfo
+        {
+            public string DeviceHost { get; set; } = "";
+        }
 
         private bool _isReplayActive;
         /// <summary>

@@ -362,7 +362,9 @@ namespace PelbeVel
                             .Where(i => i.IsShown).Select(i => i.Title).ToList(),
                         BottomBarHiddenItems = viewModel.BottomBarOtherGroups
                             .SelectMany(g => g.Items).Where(i => !i.IsShown)
-                            .Select(i => i.Title).ToList()
+                            .Select(i => i.Title).ToList(),
+                        DiscoveryAddresses = DeviceDiscovery.ProbeAddresses,
+                        UpdateCheckUrl = _updateCheckUrl
                     },
                     VideoDownload = new VideoDownloadSettings
                     {
@@ -484,6 +486,9 @@ namespace PelbeVel
                 VUWriteTimetoLog.LogPgm = settings.General.RecordLogEnabled ?? true;
                 VUWriteTimetoLog.LogMarkers = settings.General.RecordLogMarkers ?? true;
                 _activationPromptShown = settings.General.ActivationPromptShown;
+                if (settings.General.DiscoveryAddresses is { Count: > 0 } addresses)
+                    DeviceDiscovery.ProbeAddresses = addresses;
+                _updateCheckUrl = settings.General.UpdateCheckUrl ?? string.Empty;
                 RemoteControl.Apply(settings.Remote);
                 RecordScheduler.Apply(settings.RecordSchedule);
                 ReplayController.Apply(settings.Replay);

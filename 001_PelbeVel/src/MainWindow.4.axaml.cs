@@ -277,7 +277,7 @@ public partial class MainWindow : Window
                 item.IsChecked = viewModel.BottomBarStyleIndex == index;
 
             hiddenMenu.Items.Clear();
-            AddHiddenItems(hiddenMenu.Items, closeFlyout: false);
+            AddHiddenItems(hiddenMenu.Items, includeChoose: false);
             hiddenMenu.IsVisible = hiddenMenu.Items.Count > 0;
         };
 

@@ -114,6 +114,8 @@ public partial class MainWindow : Window
             {
                 // Unchecks the toggle and re-enables address entry and auto-detect so the operator
                 // can edit the address and retry.
+                viewModel.StatusText = $"Could not connect to {ip}";
+                ConnectToggle.Content = "Connect";
                 ConnectToggle.IsChecked = false;
                 IpTextBox.IsEnabled = true;
                 AutoIpButton.IsEnabled = true;

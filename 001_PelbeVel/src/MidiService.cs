@@ -646,6 +646,7 @@ namespace PelbeVel
                 SideLedState.Off   => LedSideOff,
                 SideLedState.On    => LedSideOn,
                 SideLedState.Blink => LedSideBlink,
+                SideLedState.Red   => LedRed,
                 _                  => LedSideOff,
             };
 
@@ -812,6 +813,7 @@ namespace PelbeVel
             Off   = LedSideOff,     // 0 = nem világít
             On    = LedSideOn,      // 1 = stabil zöld
             Blink = LedSideBlink,   // 2 = villogó zöld
+            Red   = LedRed,         // 3 = piros (AUDIO MIX Enable)
         }
 
         // ── Belső log ───────────────────────────────────────────────────

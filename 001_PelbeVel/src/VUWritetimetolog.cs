@@ -3,11 +3,13 @@
  * Start creates a new timestamped file and writes header lines. Write then appends lines that pair
  * the wall-clock time with the elapsed time from VURecordTimer. WritePgm and WriteMarker only
  * reach Write when their flag is on. Stop appends a closing line and clears the state. Calls made
- * before Start or after Stop are silently dropped.
+ * before Start or after Stop are silently dropped. The Live button starts and ends the log through
+ * WriteTimeInitialise and WriteTimeFinalise.
  */
 using System;
 using System.IO;
 using System.Globalization;
+using System.Threading.Tasks;
 
 namespace PelbeVel
 {
@@ -64,6 +66,24 @@ namespace PelbeVel
                 Stop();
             }
         }
+
+        /// <summary>
+        /// True between Start and Stop, while lines reach the log file.
+        /// </summary>
+        public static bool IsActive
+        {
+            get { lock (_lock) { return _isActive; } }
+        }
+
+        /// <summary>
+        /// Starts the log from the Live button; the file work runs off the calling thread.
+        /// </summary>
+        public static Task WriteTimeInitialise() => Task.Run(Start);
+
+        /// <summary>
+        /// Ends the log from the Live button; the file work runs off the calling thread.
+        /// </summary>
+        public static Task WriteTimeFinalise() => Task.Run(Stop);
 
         public static void WritePgm(string pgmLabel)
         {
