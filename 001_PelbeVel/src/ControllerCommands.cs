@@ -14,12 +14,12 @@ public static class ControllerCommands
     public static GoStreamClient? Client { get; private set; }
 
     /// <summary>Gives the host of the connected device, resolving the address box when needed.</summary>
-    public static Func<Task<string?>>? GetDeviceHost { get; private set; }
+    public static Func<Task<string?>>? GetDeviceHostAsync { get; private set; }
 
     public static void Initialize(MainViewModel viewModel, GoStreamClient client, Func<Task<string?>> getDeviceHost)
     {
         ViewModel = viewModel;
         Client = client;
-        GetDeviceHost = getDeviceHost;
+        GetDeviceHostAsync = getDeviceHost;
     }
 }
