@@ -335,8 +335,8 @@ public static class ButtonActionGate
         // including false.
         trigger = ButtonActionTrigger.Pgm;
         input = null;
-        // Only GpOut entries count as switch triggers.
-        if (entry.Mode != MappingMode.GpOut) return false;
+        // Only ButtonAction entries (run the saved button actions) count as switch triggers.
+        if (entry.Mode != MidiMappingMode.ButtonAction) return false;
         switch (entry.InterfaceId)
         {
             case "pgmIndex":

@@ -244,7 +244,7 @@ namespace PelbeVel
 
         public string InterfaceId { get; set; } = "";
         public string DisplayName { get; set; } = "";
-        public MidiMappingMode Mode { get; set; } = MidiMappingMode.Button;
+        public MidiMappingMode Mode { get; set; } = MidiMappingMode.Fixed;
         public List<double> Values { get; set; } = new();
         public List<string> RawValues { get; set; } = new();
         public int TargetIndex { get; set; }
@@ -477,9 +477,9 @@ namespace PelbeVel
             get
             {
                 // Gives the index of the raw value the editor may change, or -1. Only Action steps
-                // in Button mode qualify. A set target index must fall inside RawValues, and
+                // in Fixed mode qualify. A set target index must fall inside RawValues, and
                 // without one the step must hold exactly one raw value.
-                if (StepKind != ButtonActionStepKind.Action || Mode != MidiMappingMode.Button)
+                if (StepKind != ButtonActionStepKind.Action || Mode != MidiMappingMode.Fixed)
                     return -1;
                 if (TargetIndex >= 0)
                     return TargetIndex < RawValues.Count ? TargetIndex : -1;

@@ -592,7 +592,7 @@ namespace PelbeVel
             if ((sender as Control)?.DataContext is not ButtonActionEntry entry) return;
             // The tap is marked handled so it does not travel further up the tree.
             e.Handled = true;
-            BeginEditStep(entry);
+            EditStep(entry);
         }
 
         private void OnEditStepClick(object? sender, RoutedEventArgs e)
@@ -604,7 +604,7 @@ namespace PelbeVel
                 SetStatus("Select one step to edit.");
                 return;
             }
-            BeginEditStep(selected[0]);
+            EditStep(selected[0]);
         }
 
         /// <summary>Leaves edit mode and restores the window to matching a brand new step.</summary>
@@ -663,8 +663,8 @@ namespace PelbeVel
         /// <summary>Opens the script of a step in its own window and saves the result into the step.</summary>
         private async Task EditScriptAsync(ButtonActionEntry entry)
         {
-            // The title uses SelectedGroupLabel, and isNew false marks an existing script.
-            var window = new ScriptEditorWindow(entry.Script, "Script — " + SelectedGroupLabel, isNew: false, _vm)
+            // The title uses SelectedGroupLabel, and consoleMode false opens it as an editor that hands the text back.
+            var window = new ScriptEditorWindow(entry.Script, "Script — " + SelectedGroupLabel, consoleMode: false, _vm)
             { Topmost = Topmost };
             string? saved = await window.ShowDialog<string?>(this);
             if (saved == null || saved == entry.Script) return; // Cancel, or nothing changed

@@ -748,7 +748,7 @@ namespace PelbeVel
                 BorderThickness = new Thickness(1),
                 Foreground = new ImmutableSolidColorBrush(0xFFD3D3D3),
                 FontSize = 13,
-                ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildGroupListItem())
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildGroupCell())
             };
             nameScope.Register("GroupList", GroupList);
             GroupList.SelectionChanged += OnGroupSelectionChanged;
@@ -1024,7 +1024,7 @@ namespace PelbeVel
                 Header = "Only if",
                 Width = new DataGridLength(220),
                 MinWidth = 100,
-                CellTemplate = new FuncDataTemplate<object>((_, _) => BuildConditionCell())
+                CellTemplate = new FuncDataTemplate<object>((_, _) => BuildConditionRow())
             });
             Grid.SetRow(StepGrid, 1);
             stepsGrid.Children.Add(StepGrid);

@@ -111,7 +111,7 @@ public partial class ButtonActionsWindow : Window
         // The entry's stored mode is also allowed when the event alone would not offer it, so
         // SelectMode can still show that mode.
         bool canRange = _capturedEvent.SupportsRange
-                        || entry.Mode is MidiMappingMode.Absolute or MidiMappingMode.Relative;
+                        || entry.Mode is MidiMappingMode.Decrement or MidiMappingMode.Increment;
         bool canToggle = _capturedEvent.SupportsToggle || entry.Mode == MidiMappingMode.Toggle;
         SetModeButtons(true, canRange, canToggle);
         SelectMode(entry.Mode);

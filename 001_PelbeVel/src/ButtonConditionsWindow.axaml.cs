@@ -60,8 +60,8 @@ namespace PelbeVel
             // all.
             ComboBox_Match.SelectedIndex = entry == null || entry.MatchAll ? 0 : 1;
 
-            ComboBox_Kind.ItemsSource = ButtonConditionUi.KindOptions(includeSequence: false, includeGoStream: true);
-            ComboBox_Input.ItemsSource = ButtonInputOption.Build(_vm, includeCurrent: false);
+            ComboBox_Kind.ItemsSource = ButtonConditionUi.KindOptions(includeAlways: false, includeGoStream: true);
+            ComboBox_Input.ItemsSource = ButtonInputOption.Build(_vm, includeAny: false);
             ComboBox_Input.SelectedIndex = 0;
             // The kind is selected last so that OnKindChanged, which this selection fires, finds
             // the input list already filled.

@@ -108,8 +108,8 @@ namespace PelbeVel
                     ? "Hard start interrupts the running item, exactly on time."
                     : "Soft start waits for the running item to end.";
             ComboBox_DirectCommand.ItemsSource = GoStreamDirectCommands.AvailableForLoadedProtocol();
-            ComboBox_CondKind.ItemsSource = ButtonConditionUi.KindOptions(isCondition: true, isLoop: false);
-            ComboBox_CondInput.ItemsSource = ButtonInputOption.Build(_vm, includeVariables: false);
+            ComboBox_CondKind.ItemsSource = ButtonConditionUi.KindOptions(includeAlways: true, includeGoStream: false);
+            ComboBox_CondInput.ItemsSource = ButtonInputOption.Build(_vm, includeAny: false);
             ComboBox_CondInput.SelectedIndex = 0;
             ComboBox_CondKind.SelectedIndex = 0;
             // Without a second player the end-action list names the repeat.

@@ -551,7 +551,7 @@ public partial class TriggersWindow : Window
             return;
 
         e.Handled = true;
-        BeginEditStep(entry);
+        EditStep(entry);
     }
 
     private void OnEditStepClick(object? sender, RoutedEventArgs e)
@@ -563,7 +563,7 @@ public partial class TriggersWindow : Window
             return;
         }
 
-        BeginEditStep(selected[0]);
+        EditStep(selected[0]);
     }
 
     private async Task EditScriptAsync(ButtonActionEntry entry)
@@ -587,7 +587,7 @@ public partial class TriggersWindow : Window
         Button_Add.Content = "Add to list";
         Button_AddWait.IsEnabled = true;
         ComboBox_CondKind.IsEnabled = ComboBox_CondOperator.IsEnabled = ComboBox_CondInput.IsEnabled = true;
-        DirectionGrid.IsEnabled = true;
+        Step2Border.IsEnabled = true;
     }
 
     // ----- capture --------------------------------------------------------------------

@@ -309,7 +309,7 @@ namespace PelbeVel
 			headerRow.Children.Add(onLabel);
 			headerRow.Children.Add(masterBox);
 
-			// The item template builds a fresh control for each item through BuildTriggerListItem
+			// The item template builds a fresh control for each item through BuildTriggerItem
 			// and ignores both the item and the name scope arguments. Whatever an item displays
 			// must therefore come from bindings inside that control.
 			TriggerList = Register(scope, "TriggerList", new ListBox
@@ -319,7 +319,7 @@ namespace PelbeVel
 				BorderThickness = new Thickness(1),
 				Foreground = ListTextBrush,
 				FontSize = 13,
-				ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildTriggerListItem())
+				ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildTriggerItem())
 			});
 			Grid.SetRow(TriggerList, 1);
 			TriggerList.SelectionChanged += OnTriggerSelectionChanged;
@@ -617,13 +617,13 @@ namespace PelbeVel
 			StepGrid.CellEditEnded += OnStepCellEditEnded;
 
 			// The On column is fixed at 40 pixels and cannot be resized. Its cell is built by
-			// BuildStepOnCell, and the template ignores the row item passed to it.
+			// BuildStepEnabledCell, and the template ignores the row item passed to it.
 			StepGrid.Columns.Add(new DataGridTemplateColumn
 			{
 				Header = "On",
 				Width = new DataGridLength(40),
 				CanUserResize = false,
-				CellTemplate = new FuncDataTemplate<object>((_, _) => BuildStepOnCell())
+				CellTemplate = new FuncDataTemplate<object>((_, _) => BuildStepEnabledCell())
 			});
 			// The only star-width column, with a minimum of 80, so it takes whatever width the
 			// fixed columns leave. It is read-only in the grid.
@@ -700,7 +700,7 @@ namespace PelbeVel
 			Button_WaitGoStream.Click += OnWaitGoStreamClick;
 
 			Button_AddScript = Register(scope, "Button_AddScript", MakeButton("Add script…", 100, 28, "Write a script: several commands for the GoStream, VU Titler and Playout, one per line. 'Save and close' adds it to the list with the Delay and 'Only if' set below."));
-			Button_AddScript.Click += OnAddScriptClick;
+			Button_AddScript.Click += OnScriptClick;
 
 			// The placeholder text shows while nothing is selected. Picking an item raises
 			// SelectionChanged, which runs OnDirectCommandSelected.

@@ -60,7 +60,7 @@ namespace PelbeVel
             // event without toggle support still shows Toggle for a step stored as Toggle.
             bool canToggle = _capturedEvent.SupportsToggle || entry.Mode == MidiMappingMode.Toggle;
             bool canRange = _capturedEvent.SupportsRange
-                || entry.Mode is MidiMappingMode.Range or MidiMappingMode.RangeInverted;
+                || entry.Mode is MidiMappingMode.Decrement or MidiMappingMode.Increment;
             SetModeButtons(true, canRange, canToggle);
             SelectMode(entry.Mode);
 

@@ -77,7 +77,7 @@ public partial class TriggersWindow : Window
         entry.StepKind = ButtonActionStepKind.Wait;
         entry.DisplayName = "Wait";
         _selected.Steps.Add(entry);
-        StepsChanged(entry);
+        StepsChanged([entry]);
         SetStatus($"Added: wait {entry.DelayMs} ms.");
     }
 
@@ -135,7 +135,7 @@ public partial class TriggersWindow : Window
             entry.Conditions = [.. original.Conditions.Select(c => c.Clone())];
             entry.MatchAll = original.MatchAll;
             _selected.Steps[index] = entry;
-            StepsChanged(entry);
+            StepsChanged([entry]);
             // The user sees positions from 1, so a step at index 2 is reported as "Step 3
             // updated".
             SetStatus($"Step {index + 1} updated: {entry.FunctionLabel}.");
@@ -144,7 +144,7 @@ public partial class TriggersWindow : Window
         }
 
         _selected.Steps.Add(entry);
-        StepsChanged(entry);
+        StepsChanged([entry]);
         // The "only if" part is added only when the entry has at least one condition.
         SetStatus($"Added: {entry.FunctionLabel}"
             + (entry.Conditions.Count > 0 ? $", only if {entry.ConditionLabel}." : "."));
@@ -165,7 +165,7 @@ public partial class TriggersWindow : Window
         Step2Border.IsEnabled = true;
         // With nothing captured no mode is offered, and the step box and the Add button stay off
         // until a capture and a mode make a step possible again.
-        SetModeButtons(fixedOffered: false, rampOffered: false, toggleOffered: false);
+        SetModeButtons(fixedOn: false, rangeOn: false, toggleOn: false);
         HighlightModeButton(null);
         StepBox.IsEnabled = false;
         StepLabel.Opacity = 0.4;
@@ -315,7 +315,7 @@ public partial class TriggersWindow : Window
         GoStreamEventCapture.EventRejected -= OnGoStreamEventRejected;
         TriggerEngine.Fired -= OnTriggerFired;
         // The capture is stopped only when one is listening.
-        if (_listenFor != ListenTarget.None) GoStreamEventCapture.StopCapture();
+        if (_listenFor != ListenFor.None) GoStreamEventCapture.StopCapture();
         // The triggers are saved on every close, whatever button or path closed the window.
         TriggerStore.Save();
     }
