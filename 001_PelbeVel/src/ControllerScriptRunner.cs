@@ -90,12 +90,6 @@ public static class ControllerScriptRunner
             case "replayin": return await ReplayAsync(ReplayState.Ready);
             case "replayout": return await ReplayAsync(ReplayState.Recording);
             case "replaylive": await ReplayController.AbortAsync(); return null;
-            case "msanim":
-                var preset = MultiSourceAnimationService.Presets.FirstOrDefault(p =>
-                    string.Equals(p.DisplayName, step.Value.Trim(), StringComparison.OrdinalIgnoreCase));
-                if (preset == null) return $"there is no Multisource Animation preset \"{step.Value}\"";
-                await MultiSourceAnimationService.AnimateToAsync(preset);
-                return null;
             case "playitem": return await PlayoutEngine.PlayNameAsync(step.Value);
             case "nextitem": return await PlayoutEngine.PlayNextAsync();
             case "previtem": return await PlayoutEngine.PlayPreviousAsync();
@@ -144,6 +138,12 @@ public static class ControllerScriptRunner
                     await client.SendJsonAsync($"{{\"id\":\"playPause\",\"type\":\"set\",\"value\":[{player},{play}]}}");
                     await client.SendJsonAsync($"{{\"id\":\"playStatus\",\"type\":\"get\",\"value\":[{player}]}}");
                 }
+                return null;
+            case "msanim":
+                var preset = MultiSourceAnimationService.Presets.FirstOrDefault(p =>
+                    string.Equals(p.DisplayName, step.Value.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (preset == null) return $"there is no Multisource Animation preset \"{step.Value}\"";
+                await MultiSourceAnimationService.AnimateToAsync(preset);
                 return null;
             case "audioon":
             case "audiooff":
