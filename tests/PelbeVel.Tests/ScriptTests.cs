@@ -11,6 +11,7 @@ using System.Text;
 using Avalonia.Threading;
 using PelbeVel;
 using PelbeVel.WebApi;
+using Xunit;
 
 namespace PelbeVel.Tests;
 

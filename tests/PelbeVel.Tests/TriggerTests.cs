@@ -7,6 +7,7 @@
 using System.Globalization;
 using System.Text.Json;
 using PelbeVel;
+using Xunit;
 
 namespace PelbeVel.Tests;
 
