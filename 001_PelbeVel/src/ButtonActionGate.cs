@@ -335,8 +335,8 @@ public static class ButtonActionGate
         // including false.
         trigger = ButtonActionTrigger.Pgm;
         input = null;
-        // Only ButtonAction entries (run the saved button actions) count as switch triggers.
-        if (entry.Mode != MidiMappingMode.ButtonAction) return false;
+        // Only Fixed entries (the captured value sent as it is) count as switch triggers.
+        if (entry.Mode != MidiMappingMode.Fixed) return false;
         switch (entry.InterfaceId)
         {
             case "pgmIndex":
