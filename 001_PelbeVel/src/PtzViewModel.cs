@@ -516,7 +516,7 @@ public sealed class PtzViewModel : INotifyPropertyChanged, IDisposable {
     public void UpdateSupport() {
         // Only the one device type enables the panel; every other type leaves all commands
         // disabled.
-        IsSupported = DeviceCapabilities.Current.DeviceType == SupportedDeviceType;
+        IsSupported = DeviceCapabilities.IsKnown && MultiSourceViewModel.DeviceType == SupportedDeviceType;
     }
 
     /// <summary>Switches the panel (no command is sent until Connect).</summary>

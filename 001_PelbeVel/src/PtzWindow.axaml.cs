@@ -10,8 +10,10 @@
  */
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -42,6 +44,58 @@ public partial class PtzWindow : Window
       // The callback passed to the view model completes at once without doing anything.
       _viewModel = new PtzViewModel(_ => Task.CompletedTask);
       DataContext = _viewModel;
+   }
+
+   /// <summary>
+   /// The window the main window opens: commands go out through the main view model, device
+   /// messages come back through its DeviceMessageReceived event, and the stored view is shown.
+   /// </summary>
+   public PtzWindow(MainViewModel mainViewModel)
+   {
+      InitializeComponent();
+
+      _mainViewModel = mainViewModel;
+      _viewModel = new PtzViewModel(mainViewModel.SendJsonAsyncFromVm);
+      DataContext = _viewModel;
+
+      AttachJoystick(joystick);
+      zoomSlider.ValueChanged += (_, _) => DriveZoom(zoomSlider.Direction);
+      VuMatrix.ItemTemplate = new FuncDataTemplate<object>((_, _) => PtzTemplates.BuildCameraRow(this));
+      ClassicCameras.ItemTemplate = CameraTileTemplate;
+      ClassicPresets.ItemTemplate = PresetTileTemplate;
+      ClassicPresets.ItemsPanel = PresetGridPanelTemplate;
+      FoundCameraBox.ItemTemplate = DisplayItemTemplate;
+      // The arrow buttons carry "pan,tilt" in Tag; the home button in the middle has no tag.
+      foreach (Button button in ClassicPad.Children.OfType<Button>().Where(b => b.Tag is string))
+         AttachHold(button, () => StartPanTilt(button), _viewModel.StopPanTilt);
+      AttachHold(ZoomTeleButton, () => _viewModel.StartZoom(true), _viewModel.StopZoom);
+      AttachHold(ZoomWideButton, () => _viewModel.StartZoom(false), _viewModel.StopZoom);
+
+      KeyDown += OnWindowKeyDown;
+      Closed += OnWindowClosed;
+      _mainViewModel.DeviceMessageReceived += OnDeviceMessage;
+      _mainViewModel.PropertyChanged += OnMainViewModelChanged;
+      DeviceCapabilities.Changed += OnDeviceChanged;
+
+      ApplyView(LoadView());
+      if (_mainViewModel.IsConnected) _viewModel.RequestAll();
+   }
+
+   /// <summary>Direction the zoom drive slider last asked for: 1 tele, -1 wide, 0 stopped.</summary>
+   private int _zoomDirection;
+
+   private void DriveZoom(int direction)
+   {
+      if (direction == _zoomDirection) return;
+      _zoomDirection = direction;
+      _viewModel.StopZoom();
+      if (direction != 0) _viewModel.StartZoom(direction > 0);
+   }
+
+   /// <summary>Picking an entry of the camera list selects that camera on the device.</summary>
+   private void OnCamSelected(object? sender, SelectionChangedEventArgs e)
+   {
+      if (sender is ListBox { SelectedIndex: >= 0 } list) _viewModel?.SwitchCamera(list.SelectedIndex);
    }
 
    private void AttachJoystick(PtzJoystick joystick)
@@ -200,8 +254,7 @@ public partial class PtzWindow : Window
          string text = box.Text?.Trim() ?? "";
          // Text that is empty after trimming (for example "   ") deletes the stored name instead
          // of saving a blank one.
-         if (text.Length == 0) PtzViewModel.ClearPresetName(camera, preset);
-         else PtzViewModel.SetPresetName(camera, preset, text);
+         _viewModel.SetPresetName(camera, preset, text);
          flyout.Hide();
          UserMessage.Show(text.Length == 0 ? "Name removed." : "Preset name saved.");
       };
