@@ -1,6 +1,5 @@
 /*
- * Routes operator input from the PTZ window to the view model. A right-click on a preset opens a
- * rename flyout, which writes the name for the camera selected in lbMain. HoldButton makes a
+ * Routes operator input from the PTZ window to the view model. HoldButton makes a
  * button drive only while it is held. Joystick moves are forwarded with the pad's Control state.
  */
 using Avalonia.Controls;
