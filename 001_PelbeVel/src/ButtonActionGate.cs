@@ -336,7 +336,7 @@ public static class ButtonActionGate
         trigger = ButtonActionTrigger.Pgm;
         input = null;
         // Only GpOut entries count as switch triggers.
-        if (entry.Mode != MappingMode.GpOut) return false;
+        if (entry.Mode != MidiMappingMode.Fixed) return false;
         switch (entry.InterfaceId)
         {
             case "pgmIndex":

@@ -44,9 +44,9 @@ public static class MidiButtonFeedback
     /// </summary>
     private static bool WantsFeedback(MidiMappingEntry entry) =>
         entry.Source == "midi" &&
-        entry.TriggerKind == MidiTriggerKind.ControlChange &&
+        entry.TriggerKind == ControlKind.Button &&
         entry.TriggerIsCc &&
-        entry.Mode is MidiMappingMode.SwitchHighLow or MidiMappingMode.SwitchLowHigh &&
+        entry.Mode is MidiMappingMode.Toggle or MidiMappingMode.Follow &&
         !entry.IsBlockedByBuiltIn &&
         entry.TargetIndex >= 0 &&
         entry.TargetIndex < entry.Values.Count;

@@ -303,7 +303,7 @@ namespace PelbeVel
 
             // Passes the pending script so editing continues from it; an empty string starts a new
             // script.
-            var script = await new ScriptEditorWindow(_capturedScript ?? "")
+            var script = await new ScriptEditorWindow(_capturedScript ?? "", "Script", false, null)
             {
                 Topmost = Topmost
             }.ShowDialog<string?>(this);
@@ -359,7 +359,7 @@ namespace PelbeVel
                 return;
             e.Handled = true;
 
-            var script = await new ScriptEditorWindow(entry.Script, "Script — " + entry.MidiLabel)
+            var script = await new ScriptEditorWindow(entry.Script, "Script — " + entry.MidiLabel, false, null)
             {
                 Topmost = Topmost
             }.ShowDialog<string?>(this);

@@ -198,6 +198,7 @@ public partial class MidiMappingWindow : Window
 
         // All capture state is cleared and the mode, step and listen controls are disabled, so the
         // next mapping must start again from a fresh GoStream event.
+        MidiCapture.StopCapture();
         _capturedEvent = null;
         _selectedMode = null;
         _capturedScript = null;

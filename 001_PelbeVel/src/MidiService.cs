@@ -646,6 +646,7 @@ namespace PelbeVel
                 SideLedState.Off   => LedSideOff,
                 SideLedState.On    => LedSideOn,
                 SideLedState.Blink => LedSideBlink,
+                SideLedState.Red   => LedRed,
                 _                  => LedSideOff,
             };
 
@@ -741,6 +742,9 @@ namespace PelbeVel
         /// <summary>Utoljára kiválasztott MIDI bemenet neve (null ha nincs kiválasztva).</summary>
         public static string? ConnectedInputName => _lastInputName;
 
+        /// <summary>Whether a port name is an APC mini (same test as the mapping store).</summary>
+        public static bool IsApcMini(string? deviceName) => MidiMappingStore.IsApcMini(deviceName);
+
         /// <summary>
         /// Minden APC LED-et kikapcsolunk, a _pgmLitNote/_pvwLitNote törlődik, és
         /// kiváltjuk az OutputConnected eseményt, amire a feliratkozók újra kirajzolják
@@ -812,6 +816,7 @@ namespace PelbeVel
             Off   = LedSideOff,     // 0 = nem világít
             On    = LedSideOn,      // 1 = stabil zöld
             Blink = LedSideBlink,   // 2 = villogó zöld
+            Red   = LedRed,         // 3 = piros (fader bekapcsolva)
         }
 
         // ── Belső log ───────────────────────────────────────────────────
