@@ -816,7 +816,7 @@ namespace PelbeVel
             Off   = LedSideOff,     // 0 = nem világít
             On    = LedSideOn,      // 1 = stabil zöld
             Blink = LedSideBlink,   // 2 = villogó zöld
-            Red   = LedRed,         // 3 = piros (fader bekapcsolva)
+            Red   = LedRed,         // 3 = piros (AUDIO MIX Enable)
         }
 
         // ── Belső log ───────────────────────────────────────────────────
