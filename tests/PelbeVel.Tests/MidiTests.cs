@@ -10,9 +10,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
+using Avalonia.Themes.Fluent;
 using Melanchall.DryWetMidi.Common;
 using Melanchall.DryWetMidi.Core;
 using Melanchall.DryWetMidi.Multimedia;
@@ -160,6 +162,9 @@ public class MidiTests
             ConnectApcMini();
             MidiMappingStore.AutoListenAfterMode = true;
             Assert.True(GoStreamProtocol.EnsureLoaded(3));
+            // The window's switches need the theme's templates.
+            if (!Application.Current!.Styles.OfType<FluentTheme>().Any())
+                Application.Current.Styles.Add(new FluentTheme());
             var window = new MidiMappingWindow();
             window.Show();
 
