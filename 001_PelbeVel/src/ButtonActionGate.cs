@@ -335,7 +335,7 @@ public static class ButtonActionGate
         // including false.
         trigger = ButtonActionTrigger.Pgm;
         input = null;
-        // Only GpOut entries count as switch triggers.
+        // Only Fixed entries (the captured value sent as it is) count as switch triggers.
         if (entry.Mode != MidiMappingMode.Fixed) return false;
         switch (entry.InterfaceId)
         {
