@@ -23,6 +23,14 @@ using Xunit;
 
 namespace PelbeVel.Tests;
 
+/// <summary>
+/// The MIDI ports, the mapping store and the router's send delegates are shared by the whole
+/// program (a main window made by another test replaces them), so these tests run on their own.
+/// </summary>
+[CollectionDefinition("MIDI", DisableParallelization = true)]
+public class MidiCollection { }
+
+[Collection("MIDI")]
 public class MidiTests
 {
     /// <summary>A switcher on a loopback port: keeps the JSON of every frame the client sends.</summary>
