@@ -16,6 +16,7 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Themes.Fluent;
 using Avalonia.VisualTree;
 using PelbeVel;
 using Xunit;
@@ -134,10 +135,12 @@ public class StillsTests
         MainWindow.DownloadDir = downloads;
         await Session.Dispatch(async () =>
         {
-            // The program's App holds the DataGrid theme; the test application adds it the same way.
+            // The program's App holds the Fluent and DataGrid themes; the test application gets them the same way.
+            var styles = Application.Current!.Styles;
+            if (!styles.OfType<FluentTheme>().Any()) styles.Add(new FluentTheme());
             var gridTheme = new Uri("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml");
-            if (!Application.Current!.Styles.OfType<StyleInclude>().Any(s => s.Source == gridTheme))
-                Application.Current.Styles.Add(new StyleInclude(gridTheme) { Source = gridTheme });
+            if (!styles.OfType<StyleInclude>().Any(s => s.Source == gridTheme))
+                styles.Add(new StyleInclude(gridTheme) { Source = gridTheme });
             var window = new DownloadWindow(device.FtpHost ?? "127.0.0.1:1", "Stand-in", device.Vm);
             if (device.FtpHost == null)
             {
