@@ -5,7 +5,8 @@
  * method creates one region, assigns the internal fields for the controls it makes, wires their
  * events to handlers of this partial class, and returns the root control to place. After every
  * builder has run, the fields are registered in a NameScope attached to the window, so the
- * controls can also be found by name.
+ * controls can also be found by name. The four item lists take their item views from the tile
+ * builders of StillsMemoryWindow.7.axaml.cs.
  */
 using Avalonia;
 using Avalonia.Controls;
