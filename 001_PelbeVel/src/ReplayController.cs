@@ -206,6 +206,7 @@ public static class ReplayController
                 return;
             }
             vm.IsReplayActive = true;
+            await CaptureRatesAsync();
             for (int i = 0; i < DeviceCapabilities.Current.DskCount; i++)
             {
                 await vm.SendJsonAsyncFromVm($"{{\"id\":\"dskEnable\",\"type\":\"get\",\"value\":[{i}]}}");
