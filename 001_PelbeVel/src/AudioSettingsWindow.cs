@@ -47,6 +47,11 @@ namespace PelbeVel
     // Compressor / Equalizer / Limiter), each with an enable switch, its parameter rows and copy-from/copy-to buttons.
     public partial class AudioSettingsWindow : Window
     {
+        // Named parts the code above registers in the name scope and ShowChannel switches between.
+        private TabControl BlocksTabControl;
+        private TabItem ChannelTab;
+        private TabItem LimiterTab;
+
         /// <summary>
         /// Assembles the window: a header with the channel label and master effects switch, docked
         /// above a bordered TabControl with seven block tabs. The ParamRowTemplate resource must be
@@ -108,10 +113,12 @@ namespace PelbeVel
                 Padding = new Thickness(0, 0, 0, 0)
             };
             nameScope.Register("BlocksTabControl", tabs);
+            BlocksTabControl = tabs;
 
             var channelTab = CreateTab("Channel", "IsInput", CreateBlock(CreateChannelContent()));
             channelTab.Name = "ChannelTab";
             nameScope.Register("ChannelTab", channelTab);
+            ChannelTab = channelTab;
             tabs.Items.Add(channelTab);
 
             tabs.Items.Add(CreateTab("Low Cut", "IsInput", CreateBlock(CreateLowCutContent())));
@@ -126,6 +133,7 @@ namespace PelbeVel
             var limiterTab = CreateTab("Limiter", "IsPgm", CreateBlock(CreateLimiterContent()));
             limiterTab.Name = "LimiterTab";
             nameScope.Register("LimiterTab", limiterTab);
+            LimiterTab = limiterTab;
             tabs.Items.Add(limiterTab);
 
             var bodyBorder = new Border

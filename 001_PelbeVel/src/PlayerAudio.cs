@@ -28,8 +28,8 @@ namespace PelbeVel
         private readonly double? _defaultValue;
         private double? _lastRemoteValue;
 
-        public AudioParam(string label, string unit, double minimum, double maximum, int decimals,
-            double step, string? minText = null, string? maxText = null)
+        public AudioParam(string label, string unit, double minimum, double maximum, int decimals = 0,
+            double step = 1, string? minText = null, string? maxText = null)
         {
             Label = label;
             Unit = unit;

@@ -91,7 +91,7 @@ namespace PelbeVel.Controls
         protected override void OnDataContextChanged(EventArgs e)
         {
             base.OnDataContextChanged(e);
-            if (VisualTree.IsAttachedToVisualTree(this))
+            if (Avalonia.VisualTree.VisualExtensions.IsAttachedToVisualTree(this))
                 Resubscribe();
         }
 
