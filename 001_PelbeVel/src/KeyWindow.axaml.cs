@@ -85,6 +85,18 @@ namespace PelbeVel
             flyout.ShowAt(btn);
         }
 
+        /// <summary>
+        /// Runs once KeyWindow.axaml is loaded: the parameter row template and the key cards the
+        /// markup refers to are built here.
+        /// </summary>
+        protected override void OnInitialized()
+        {
+            base.OnInitialized();
+            Resources["ParamRowTemplate"] = CreateAudioParamTemplate();
+            KeysList.ItemsPanel = CreateKeyPanelTemplate();
+            KeysList.ItemTemplate = CreateKeyCardTemplate();
+        }
+
         // Row template for the audio parameters
         private static IDataTemplate CreateAudioParamTemplate() =>
             new FuncDataTemplate<object>((_, _) => new AudioParamRow());
