@@ -1,11 +1,11 @@
 /*
- * The settings of the upstream keys. The device's keyCount decides how many KeyChannels exist; each
- * one's luma, chroma, pattern and PIP settings are bound by one ProtocolBinder to ids named after
- * the type ("lumaClip", "patternWipeSize", "pipBorderWidth", ...) with the key index in front of
- * the value. The key type travels by name through keyType, the chroma sample colour arrives as
- * chromaSampleColor [key, r, g, b], and the source and pattern lists fill the shared collections
- * every key's selectors show. Copying a group sets the target key's values, whose user-change path
- * then sends them.
+ * The settings of the upstream keys. The device's keyCount decides how many KeyChannels exist
+ * (none before it is reported); each one's luma, chroma, pattern and PIP settings are bound by one
+ * ProtocolBinder to ids named after the type ("lumaClip", "patternWipeSize", "pipBorderWidth",
+ * ...) with the key index in front of the value. The key type travels by name through keyType, the
+ * chroma sample colour arrives as chromaSampleColor [key, r, g, b], and the source and pattern
+ * lists fill the shared collections every key's selectors show. Copying a group sets the target
+ * key's values, whose user-change path then sends them.
  */
 using System;
 using System.Collections.Generic;
@@ -34,7 +34,9 @@ namespace PelbeVel
                 foreach (string pattern in fixedPatterns)
                     WipePatterns.Add(pattern);
             _binder = new ProtocolBinder(send);
-            Rebuild(Math.Max(1, DeviceCapabilities.Current?.KeyCount ?? 1));
+            // The keys are made when the device reports its key count, so the window that
+            // listens by then sees the first key selected.
+            Rebuild(0);
         }
 
         public ObservableCollection<KeyChannel> Keys { get; } = new();

@@ -89,9 +89,8 @@ namespace PelbeVel
         /// Runs once KeyWindow.axaml is loaded: the parameter row template and the key cards the
         /// markup refers to are built here.
         /// </summary>
-        protected override void OnInitialized()
+        private void BuildCodeParts()
         {
-            base.OnInitialized();
             Resources["ParamRowTemplate"] = CreateAudioParamTemplate();
             KeysList.ItemsPanel = CreateKeyPanelTemplate();
             KeysList.ItemTemplate = CreateKeyCardTemplate();

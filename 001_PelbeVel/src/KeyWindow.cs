@@ -43,6 +43,7 @@ namespace PelbeVel
         public KeyWindow()
         {
             InitializeComponent();
+            BuildCodeParts();
             // Outgoing sends complete at once and go nowhere, and no device events are hooked up.
             _viewModel = new KeySettingsViewModel(_ => Task.CompletedTask);
             DataContext = _viewModel;
@@ -51,6 +52,7 @@ namespace PelbeVel
         public KeyWindow(MainViewModel mainViewModel)
         {
             InitializeComponent();
+            BuildCodeParts();
             FieldNavigation.Attach(this);
             _mainViewModel = mainViewModel;
             _viewModel = new KeySettingsViewModel(mainViewModel.SendJsonAsyncFromVm);
