@@ -3,7 +3,7 @@
  * per multiview window, its source (multiviewWindowSource), audio meter (multiviewAudioMeter) and
  * marker (multiviewMarker), each with the window index in front of the value. Layout A puts two
  * large windows above eight small ones, layout B shows sixteen small ones; the items carry their
- * place on a 1600×900 canvas. The short name shown under a window is the shortName of its source,
+ * place on a 1280×720 canvas. The short name shown under a window is the shortName of its source,
  * and a committed edit sends shortName [source, "name"].
  */
 using System;
@@ -75,8 +75,8 @@ namespace PelbeVel
             set { if (value) Layout.SelectedIndex = 1; }
         }
 
-        public double CanvasWidth => 1600;
-        public double CanvasHeight => 900;
+        public double CanvasWidth => 1280;
+        public double CanvasHeight => 720;
         public ObservableCollection<DskSourceOption> Sources { get; } = new();
         public ObservableCollection<MultiviewWindowItem> Windows { get; } = new();
 
@@ -115,11 +115,11 @@ namespace PelbeVel
             {
                 int i = item.Index;
                 if (layoutB)
-                    item.Place(i % 4 * 400, i / 4 * 225, 400, 225, true, false);
+                    item.Place(i % 4 * 320, i / 4 * 180, 320, 180, true, false);
                 else if (i < 2)
-                    item.Place(i * 800, 0, 800, 450, true, true);
+                    item.Place(i * 640, 0, 640, 360, true, true);
                 else
-                    item.Place((i - 2) % 4 * 400, 450 + (i - 2) / 4 * 225, 400, 225, i < 10, false);
+                    item.Place((i - 2) % 4 * 320, 360 + (i - 2) / 4 * 180, 320, 180, i < 10, false);
             }
             OnPropertyChanged(nameof(IsLayoutA));
             OnPropertyChanged(nameof(IsLayoutB));
