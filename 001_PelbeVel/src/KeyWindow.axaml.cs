@@ -85,6 +85,17 @@ namespace PelbeVel
             flyout.ShowAt(btn);
         }
 
+        /// <summary>
+        /// Runs once KeyWindow.axaml is loaded: the parameter row template and the key cards the
+        /// markup refers to are built here.
+        /// </summary>
+        private void BuildCodeParts()
+        {
+            Resources["ParamRowTemplate"] = CreateAudioParamTemplate();
+            KeysList.ItemsPanel = CreateKeyPanelTemplate();
+            KeysList.ItemTemplate = CreateKeyCardTemplate();
+        }
+
         // Row template for the audio parameters
         private static IDataTemplate CreateAudioParamTemplate() =>
             new FuncDataTemplate<object>((_, _) => new AudioParamRow());
