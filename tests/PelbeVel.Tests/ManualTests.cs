@@ -12,7 +12,7 @@ public class ManualTests
         Assert.Contains("<h1 id=\"connect\"", html);
         Assert.Contains("<strong>address</strong>", html);
         Assert.Contains("<td>F1</td>", html);
-        Assert.Contains("<ol>", html);
+        Assert.Contains("<ol start=\"1\"><li>one", html);
         Assert.Contains("<code>cut</code>", html);
     }
 
