@@ -745,6 +745,10 @@ public partial class MultiSourceWindow : Window
 	/// <param name="e">The event args</param>
 	private async void OnBorderColorPreviewClick(object? sender, PointerPressedEventArgs e)
 	{
+		// Nothing opens unless Verify.Authenticated() returns true.
+		if (!Verify.Authenticated())
+			return;
+
 		// Shown as a modal dialog owned by this window, starting from the selected window's border
 		// colour; execution resumes here after it closes.
 		var input = _viewModel.SelectedVideoInput;
