@@ -596,6 +596,7 @@ namespace PelbeVel
             ControllerCommands.Initialize(viewModel, client, GetDeviceHostAsync);
             TitlerConnection.StartMonitor();
             TriggerStore.Load();
+            PlayoutStore.Load();
             TriggerEngine.Initialize(viewModel);
             RecordScheduler.Initialize(viewModel, client, SaveSettings);
             WebApiHost.Start(viewModel, client, 5050);
