@@ -233,7 +233,7 @@ public sealed class InputModeSetting
     /// Needs device type 10 and an available "inputMode" entry in the protocol.
     /// </summary>
     public static bool IsAvailable =>
-        DeviceCapabilities.Current.DeviceType == 10 &&
+        MultiSourceViewModel.DeviceType == 10 &&
         ProtocolBinder.IsAvailable("inputMode", false);
 
     public event Action? ChangeRequested;
