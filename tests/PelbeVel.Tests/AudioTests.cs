@@ -16,7 +16,6 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using PelbeVel;
@@ -35,20 +34,16 @@ internal sealed class AudioKeysRig
     public ConcurrentQueue<GoStreamMessage> Reports { get; } = new();
 
     private static Task<AudioKeysRig>? _shared;
-    private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(AudioKeysRig).Assembly);
-
     /// <summary>Runs a test on the UI thread with the shared rig, after clearing what earlier tests recorded.</summary>
-    public static Task RunAsync(Func<AudioKeysRig, Task> test) => Session.Dispatch(async () =>
+    public static Task RunAsync(Func<AudioKeysRig, Task> test) => UiThread.RunAsync(async () =>
     {
-        UseAppLook();
         DeviceCapabilities.SetDeviceType(3);
         var rig = await (_shared ??= StartAsync());
         await Task.Delay(50);
         rig.Sent.Clear();
         rig.Reports.Clear();
         await test(rig);
-        return true;
-    }, CancellationToken.None);
+    });
 
     private static async Task<AudioKeysRig> StartAsync()
     {
@@ -69,17 +64,6 @@ internal sealed class AudioKeysRig
             await Task.Delay(50);
         Assert.True(await rig.Observer.ConnectAsync("127.0.0.1", port));
         return rig;
-    }
-
-    /// <summary>The theme and the converters App.axaml gives the windows.</summary>
-    private static void UseAppLook()
-    {
-        var app = Application.Current!;
-        if (app.Resources.ContainsKey("HighlightBrushConverter")) return;
-        var look = new App();
-        look.Initialize();
-        foreach (var (key, value) in look.Resources) app.Resources[key] = value;
-        if (!app.Styles.OfType<FluentTheme>().Any()) app.Styles.Add(new FluentTheme());
     }
 
     /// <summary>Runs UI jobs until the condition holds, for up to 3 s.</summary>

@@ -53,8 +53,7 @@ public class GoStreamClientTests
         await client.SendJsonAsync("{\"id\":\"pgmIndex\",\"type\":\"set\",\"value\":[2]}\r\n");
         var expected = Frame("{\"id\":\"pgmIndex\",\"type\":\"set\",\"value\":[2]}");
         var buffer = new byte[expected.Length];
-        int read = 0;
-        while (read < buffer.Length) read += await stream.ReadAsync(buffer.AsMemory(read));
+        await stream.ReadExactlyAsync(buffer).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(expected, buffer);
 
         // A frame with a wrong CRC is dropped whole; the good one behind it still arrives.

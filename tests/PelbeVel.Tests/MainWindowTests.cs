@@ -1,15 +1,16 @@
 /*
- * The main window's jobs against a TcpListener on 127.0.0.1 that answers like the switcher: Auto
- * Search finds it and asks its name, a closed port finds nothing, and a connection fills the PGM and
- * PVW rows from inputList and lights the button whose pgmIndex the device echoes. The message
- * dispatcher posts to the UI thread, so those checks wait on the dispatcher loop the test assembly
- * runs (ScriptTests.StartUiLoop).
+ * The main window's jobs. Auto Search finds a TcpListener on 127.0.0.1 that answers like the switcher
+ * and asks its name, and a closed port finds nothing. The main window, made as the program makes it,
+ * connects to the switcher stand-in on the port its connect handler uses: the PGM and PVW rows fill
+ * from the device's inputs, and a PGM press lights its button when the device echoes it.
  */
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using Avalonia.Threading;
+using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
 using PelbeVel;
 using Xunit;
 
@@ -17,10 +18,7 @@ namespace PelbeVel.Tests;
 
 public class MainWindowTests
 {
-    /// <summary>
-    /// A switcher on a free loopback port: answers inputList, shortName and deviceName gets and
-    /// echoes every set as a status message.
-    /// </summary>
+    /// <summary>A switcher on a free loopback port that answers deviceName gets.</summary>
     private sealed class FakeSwitcher : IDisposable
     {
         private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
@@ -66,30 +64,11 @@ public class MainWindowTests
         private static IEnumerable<string> Answer(JsonElement msg)
         {
             string id = msg.GetProperty("id").GetString()!;
-            string value = msg.TryGetProperty("value", out var v) ? v.GetRawText() : "[]";
-            if (msg.GetProperty("type").GetString() == "set")
-                yield return $"{{\"id\":\"{id}\",\"type\":\"status\",\"value\":{value}}}";
-            else if (id == "inputList")
-                yield return "{\"id\":\"inputList\",\"type\":\"status\",\"value\":[0,1,2]}";
-            else if (id == "shortName")
-                yield return $"{{\"id\":\"shortName\",\"type\":\"status\",\"value\":[{v[0]},\"CAM{v[0]}\"]}}";
-            else if (id == "deviceName")
+            if (id == "deviceName")
                 yield return "{\"id\":\"deviceName\",\"type\":\"status\",\"value\":[\"Test switcher\"]}";
         }
 
         public void Dispose() => _listener.Stop();
-    }
-
-    /// <summary>Runs the queued UI work until the condition holds or five seconds pass.</summary>
-    private static async Task<bool> OnUiUntilAsync(Func<bool> condition)
-    {
-        for (int i = 0; i < 100; i++)
-        {
-            if (await Dispatcher.UIThread.InvokeAsync(condition).GetTask().WaitAsync(TimeSpan.FromSeconds(5)))
-                return true;
-            await Task.Delay(50);
-        }
-        return false;
     }
 
     [Fact]
@@ -117,25 +96,36 @@ public class MainWindowTests
         }
     }
 
+    /// <summary>
+    /// The window is made by its own constructor and connected by its own connect handler, but not
+    /// shown: opening it starts process-wide services once (the web host on port 5050, the record
+    /// scheduler, the triggers) that other tests start for themselves.
+    /// </summary>
     [Fact]
-    public async Task ConnectFillsTheRowsFromInputListAndThePgmEchoLightsItsButton()
+    public Task ConnectFillsTheRowsFromTheInputsAndAPgmPressLightsOnTheEcho() => UiThread.RunAsync(async () =>
     {
-        using var device = new FakeSwitcher();
-        using var client = new GoStreamClient();
-        var vm = await Dispatcher.UIThread.InvokeAsync(() => new MainViewModel(new RelayCommand(_ => { }), new RelayCommand(_ => { })));
-        var dispatcher = new GoStreamBejovoUzenetek(vm);
-        client.MessageReceived += dispatcher.Handle;
-        vm.OnSendJsonRequested += client.SendJsonAsync;
+        var state = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "state.json")))!["switcher"]!.AsObject();
+        _ = new SwitcherStandIn.Switcher(state, Path.GetTempPath()).RunAsync("127.0.0.1", DeviceDiscovery.ControlPort);
+        var window = new MainWindow();
+        var vm = (MainViewModel)window.DataContext!;
+        void ToggleConnect(bool on)
+        {
+            window.ConnectToggle.IsChecked = on;
+            window.ConnectToggle.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        }
 
-        Assert.True(await client.ConnectAsync("127.0.0.1", device.Port));
-        await Dispatcher.UIThread.InvokeAsync(() => vm.IsConnected = true);
-        await client.SendJsonAsync("{\"id\":\"inputList\",\"type\":\"get\"}");
+        window.IpTextBox.Text = "127.0.0.1";
+        ToggleConnect(true);
+        string[] inputs = { "BLK", "SDI1", "SDI2", "SDI3", "SDI4", "HDMI1", "HDMI2", "BARS", "PLAYER" };
+        Assert.True(await AudioKeysRig.Until(() => vm.ProgramButtons.Select(b => b.Text).SequenceEqual(inputs)
+            && vm.PreviewButtons.Select(b => b.Text).SequenceEqual(inputs) && vm.ProgramButtons[1].IsActive),
+            "the rows did not fill from the stand-in's inputs with SDI1 on PGM");
 
-        Assert.True(await OnUiUntilAsync(() => vm.ProgramButtons.Select(b => b.Text).SequenceEqual(new[] { "CAM0", "CAM1", "CAM2" })));
-        Assert.Equal(new[] { "CAM0", "CAM1", "CAM2" }, await Dispatcher.UIThread.InvokeAsync(() => vm.PreviewButtons.Select(b => b.Text).ToArray()));
-
-        // The lit PGM button follows the device's echo of a pgmIndex set, not the press itself.
-        await client.SendJsonAsync("{\"id\":\"pgmIndex\",\"type\":\"set\",\"value\":[2]}");
-        Assert.True(await OnUiUntilAsync(() => vm.ProgramButtons[2].IsActive && !vm.ProgramButtons[0].IsActive));
-    }
+        // A press as the PGM row's button makes it: the button's command with the button.
+        var sdi3 = vm.ProgramButtons[3];
+        sdi3.Command.Execute(sdi3);
+        Assert.True(await AudioKeysRig.Until(() => sdi3.IsActive && !vm.ProgramButtons[1].IsActive),
+            "the pressed PGM button did not light");
+        ToggleConnect(false);
+    });
 }

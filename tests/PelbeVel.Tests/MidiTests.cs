@@ -14,7 +14,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
-using Avalonia.Themes.Fluent;
 using Melanchall.DryWetMidi.Common;
 using Melanchall.DryWetMidi.Core;
 using Melanchall.DryWetMidi.Multimedia;
@@ -23,19 +22,8 @@ using Xunit;
 
 namespace PelbeVel.Tests;
 
-/// <summary>
-/// The MIDI ports, the mapping store and the router's send delegates are shared by the whole
-/// program (a main window made by another test replaces them), so these tests run on their own.
-/// </summary>
-[CollectionDefinition("MIDI", DisableParallelization = true)]
-public class MidiCollection { }
-
-[Collection("MIDI")]
 public class MidiTests
 {
-
-    private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(MidiTests).Assembly);
-
     /// <summary>Opens the stand-in ports by name, as the MIDI tab does, with no mapping and built-in control on.</summary>
     private static void ConnectApcMini()
     {
@@ -59,33 +47,29 @@ public class MidiTests
     }
 
     [Fact]
-    public async Task PadNote8SelectsTheFirstPgmPositionAndLightsItsLedRed()
+    public Task PadNote8SelectsTheFirstPgmPositionAndLightsItsLedRed() => UiThread.RunAsync(async () =>
     {
         using var sw = await LoopbackSwitcher.StartAsync();
-        await Session.Dispatch(async () =>
+        ConnectApcMini();
+        // The main window's PGM command: the press goes through the button-action gate and sends pgmIndex.
+        var pgm = new RelayCommand(p =>
         {
-            ConnectApcMini();
-            // The main window's PGM command: the press goes through the button-action gate and sends pgmIndex.
-            var pgm = new RelayCommand(p =>
-            {
-                var b = (ProgramButtonViewModel)p;
-                _ = ButtonActionGate.RunAsync(ButtonActionTrigger.Pgm, b.Value,
-                    () => sw.Client.SendJsonAsync($"{{\"id\":\"pgmIndex\",\"type\":\"set\",\"value\":[{b.Value}]}}"));
-            });
-            var vm = new MainViewModel(pgm, new RelayCommand(_ => { }));
-            SajatGombsorrendQuery.Initialize(vm);
+            var b = (ProgramButtonViewModel)p;
+            _ = ButtonActionGate.RunAsync(ButtonActionTrigger.Pgm, b.Value,
+                () => sw.Client.SendJsonAsync($"{{\"id\":\"pgmIndex\",\"type\":\"set\",\"value\":[{b.Value}]}}"));
+        });
+        var vm = new MainViewModel(pgm, new RelayCommand(_ => { }));
+        SajatGombsorrendQuery.Initialize(vm);
 
-            Feed(Note(8, 127));
+        Feed(Note(8, 127));
 
-            var sent = await sw.WaitForAsync("pgmIndex");
-            Assert.Contains($"\"value\":[{vm.ProgramButtons[0].Value}]", Assert.Single(sent));
-            Assert.Contains(OutputDevice.Virtual.Sent, e => e is NoteOnEvent n && n.NoteNumber == 8 && n.Velocity == 3);
-            return true;
-        }, CancellationToken.None);
-    }
+        var sent = await sw.WaitForAsync("pgmIndex");
+        Assert.Contains($"\"value\":[{vm.ProgramButtons[0].Value}]", Assert.Single(sent));
+        Assert.Contains(OutputDevice.Virtual.Sent, e => e is NoteOnEvent n && n.NoteNumber == 8 && n.Velocity == 3);
+    });
 
     [Fact]
-    public async Task FaderCcSetsTheAudioMixerLevel()
+    public Task FaderCcSetsTheAudioMixerLevel() => UiThread.RunAsync(async () =>
     {
         using var sw = await LoopbackSwitcher.StartAsync();
         var vm = new MainViewModel(new RelayCommand(_ => { }), new RelayCommand(_ => { }));
@@ -95,61 +79,50 @@ public class MidiTests
         MidiService.AudioMixerFaderRequested += onFader;
         try
         {
-            await Session.Dispatch(async () =>
-            {
-                ConnectApcMini();
-                Feed(Cc(48, 127));
-                Assert.Contains("\"value\":[1,10.00]", Assert.Single(await sw.WaitForAsync("audioMixerFader")));
-                return true;
-            }, CancellationToken.None);
+            ConnectApcMini();
+            Feed(Cc(48, 127));
+            Assert.Contains("\"value\":[1,10.00]", Assert.Single(await sw.WaitForAsync("audioMixerFader")));
         }
         finally { MidiService.AudioMixerFaderRequested -= onFader; }
-    }
+    });
 
     [Fact]
-    public async Task CcLearnedInTheMappingWindowTogglesItsSwitchOnEachPress()
+    public Task CcLearnedInTheMappingWindowTogglesItsSwitchOnEachPress() => UiThread.RunAsync(async () =>
     {
         using var sw = await LoopbackSwitcher.StartAsync();
         new GoStreamCommandBridge(sw.Client, new MainViewModel(new RelayCommand(_ => { }), new RelayCommand(_ => { })))
             .RegisterGenericMappingCommand();
-        await Session.Dispatch(async () =>
-        {
-            ConnectApcMini();
-            MidiMappingStore.AutoListenAfterMode = true;
-            Assert.True(GoStreamProtocol.EnsureLoaded(3));
-            // The window's switches need the theme's templates.
-            if (!Application.Current!.Styles.OfType<FluentTheme>().Any())
-                Application.Current.Styles.Add(new FluentTheme());
-            var window = new MidiMappingWindow();
-            window.Show();
+        ConnectApcMini();
+        MidiMappingStore.AutoListenAfterMode = true;
+        Assert.True(GoStreamProtocol.EnsureLoaded(3));
+        var window = new MidiMappingWindow();
+        window.Show();
 
-            // Step 1: listen, and the switcher reports audio source 2 switched on. An on/off switch
-            // selects Toggle by itself, and auto-listen then waits for the MIDI control.
-            window.FindControl<Button>("Button_WaitGoStream")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            GoStreamEventCapture.Observe(JsonSerializer.Deserialize<GoStreamMessage>(
-                "{\"id\":\"audioMixerEnable\",\"type\":\"set\",\"value\":[2,1]}")!);
-            await WaitUntilAsync(() => MidiCapture.IsCapturing);
-            Feed(Cc(20, 127));
-            Feed(Cc(20, 0));
-            await WaitUntilAsync(() => MidiMappingStore.Mappings.Count == 1);
-            var learned = MidiMappingStore.Mappings[0];
-            Assert.Equal((ControlKind.Button, 20, true, MidiMappingMode.Toggle),
-                (learned.TriggerKind, learned.TriggerNumber, learned.TriggerIsCc, learned.Mode));
+        // Step 1: listen, and the switcher reports audio source 2 switched on. An on/off switch
+        // selects Toggle by itself, and auto-listen then waits for the MIDI control.
+        window.FindControl<Button>("Button_WaitGoStream")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        GoStreamEventCapture.Observe(JsonSerializer.Deserialize<GoStreamMessage>(
+            "{\"id\":\"audioMixerEnable\",\"type\":\"set\",\"value\":[2,1]}")!);
+        await WaitUntilAsync(() => MidiCapture.IsCapturing);
+        Feed(Cc(20, 127));
+        Feed(Cc(20, 0));
+        await WaitUntilAsync(() => MidiMappingStore.Mappings.Count == 1);
+        var learned = MidiMappingStore.Mappings[0];
+        Assert.Equal((ControlKind.Button, 20, true, MidiMappingMode.Toggle),
+            (learned.TriggerKind, learned.TriggerNumber, learned.TriggerIsCc, learned.Mode));
 
-            // Each press sends the other state: on → off → on.
-            Feed(Cc(20, 127));
-            Feed(Cc(20, 0));
-            await sw.WaitForAsync("audioMixerEnable", 1);
-            Feed(Cc(20, 127));
-            Feed(Cc(20, 0));
-            var sent = await sw.WaitForAsync("audioMixerEnable", 2);
-            Assert.Equal(2, sent.Count);
-            Assert.Contains("\"value\":[2,0]", sent[0]);
-            Assert.Contains("\"value\":[2,1]", sent[1]);
-            window.Close();
-            return true;
-        }, CancellationToken.None);
-    }
+        // Each press sends the other state: on → off → on.
+        Feed(Cc(20, 127));
+        Feed(Cc(20, 0));
+        await sw.WaitForAsync("audioMixerEnable", 1);
+        Feed(Cc(20, 127));
+        Feed(Cc(20, 0));
+        var sent = await sw.WaitForAsync("audioMixerEnable", 2);
+        Assert.Equal(2, sent.Count);
+        Assert.Contains("\"value\":[2,0]", sent[0]);
+        Assert.Contains("\"value\":[2,1]", sent[1]);
+        window.Close();
+    });
 
     [Fact]
     public void ExportedMapImportsBackAndOtherFilesAreRefused()

@@ -16,23 +16,11 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using PelbeVel;
 using Xunit;
 
-[assembly: AvaloniaTestApplication(typeof(PelbeVel.Tests.HeadlessTestApp))]
-
 namespace PelbeVel.Tests;
-
-/// <summary>Application with the Fluent theme, so windows get their templates in headless tests.</summary>
-public class HeadlessTestApp : Application
-{
-    public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<HeadlessTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-
-    public override void Initialize() => Styles.Add(new FluentTheme());
-}
 
 public class MultiSourceTests
 {
@@ -66,44 +54,40 @@ public class MultiSourceTests
     }
 
     [Fact]
-    public async Task DraggingAWindowSendsItsPositionAndUndoSendsTheOldOne()
+    public Task DraggingAWindowSendsItsPositionAndUndoSendsTheOldOne() => UiThread.RunAsync(async () =>
     {
         var (client, reports) = await ConnectAsync();
         var bridge = new GoStreamCommandBridge(client, new MainViewModel(null!, null!));
         // The stand-in's device type, as the program records it when the device reports it.
         MultiSourceViewModel.DeviceType = 3;
 
-        await HeadlessUnitTestSession.GetOrStartForAssembly(typeof(MultiSourceTests).Assembly).Dispatch(async () =>
-        {
-            var window = new MultiSourceWindow(bridge);
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
-            var input = ((MultiSourceViewModel)window.DataContext!).VideoInputs[0];
-            input.Scale = 50;
-            Dispatcher.UIThread.RunJobs();
-            double start = input.PositionX;
+        var window = new MultiSourceWindow(bridge);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var input = ((MultiSourceViewModel)window.DataContext!).VideoInputs[0];
+        input.Scale = 50;
+        Dispatcher.UIThread.RunJobs();
+        double start = input.PositionX;
 
-            var rect = window.FindControl<Rectangle>("VideoRect1")!;
-            var centre = rect.TranslatePoint(new Point(rect.Bounds.Width / 2, rect.Bounds.Height / 2), window)!.Value;
-            window.MouseDown(centre, MouseButton.Left);
-            window.MouseMove(centre + new Point(40, 0));
-            window.MouseMove(centre + new Point(80, 0));
-            window.MouseUp(centre + new Point(80, 0), MouseButton.Left);
-            double moved = input.PositionX;
-            Assert.True(moved > start + 1, $"PositionX {start} -> {moved}");
-            await WaitForAsync(() => Reported(reports, "multiSourceWindowXPosition").Any(v => Math.Abs(v - moved) < 0.01));
-            Assert.Contains(Reported(reports, "multiSourceWindowXPosition"), v => Math.Abs(v - moved) < 0.01);
+        var rect = window.FindControl<Rectangle>("VideoRect1")!;
+        var centre = rect.TranslatePoint(new Point(rect.Bounds.Width / 2, rect.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseMove(centre + new Point(40, 0));
+        window.MouseMove(centre + new Point(80, 0));
+        window.MouseUp(centre + new Point(80, 0), MouseButton.Left);
+        double moved = input.PositionX;
+        Assert.True(moved > start + 1, $"PositionX {start} -> {moved}");
+        await WaitForAsync(() => Reported(reports, "multiSourceWindowXPosition").Any(v => Math.Abs(v - moved) < 0.01));
+        Assert.Contains(Reported(reports, "multiSourceWindowXPosition"), v => Math.Abs(v - moved) < 0.01);
 
-            int before = Reported(reports, "multiSourceWindowXPosition").Count;
-            window.FindControl<Button>("WindowUndo")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            Assert.Equal(start, input.PositionX, 3);
-            await WaitForAsync(() => Reported(reports, "multiSourceWindowXPosition").Count > before);
-            Assert.Equal(start, Reported(reports, "multiSourceWindowXPosition").Last(), 2);
-            window.Close();
-            return true;
-        }, CancellationToken.None);
+        int before = Reported(reports, "multiSourceWindowXPosition").Count;
+        window.FindControl<Button>("WindowUndo")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(start, input.PositionX, 3);
+        await WaitForAsync(() => Reported(reports, "multiSourceWindowXPosition").Count > before);
+        Assert.Equal(start, Reported(reports, "multiSourceWindowXPosition").Last(), 2);
+        window.Close();
         client.Disconnect();
-    }
+    });
 
     [Fact]
     public void PresetFileSavedByTheEditorLoadsBack()
@@ -130,7 +114,7 @@ public class MultiSourceTests
     }
 
     [Fact]
-    public async Task AnimationBetweenTwoPresetsSendsEasedValuesEndingAtTheTarget()
+    public Task AnimationBetweenTwoPresetsSendsEasedValuesEndingAtTheTarget() => UiThread.RunAsync(async () =>
     {
         var (client, reports) = await ConnectAsync();
         // The program feeds every message from the device to the monitor; the animation starts from it.
@@ -164,7 +148,7 @@ public class MultiSourceTests
         var moves = steps.Where(d => d > 0).ToList();
         Assert.True(moves.Count > 1 && moves[0] < moves.Max(), string.Join(", ", run));
         client.Disconnect();
-    }
+    });
 
     [Fact]
     public void FourthPresetIsRefusedWithoutActivation()

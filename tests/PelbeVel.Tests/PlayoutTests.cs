@@ -26,8 +26,6 @@ namespace PelbeVel.Tests;
 public class PlayoutTests
 {
 
-    private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(PlayoutTests).Assembly);
-
     /// <summary>
     /// The view model the player store and the playout engine are initialized with, once; it
     /// sends to the switcher of the running test, as the main window joins it to its client.
@@ -40,7 +38,7 @@ public class PlayoutTests
     {
         using var sw = await LoopbackSwitcher.StartAsync();
         _client = sw.Client;
-        await Session.Dispatch(async () =>
+        await UiThread.RunAsync(async () =>
         {
             if (_vm == null)
             {
@@ -59,8 +57,7 @@ public class PlayoutTests
             foreach (var f in new[] { "a.mp4", "b.mp4" }) { group.OriginalMembers.Add(f); group.Members.Add(f); }
             PlayerStateStore.UpdateGroups(0, new List<PlayerGroupItem> { group });
             await test(sw, _vm);
-            return true;
-        }, CancellationToken.None);
+        });
     }
 
     /// <summary>A fresh active list holding the given items.</summary>

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using PelbeVel;
 
 namespace PelbeVel.Tests;
@@ -10,16 +9,6 @@ public class ProtocolBindingTests
 {
     private static GoStreamMessage Msg(string id, string value) =>
         new() { Id = id, Type = "status", Value = System.Text.Json.JsonDocument.Parse(value).RootElement };
-
-    /// <summary>Reads one type-0 frame and returns its JSON.</summary>
-    private static async Task<string> ReadFrameAsync(NetworkStream stream)
-    {
-        var header = new byte[5];
-        for (int read = 0; read < 5;) read += await stream.ReadAsync(header.AsMemory(read));
-        var rest = new byte[header[3] | header[4] << 8];
-        for (int read = 0; read < rest.Length;) read += await stream.ReadAsync(rest.AsMemory(read));
-        return Encoding.UTF8.GetString(rest, 0, rest.Length - 2);
-    }
 
     [Fact]
     public async Task TransitionBindingSendsItsSetAndTakesTheDeviceValueWithoutSendingItBack()
@@ -39,7 +28,7 @@ public class ProtocolBindingTests
         client.MessageReceived += m => { vm.HandleMessage(m); if (vm.DipRate.Value == 3.5) applied.TrySetResult(); };
 
         vm.MixRate.Value = 2.5;
-        Assert.Equal("{\"id\":\"transitionMixRate\",\"type\":\"set\",\"value\":[2.5]}", await ReadFrameAsync(stream));
+        Assert.Equal("{\"id\":\"transitionMixRate\",\"type\":\"set\",\"value\":[2.5]}", await RecordSchedulerTests.ReadFrameAsync(stream, TimeSpan.FromSeconds(5)));
 
         await stream.WriteAsync(GoStreamClientTests.Frame("{\"id\":\"transitionDipRate\",\"type\":\"status\",\"value\":[3.5]}"));
         await applied.Task.WaitAsync(TimeSpan.FromSeconds(5));

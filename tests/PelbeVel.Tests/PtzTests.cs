@@ -18,7 +18,6 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using PelbeVel;
@@ -27,8 +26,6 @@ using Xunit;
 
 namespace PelbeVel.Tests;
 
-/// <summary>Shares the static device type with other tests that set it, so they do not run at the same time.</summary>
-[Collection("Device type")]
 public class PtzTests
 {
     private const string State = """
@@ -75,9 +72,8 @@ public class PtzTests
 
     /// <summary>Runs a test on the UI thread with an open PTZ window on a connected PTZ switcher.</summary>
     private static Task RunAsync(Func<Rig, PtzWindow, Task> test) =>
-        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(PtzTests).Assembly).Dispatch(async () =>
+        UiThread.RunAsync(async () =>
         {
-            if (Application.Current!.Styles.Count == 0) Application.Current.Styles.Add(new FluentTheme());
             _rig ??= await Rig.StartAsync();
             // The type the program records when the device reports deviceType.
             MultiSourceViewModel.DeviceType = 20;
@@ -88,8 +84,7 @@ public class PtzTests
             _rig.Sent.Clear();
             await test(_rig, window);
             window.Close();
-            return true;
-        }, CancellationToken.None);
+        });
 
     private static IEnumerable<PtzCameraButton> Cameras(PtzWindow w) => ((PtzViewModel)w.DataContext!).Cameras;
 

@@ -1,14 +1,12 @@
 /*
  * Script runner, script check and button actions, against a TcpListener on 127.0.0.1 that stands in
  * for the switcher and records every JSON frame the program sends. The runner presses the PGM/PVW
- * buttons on the UI thread, so the test assembly runs a dispatcher loop of its own. The tests share static
+ * buttons on the UI thread, so the tests run there. The tests share static
  * stores (ControllerCommands, ButtonActionStore), so they stay in this one class.
  */
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text;
-using Avalonia.Threading;
 using PelbeVel;
 using PelbeVel.WebApi;
 using Xunit;
@@ -17,23 +15,6 @@ namespace PelbeVel.Tests;
 
 public class ScriptTests
 {
-    /// <summary>
-    /// The dispatcher loop the program's UI thread runs. Started when the test assembly loads, so it is the UI
-    /// thread for every test, whichever touches the dispatcher first.
-    /// </summary>
-    [ModuleInitializer]
-    internal static void StartUiLoop()
-    {
-        var ready = new ManualResetEventSlim();
-        new Thread(() =>
-        {
-            Dispatcher.UIThread.VerifyAccess();
-            ready.Set();
-            Dispatcher.UIThread.MainLoop(CancellationToken.None);
-        }) { IsBackground = true }.Start();
-        ready.Wait(TimeSpan.FromSeconds(5));
-    }
-
     /// <summary>The switcher's side of the connection: the frames it received, each with its arrival time.</summary>
     sealed class Device : IDisposable
     {
@@ -115,7 +96,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public async Task RunSendsPgmThenCutAfterTheWait()
+    public Task RunSendsPgmThenCutAfterTheWait() => UiThread.RunAsync(async () =>
     {
         using var device = await Device.StartAsync();
         Connect(device);
@@ -127,10 +108,10 @@ public class ScriptTests
         var cut = await device.WaitForAsync("cutTransition");
         Assert.Contains("\"value\":[2]", pgm.Json);
         Assert.InRange((cut.At - pgm.At).TotalMilliseconds, 150, 800);
-    }
+    });
 
     [Fact]
-    public async Task CheckReportsABadLineAndRunRefusesTheScript()
+    public Task CheckReportsABadLineAndRunRefusesTheScript() => UiThread.RunAsync(async () =>
     {
         var (_, errors) = ControllerScript.Parse("pgm 1\nwait 100\npgmm 2\nmacro x");
         Assert.Equal(new[] { "Line 3: unknown command \"pgmm\"", "Line 4: \"x\" is not a macro number" },
@@ -143,10 +124,10 @@ public class ScriptTests
         Assert.StartsWith("Line 2:", Assert.Single(result.Errors));
         await Task.Delay(200);
         Assert.Empty(device.Ids());
-    }
+    });
 
     [Fact]
-    public async Task PreStepOnCutIsSentBeforeTheCut()
+    public Task PreStepOnCutIsSentBeforeTheCut() => UiThread.RunAsync(async () =>
     {
         using var device = await Device.StartAsync();
         Connect(device);
@@ -163,7 +144,7 @@ public class ScriptTests
         await device.WaitForAsync("cutTransition");
         Assert.Equal(new[] { "pvwIndex", "cutTransition" }, device.Ids());
         ButtonActionStore.Clear();
-    }
+    });
 
     [Fact]
     public void ButtonActionPresetSavesAndLoadsBack()

@@ -15,8 +15,6 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml.Styling;
-using Avalonia.Themes.Fluent;
 using Avalonia.VisualTree;
 using PelbeVel;
 using Xunit;
@@ -110,8 +108,6 @@ internal sealed class StandInDevice : IDisposable
 
 public class StillsTests
 {
-    private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(StillsTests).Assembly);
-
     private static List<string> Names(DownloadWindow w) =>
         ((System.Collections.IEnumerable)w.FileListGrid.ItemsSource!).Cast<FtpFileInfo>().Select(f => f.Name).ToList();
 
@@ -128,78 +124,64 @@ public class StillsTests
     }
 
     [Fact]
-    public async Task FilesListsTheStorageDownloadsAFileAndRefusesADeleteWhileRecording()
+    public Task FilesListsTheStorageDownloadsAFileAndRefusesADeleteWhileRecording() => UiThread.RunAsync(async () =>
     {
         using var device = await StandInDevice.StartAsync(withFtp: true);
         string downloads = Directory.CreateTempSubdirectory("pv-dl-").FullName;
         MainWindow.DownloadDir = downloads;
-        await Session.Dispatch(async () =>
+        var window = new DownloadWindow(device.FtpHost ?? "127.0.0.1:1", "Stand-in", device.Vm);
+        if (device.FtpHost == null)
         {
-            // The program's App holds the Fluent and DataGrid themes; the test application gets them the same way.
-            var styles = Application.Current!.Styles;
-            if (!styles.OfType<FluentTheme>().Any()) styles.Add(new FluentTheme());
-            var gridTheme = new Uri("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml");
-            if (!styles.OfType<StyleInclude>().Any(s => s.Source == gridTheme))
-                styles.Add(new StyleInclude(gridTheme) { Source = gridTheme });
-            var window = new DownloadWindow(device.FtpHost ?? "127.0.0.1:1", "Stand-in", device.Vm);
-            if (device.FtpHost == null)
-            {
-                // No FTP server here: the window's parser reads a listing as the device sends it.
-                var entry = window.ParseFtpLine("-rw-r--r--   1 root     root       300000 Mar 05 14:30 clip 1.mp4");
-                Assert.Equal(("clip 1.mp4", 300000L, false), (entry!.Name, entry.Size, entry.IsDirectory));
-                Assert.True(window.ParseFtpLine("drwxr-xr-x   2 root     root         4096 Jan 02  2024 videos 1")!.IsDirectory);
-                Assert.Null(window.ParseFtpLine("total 8"));
-                return true;
-            }
-            window.Show();
-            await StandInDevice.WaitForAsync(() => Names(window).Contains("sdcard"));
-            DoubleClick(window, "sdcard");
-            await StandInDevice.WaitForAsync(() => Names(window).Contains("videos 1"));
-            Assert.Contains("images", Names(window));
-            DoubleClick(window, "videos 1");
-            await StandInDevice.WaitForAsync(() => Names(window).Contains("clip1.mp4"));
+            // No FTP server here: the window's parser reads a listing as the device sends it.
+            var entry = window.ParseFtpLine("-rw-r--r--   1 root     root       300000 Mar 05 14:30 clip 1.mp4");
+            Assert.Equal(("clip 1.mp4", 300000L, false), (entry!.Name, entry.Size, entry.IsDirectory));
+            Assert.True(window.ParseFtpLine("drwxr-xr-x   2 root     root         4096 Jan 02  2024 videos 1")!.IsDirectory);
+            Assert.Null(window.ParseFtpLine("total 8"));
+            return;
+        }
+        window.Show();
+        await StandInDevice.WaitForAsync(() => Names(window).Contains("sdcard"));
+        DoubleClick(window, "sdcard");
+        await StandInDevice.WaitForAsync(() => Names(window).Contains("videos 1"));
+        Assert.Contains("images", Names(window));
+        DoubleClick(window, "videos 1");
+        await StandInDevice.WaitForAsync(() => Names(window).Contains("clip1.mp4"));
 
-            var clip = ((System.Collections.IEnumerable)window.FileListGrid.ItemsSource!).Cast<FtpFileInfo>().Single(f => f.Name == "clip1.mp4");
-            window.FileListGrid.SelectedItem = clip;
-            window.DownloadButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            string local = Path.Combine(downloads, "clip1.mp4");
-            await StandInDevice.WaitForAsync(() => window.StatusText.Text!.StartsWith("Download finished"));
-            Assert.Equal(File.ReadAllBytes(Path.Combine(device.Root, "sdcard", "videos 1", "clip1.mp4")), File.ReadAllBytes(local));
+        var clip = ((System.Collections.IEnumerable)window.FileListGrid.ItemsSource!).Cast<FtpFileInfo>().Single(f => f.Name == "clip1.mp4");
+        window.FileListGrid.SelectedItem = clip;
+        window.DownloadButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        string local = Path.Combine(downloads, "clip1.mp4");
+        await StandInDevice.WaitForAsync(() => window.StatusText.Text!.StartsWith("Download finished"));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(device.Root, "sdcard", "videos 1", "clip1.mp4")), File.ReadAllBytes(local));
 
-            // The device reports recording: the delete is refused and the file stays.
-            await device.Client.SendJsonAsync("{\"id\":\"recordStart\",\"type\":\"set\",\"value\":[0]}");
-            await StandInDevice.WaitForAsync(() => device.Vm.IsRecordActive);
-            window.FileListGrid.SelectedItem = clip;
-            window.DeleteMenuItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-            Assert.Equal("Delete not allowed while recording", window.StatusText.Text);
-            await Task.Delay(300);
-            Assert.True(File.Exists(Path.Combine(device.Root, "sdcard", "videos 1", "clip1.mp4")));
-            window.Close();
-            return true;
-        }, CancellationToken.None);
+        // The device reports recording: the delete is refused and the file stays.
+        await device.Client.SendJsonAsync("{\"id\":\"recordStart\",\"type\":\"set\",\"value\":[0]}");
+        await StandInDevice.WaitForAsync(() => device.Vm.IsRecordActive);
+        window.FileListGrid.SelectedItem = clip;
+        window.DeleteMenuItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal("Delete not allowed while recording", window.StatusText.Text);
+        await Task.Delay(300);
+        Assert.True(File.Exists(Path.Combine(device.Root, "sdcard", "videos 1", "clip1.mp4")));
+        window.Close();
         Directory.Delete(downloads, true);
-    }
+    });
 
     [Fact]
-    public async Task StillsLoadOneImageIntoASlotAndAFolderIntoConsecutiveSlots()
+    public Task StillsLoadOneImageIntoASlotAndAFolderIntoConsecutiveSlots() => UiThread.RunAsync(async () =>
     {
         using var device = await StandInDevice.StartAsync(withFtp: true);
         if (device.FtpHost == null) return;
         var reported = new List<(int Index, string Path)>();
         device.Vm.StillInfoReceived += (i, p) => reported.Add((i, p));
-        await Session.Dispatch(async () =>
-        {
-            // One image: slot 2 (device index 1) is set to the image's device path.
-            var one = new StillsLoader.StillLoadItem(1, 2, "/mnt/sdcard/images/logo.png", StandInDevice.Png.Length);
-            var result = await StillsLoader.LoadSequenceAsync(device.Vm, new[] { one }, null, CancellationToken.None);
-            Assert.Equal(1, result.Confirmed);
-            Assert.Contains((1, "/mnt/sdcard/images/logo.png"), reported);
+        // One image: slot 2 (device index 1) is set to the image's device path.
+        var one = new StillsLoader.StillLoadItem(1, 2, "/mnt/sdcard/images/logo.png", StandInDevice.Png.Length);
+        var result = await StillsLoader.LoadSequenceAsync(device.Vm, new[] { one }, null, CancellationToken.None);
+        Assert.Equal(1, result.Confirmed);
+        Assert.Contains((1, "/mnt/sdcard/images/logo.png"), reported);
 
-            // A folder found on the storage: its three images go into slots 5, 6 and 7.
-            Assert.Null(await StillsLoader.LoadAllAsync(device.Vm, device.FtpHost, "show", 5, CancellationToken.None));
-            foreach (var (index, name) in new[] { (4, "1.png"), (5, "2.png"), (6, "3.png") })
-                Assert.Contains((index, "/mnt/sdcard/images/show/" + name), reported);
-            return true;
-        }, CancellationToken.None);
-    }
+        // A folder found on the storage: its three images go into slots 5, 6 and 7.
+        Assert.Null(await StillsLoader.LoadAllAsync(device.Vm, device.FtpHost, "show", 5, CancellationToken.None));
+        foreach (var (index, name) in new[] { (4, "1.png"), (5, "2.png"), (6, "3.png") })
+            Assert.Contains((index, "/mnt/sdcard/images/show/" + name), reported);
+    });
 }

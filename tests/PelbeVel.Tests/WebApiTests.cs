@@ -4,7 +4,7 @@
  * MainViewModel with the main window's PGM command and the incoming message handler, plus an
  * observing client that sees what the switcher stores and pushes. The tests run on the shared headless
  * UI thread, where the routes post their button presses. WebApiHost is static, so every test stops it
- * again (the next Start builds a new host) and the tests run alone.
+ * again (the next Start builds a new host).
  */
 using System.Collections.Concurrent;
 using System.Net;
@@ -12,7 +12,6 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Avalonia.Headless;
 using Avalonia.Threading;
 using PelbeVel;
 using PelbeVel.WebApi;
@@ -20,8 +19,6 @@ using Xunit;
 
 namespace PelbeVel.Tests;
 
-[CollectionDefinition(nameof(WebApiTests), DisableParallelization = true)]
-[Collection(nameof(WebApiTests))]
 public class WebApiTests
 {
     sealed class Rig : IAsyncDisposable
@@ -73,12 +70,11 @@ public class WebApiTests
 
         /// <summary>Runs a test on the UI thread with a new rig, and stops the rig afterwards.</summary>
         public static Task RunAsync(Func<Rig, Task> test) =>
-            HeadlessUnitTestSession.GetOrStartForAssembly(typeof(Rig).Assembly).Dispatch(async () =>
+            UiThread.RunAsync(async () =>
             {
                 await using var rig = await StartAsync();
                 await test(rig);
-                return true;
-            }, CancellationToken.None);
+            });
 
         public bool Reported(string id, int value) =>
             Reports.Any(m => m.Id == id && m.Value.ValueKind == JsonValueKind.Array && m.Value[0].GetInt32() == value);
