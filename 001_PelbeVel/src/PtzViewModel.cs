@@ -547,10 +547,11 @@ public sealed class PtzViewModel : INotifyPropertyChanged, IDisposable {
     public void CommitScalingText() {
         if (ScalingIndex < 0) return;
         // Unparsable boxes are skipped; valid ones are clamped and rounded by their setters, e.g.
-        // "12,34" in X becomes 12.3.
-        if (ParseScaling(ScalingSizeText) is { } size) ScalingSize = size;
-        if (ParseScaling(ScalingXText) is { } x) ScalingX = x;
-        if (ParseScaling(ScalingYText) is { } y) ScalingY = y;
+        // "12,34" in X becomes 12.3. All three are read first, since each setter rewrites the boxes.
+        var (size, x, y) = (ParseScaling(ScalingSizeText), ParseScaling(ScalingXText), ParseScaling(ScalingYText));
+        if (size is { } s) ScalingSize = s;
+        if (x is { } xv) ScalingX = xv;
+        if (y is { } yv) ScalingY = yv;
         // Rewrites all three boxes, so an invalid entry like "abc" falls back to the current
         // value.
         RefreshScalingView();

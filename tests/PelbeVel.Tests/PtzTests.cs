@@ -152,6 +152,19 @@ public class PtzTests
     });
 
     [Fact]
+    public Task AnXTypedForAScalingWindowIsSent() => RunAsync(async (rig, w) =>
+    {
+        Click(w, "ViewClassicButton");
+        Dispatcher.UIThread.RunJobs();
+        ButtonFor<PtzCameraButton>(w, c => c.Index == 7).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var x = w.GetVisualDescendants().OfType<TextBox>().Single(t => "X".Equals(t.Tag));
+        x.Text = "9";
+        x.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        Assert.True(await rig.SentAsync("hdmiScalingXPosition", "[0,9]"));
+        Assert.Equal("9", x.Text);
+    });
+
+    [Fact]
     public Task TheViewChoiceIsKeptForTheNextWindow() => RunAsync(async (rig, w) =>
     {
         Click(w, "ViewMatrixButton");
