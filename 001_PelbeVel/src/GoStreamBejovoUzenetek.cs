@@ -345,14 +345,16 @@ namespace PelbeVel
 
         /// <summary>
         /// Ordinal, case-sensitive prefix test. Because "pip" is included, pipFillSource and
-        /// pipFillSourceList reach RaiseKeyMessage as well as their own handlers.
+        /// pipFillSourceList reach RaiseKeyMessage as well as their own handlers. The wipe pattern
+        /// list also goes there, as the pattern key offers the same patterns.
         /// </summary>
         private static bool IsKeyMessage(string id) =>
             id.StartsWith("key", StringComparison.Ordinal)
             || id.StartsWith("luma", StringComparison.Ordinal)
             || id.StartsWith("chroma", StringComparison.Ordinal)
             || id.StartsWith("pattern", StringComparison.Ordinal)
-            || id.StartsWith("pip", StringComparison.Ordinal);
+            || id.StartsWith("pip", StringComparison.Ordinal)
+            || id == "transitionWipePatternList";
 
         /// <summary>
         /// Formats a second count as hours, minutes and seconds with at least two digits each.

@@ -37,6 +37,17 @@ public class KeysTests
     });
 
     [Fact]
+    public Task ThePatternKeyOffersTheSwitchersWipePatterns() => AudioKeysRig.RunAsync(async rig =>
+    {
+        var window = new KeyWindow(rig.Vm);
+        window.Show();
+        var keys = (KeySettingsViewModel)window.DataContext!;
+        Assert.True(await AudioKeysRig.Until(() => keys.WipePatterns.SequenceEqual(
+            new[] { "Horizontal", "Vertical", "Diagonal", "Box", "Circle", "Diamond" })));
+        window.Close();
+    });
+
+    [Fact]
     public Task DskShowsTheDeviceSourcesAndASourceChangeSendsItsSet() => AudioKeysRig.RunAsync(async rig =>
     {
         var window = new DskWindow(rig.Vm);
