@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using Avalonia.Controls;
+using Avalonia.VisualTree;
 using PelbeVel;
 using Xunit;
 
@@ -73,4 +75,20 @@ public class SettingsTests
             Assert.Equal("/control?template=Lower%20Third&module=Name&action=text&value=Ann%20Smith", queries[^1]);
         http.Stop();
     }
+
+    [Fact]
+    public Task TheTransitionsTabShowsTheWipePatternTheSwitcherHolds() => AudioKeysRig.RunAsync(async rig =>
+    {
+        await rig.Observer.SendJsonAsync("{\"id\":\"transitionWipePatternIndex\",\"type\":\"set\",\"value\":[3]}");
+        Assert.True(await AudioKeysRig.Until(() => rig.Reported("transitionWipePatternIndex", "3")));
+        var window = new SettingsWindow(rig.Vm);
+        window.SelectTab("Transitions");
+        window.Show();
+        // The index is answered before the pattern list, and asked for again after it.
+        var patterns = ((TransitionSettingsViewModel)window.FindControl<Control>("TransitionsContent")!.DataContext!).WipePatterns;
+        var box = window.GetVisualDescendants().OfType<ComboBox>().Single(c => c.ItemsSource == patterns);
+        Assert.True(await AudioKeysRig.Until(() => patterns.Count == 6 && rig.Sent.Count(j => j.Contains("transitionWipePatternIndex")) == 2));
+        Assert.True(await AudioKeysRig.Until(() => "Box".Equals(box.SelectedItem)));
+        window.Close();
+    });
 }
