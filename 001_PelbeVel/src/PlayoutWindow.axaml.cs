@@ -96,6 +96,10 @@ public partial class PlayoutWindow : Window
     {
         Patterns = new[] { $"*.{PlayoutStore.FileExt}" }
     };
+    private static readonly FilePickerFileType PlayoutListFileType = new FilePickerFileType(Tr.PlayoutPickerList)
+    {
+        Patterns = new[] { "*" + PlayoutStore.ExportExtension }
+    };
 
     /// <summary>Dragging items between the tiles (and the list).</summary>
     private const double DragThreshold = 5.0;

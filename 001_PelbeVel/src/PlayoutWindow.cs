@@ -37,7 +37,7 @@ namespace PelbeVel
             {
                 Title = "Import Playout list",
                 AllowMultiple = false,
-                FileTypeFilter = new[] { PlayoutFileType },
+                FileTypeFilter = new[] { PlayoutListFileType },
             });
 
             // Cancelling the picker gives an empty list, so FirstOrDefault yields null; a picked
@@ -65,7 +65,7 @@ namespace PelbeVel
                 Title = "Export Playout list",
                 SuggestedFileName = PlayoutStore.Active.Name + ".vuplayout",
                 DefaultExtension = ".vuplayout".TrimStart('.'),
-                FileTypeChoices = new[] { PlayoutFileType },
+                FileTypeChoices = new[] { PlayoutListFileType },
             });
 
             var path = file?.TryGetLocalPath();

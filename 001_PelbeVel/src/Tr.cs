@@ -12,4 +12,7 @@ public static class Tr
 
     /// <summary>The file type of the playout item files.</summary>
     public static string PlayoutPickerItemList { get; } = "Playout items";
+
+    /// <summary>The file type of the playout list files.</summary>
+    public static string PlayoutPickerList { get; } = "Playout lists";
 }
