@@ -79,7 +79,7 @@ public partial class SettingsWindow : Window
     {
         // The tab is hidden only when DeviceType is 20. If the hidden tab was selected, selection
         // falls back to index 0 so a hidden tab is never left showing.
-        bool show = DeviceCapabilities.Current.DeviceType != 20;
+        bool show = MultiSourceViewModel.DeviceType != 20;
         MediaPlayerTab.IsVisible = show;
         if (!show && MediaPlayerTab.IsSelected)
             SettingsTabs.SelectedIndex = 0;

@@ -415,7 +415,7 @@ namespace PelbeVel
         {
             // The toggle appears only when DeviceType is 10, and then only on the player whose
             // Index is 1.
-            bool supported = DeviceCapabilities.Current.DeviceType == 10;
+            bool supported = MultiSourceViewModel.DeviceType == 10;
             foreach (var player in _players)
             {
                 player.ShowBrowserToggle = supported && player.Index == 1;

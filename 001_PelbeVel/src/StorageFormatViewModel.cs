@@ -31,7 +31,7 @@ public sealed class StorageFormatViewModel : INotifyPropertyChanged
     private bool _applying;
     public StorageFormatViewModel(Func<string, Task> send) => _send = send;
     public static bool UsesDiskSelection =>
-        DeviceCapabilities.Current.DeviceType == 20 &&
+        MultiSourceViewModel.DeviceType == 20 &&
         ProtocolBinder.IsAvailable("diskSelection", optional:true);
     public bool IsDiskSelectionMode => UsesDiskSelection;
     private int _diskSelectionIndex = -1;
