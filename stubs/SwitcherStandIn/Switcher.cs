@@ -9,6 +9,8 @@
  * Ids that are actions (cutTransition, recordStart, playOpen, stillBegin, ...) change the values
  * they act on instead. Stills uploaded over binary frames of type 3 are kept in memory; stills
  * named by a "/mnt/..." path are read from the storage folder that the FTP stand-in serves.
+ * Once a second it pushes recordDuration while recording, and playProgress while a player plays an
+ * opened clip, which ends with playStatus [player, 2] after clipLength seconds (one value for all).
  */
 using System.Globalization;
 using System.Net;
@@ -54,6 +56,7 @@ public sealed class Switcher
         var listener = new TcpListener(IPAddress.Parse(host), port);
         listener.Start();
         Console.WriteLine($"switcher: listening on {host}:{port}");
+        _ = ClockAsync();
         while (true)
         {
             var tcp = await listener.AcceptTcpClientAsync();
@@ -154,14 +157,17 @@ public sealed class Switcher
         {
             case "cutTransition": Swap(); return true;
             case "autoTransition": _ = AutoTransitionAsync(); return true;
-            case "recordStart": Set("recordStatus", new JsonArray(Int(v, 0) == 1 ? 2 : 1)); return true;
+            case "recordStart":
+                Set("recordDuration", new JsonArray(0));
+                Set("recordStatus", new JsonArray(Int(v, 0) == 1 ? 2 : 1));
+                return true;
             case "recordStop": Set("recordStatus", new JsonArray(0)); return true;
             case "liveStreamOutputEnable":
                 Set(id, v);
                 Set("liveStreamOutputStatus", new JsonArray(Int(v, 0), Flag(v, 1) ? 2 : 0));
                 return true;
             case "playPause": Set("playStatus", new JsonArray(Int(v, 0), Int(v, 1))); return true;
-            case "playOpen": Set("playFileName", new JsonArray(Int(v, 0), Str(v, 1))); return true;
+            case "playOpen": Open(Int(v, 0), Str(v, 1)); return true;
             case "playClose":
                 Set("playFileName", new JsonArray(Int(v, 0), ""));
                 Set("playStatus", new JsonArray(Int(v, 0), 0));
@@ -280,7 +286,43 @@ public sealed class Switcher
         var files = Groups(player).Select(g => g.Files).FirstOrDefault(f => f.Contains(current));
         if (files == null) return;
         int next = (files.IndexOf(current) + step + files.Count) % files.Count;
-        Set("playFileName", new JsonArray(player, files[next]));
+        Open(player, files[next]);
+    }
+
+    /// <summary>An opened file plays from its start.</summary>
+    private void Open(int player, string file)
+    {
+        Set("playFileName", new JsonArray(player, file));
+        Set("playProgress", new JsonArray(player, 0, ClipLength()));
+    }
+
+    private int ClipLength() => Int(_values.GetValueOrDefault("clipLength"), 0, 30);
+
+    /// <summary>
+    /// Once a second: recordDuration counts up while recordStatus is not 0, and each player that
+    /// plays (playStatus 1) an opened file moves one second on, stopping (2) at the clip's end.
+    /// Play after the end starts the clip again.
+    /// </summary>
+    private async Task ClockAsync()
+    {
+        while (true)
+        {
+            await Task.Delay(1000);
+            lock (_lock)
+            {
+                if (Int(_values.GetValueOrDefault("recordStatus"), 0) != 0)
+                    Set("recordDuration", new JsonArray(Int(_values.GetValueOrDefault("recordDuration"), 0) + 1));
+                int length = ClipLength();
+                foreach (var status in Indexed("playStatus").ToList())
+                {
+                    int player = Int(status, 0);
+                    if (Int(status, 1) != 1 || Str(_values.GetValueOrDefault(Key("playFileName", player)), 1) == "") continue;
+                    int elapsed = Int(_values.GetValueOrDefault(Key("playProgress", player)), 1) % length + 1;
+                    Set("playProgress", new JsonArray(player, elapsed, length - elapsed));
+                    if (elapsed >= length) Set("playStatus", new JsonArray(player, 2));
+                }
+            }
+        }
     }
 
     /// <summary>macroInfos is a flat list of [index, name, notes] triples.</summary>
