@@ -9,6 +9,8 @@
  * Ids that are actions (cutTransition, recordStart, playOpen, stillBegin, ...) change the values
  * they act on instead. Stills uploaded over binary frames of type 3 are kept in memory; stills
  * named by a "/mnt/..." path are read from the storage folder that the FTP stand-in serves.
+ * A set of a field that also stands in a group value (autoSwitchingAudioSource in
+ * autoSwitchingAudio[audio, source, threshold], ...) changes its place in the group too.
  * Once a second it pushes recordDuration while recording, and playProgress while a player plays an
  * opened clip, which ends with playStatus [player, 2] after clipLength seconds (one value for all).
  */
@@ -211,9 +213,27 @@ public sealed class Switcher
                 Set("ptzPresetRecordIndex", new JsonArray(-1));
                 return true;
             case "diskFormat": Set("diskFormatStatus", new JsonArray(100)); return true;
-            default: return false;
+            default:
+                // [index, value] changes the group kept by that index, [value] the plain group.
+                if (GroupFields.TryGetValue(id, out var field) && v.Count > 0
+                    && _values.TryGetValue(v.Count > 1 ? Key(field.Group, v[0]) : field.Group, out var group)
+                    && v.Count - 1 + field.Place < group.Count)
+                    group[v.Count - 1 + field.Place] = v[^1]!.DeepClone();
+                return false;
         }
     }
+
+    /// <summary>Fields and their place in the group value, after the group's index.</summary>
+    private static readonly Dictionary<string, (string Group, int Place)> GroupFields = new()
+    {
+        ["autoSwitchingAudioSource"] = ("autoSwitchingAudio", 0),
+        ["autoSwitchingAudioThreshold"] = ("autoSwitchingAudio", 1),
+        ["autoSwitchingVideoAMapping"] = ("autoSwitchingVideo", 0),
+        ["autoSwitchingVideoBMapping"] = ("autoSwitchingVideo", 1),
+        ["autoSwitchingVideoABMapping"] = ("autoSwitchingVideo", 2),
+        ["autoSwitchingVideoSwitchingPeriod"] = ("autoSwitchingVideo", 3),
+        ["autoSwitchingVideoABPriority"] = ("autoSwitchingVideo", 4),
+    };
 
     private void Swap()
     {
