@@ -51,10 +51,14 @@ public sealed class StorageFormatViewModel : INotifyPropertyChanged
             if (!_applying) _send($"{{\"id\":\"diskSelection\",\"type\":\"set\",\"value\":[{value}]}}");
         }
     }
-    public string FormatTarget =>
-        _diskSelectionIndex >= 0 && _diskSelectionIndex < DiskSelections.Count
+    public string FormatTarget
+    {
+        get => _diskSelectionIndex >= 0 && _diskSelectionIndex < DiskSelections.Count
             ? DiskSelections[_diskSelectionIndex]
             : "";
+        // The Disk box chooses by name; the blank it passes while the list refills gives -1, which is dropped.
+        set => DiskSelectionIndex = DiskSelections.IndexOf(value);
+    }
     public string SelectedDisk
     {
         get => _selectedDisk;

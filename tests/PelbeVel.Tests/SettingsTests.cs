@@ -91,4 +91,44 @@ public class SettingsTests
         Assert.True(await AudioKeysRig.Until(() => "Box".Equals(box.SelectedItem)));
         window.Close();
     });
+
+    [Fact]
+    public Task TheRecordDiskBoxKeepsTheSwitchersDiskWhenADiskIsAdded() => AudioKeysRig.RunAsync(async rig =>
+    {
+        var window = new SettingsWindow(rig.Vm);
+        window.SelectTab("Record");
+        window.Show();
+        var box = window.FindControl<ComboBox>("DiskSelectionCombo")!;
+        await rig.Observer.SendJsonAsync("{\"id\":\"diskSelectionList\",\"type\":\"set\",\"value\":[\"sdcard\",\"usb1\"]}");
+        await rig.Observer.SendJsonAsync("{\"id\":\"diskSelection\",\"type\":\"set\",\"value\":[1]}");
+        Assert.True(await AudioKeysRig.Until(() => "usb1".Equals(box.SelectedItem)));
+        await rig.Observer.SendJsonAsync("{\"id\":\"diskSelectionList\",\"type\":\"set\",\"value\":[\"sdcard\",\"usb1\",\"usb2\"]}");
+        Assert.True(await AudioKeysRig.Until(() => box.ItemCount == 3));
+        Assert.True(await AudioKeysRig.Until(() => "usb1".Equals(box.SelectedItem)), "selected " + box.SelectedIndex);
+        window.Close();
+    });
+
+    [Fact]
+    public Task TheAutoSwitchingTabShowsTheSwitchersGroupsAndKeepsAChoice() => AudioKeysRig.RunAsync(async rig =>
+    {
+        async Task<(SettingsWindow, AutoSwitchingViewModel)> OpenAsync()
+        {
+            var window = new SettingsWindow(rig.Vm);
+            window.Show();
+            window.SelectTab("Auto Switching");
+            var tab = (AutoSwitchingViewModel)window.FindControl<Control>("AutoSwitchingContent")!.DataContext!;
+            Assert.True(await AudioKeysRig.Until(() => tab.ABPriority.SelectedItem != null && tab.AudioBSource.SelectedOption != null));
+            return (window, tab);
+        }
+        var (first, auto) = await OpenAsync();
+        Assert.Equal(-40, auto.AudioBThreshold.Value);
+        Assert.Equal(2, auto.AudioBSource.SourceId);
+        Assert.Equal(3, auto.VideoABMapping.SourceId);
+        auto.SwitchingPeriod.SelectedItem = "Slow";
+        Assert.True(await AudioKeysRig.Until(() => rig.Sent.Contains("{\"id\":\"autoSwitchingVideoSwitchingPeriod\",\"type\":\"set\",\"value\":[\"Slow\"]}")));
+        first.Close();
+        var (second, again) = await OpenAsync();
+        Assert.Equal("Slow", again.SwitchingPeriod.SelectedItem);
+        second.Close();
+    });
 }
