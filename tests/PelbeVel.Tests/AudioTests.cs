@@ -66,18 +66,6 @@ internal sealed class AudioKeysRig
         return rig;
     }
 
-    /// <summary>Runs UI jobs until the condition holds, for up to 3 s.</summary>
-    public static async Task<bool> Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 150; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (condition()) return true;
-            await Task.Delay(20);
-        }
-        return false;
-    }
-
     /// <summary>Whether the switcher pushed this id with these values ("1,-12.5"): it stored a set.</summary>
     public bool Reported(string id, string values) => Reports.Any(m => m.Id == id && m.Value.ValueKind == JsonValueKind.Array
         && string.Join(",", m.Value.EnumerateArray().Select(e => e.ValueKind == JsonValueKind.Number
@@ -92,7 +80,7 @@ public class AudioTests
     private static async Task<AudioMixerWindow> OpenMixerAsync(AudioKeysRig rig)
     {
         await rig.Get("audioMeterList");
-        Assert.True(await AudioKeysRig.Until(() => rig.Vm.InputChannels.Count == 8 && rig.Vm.PgmChannel != null));
+        Assert.True(await UiThread.Until(() => rig.Vm.InputChannels.Count == 8 && rig.Vm.PgmChannel != null));
         var mixer = new AudioMixerWindow { DataContext = rig.Vm };
         mixer.Show();
         Dispatcher.UIThread.RunJobs();
@@ -108,14 +96,14 @@ public class AudioTests
         var strip = mixer.GetVisualDescendants().OfType<Control>().Where(c => c.DataContext == channel).ToList();
 
         strip.OfType<Slider>().Single(s => s.Orientation == Orientation.Vertical).Value = -12.5;
-        Assert.True(await AudioKeysRig.Until(() => rig.Reported("audioMixerFader", $"{channel.ChannelId},-12.5")));
+        Assert.True(await UiThread.Until(() => rig.Reported("audioMixerFader", $"{channel.ChannelId},-12.5")));
 
         // A typed value above +10 dB is clamped before it is sent.
         var box = strip.OfType<TextBox>().Single(t => t.IsVisible);
         box.Text = "25";
         box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
         Assert.Equal(10, channel.Volume);
-        Assert.True(await AudioKeysRig.Until(() => rig.Reported("audioMixerFader", $"{channel.ChannelId},10")));
+        Assert.True(await UiThread.Until(() => rig.Reported("audioMixerFader", $"{channel.ChannelId},10")));
         mixer.Close();
     });
 
@@ -128,18 +116,18 @@ public class AudioTests
         using var watch = Window.WindowOpenedEvent.AddClassHandler<AudioSettingsWindow>((w, _) => opened = w);
         mixer.GetVisualDescendants().OfType<Button>().Single(b => b.DataContext == channel && ToolTip.GetTip(b) is "Audio settings")
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.True(await AudioKeysRig.Until(() => opened != null));
+        Assert.True(await UiThread.Until(() => opened != null));
         var settings = (AudioSettingsViewModel)opened!.DataContext!;
         Assert.Equal(1, settings.SourceId);
 
         // The compressor the switcher holds for channel 1 shows; a ratio change sends the whole block.
-        Assert.True(await AudioKeysRig.Until(() => settings.Compressor.Parameters[0].Value == -24));
+        Assert.True(await UiThread.Until(() => settings.Compressor.Parameters[0].Value == -24));
         settings.Compressor.Parameters[1].Value = 6;
-        Assert.True(await AudioKeysRig.Until(() => rig.Reported("audioMixerCompressor", "1,-24,6,10,100,0")));
+        Assert.True(await UiThread.Until(() => rig.Reported("audioMixerCompressor", "1,-24,6,10,100,0")));
 
         // A gate threshold set from elsewhere shows here and is not sent back.
         await rig.Observer.SendJsonAsync("{\"id\":\"audioMixerNoiseGate\",\"type\":\"set\",\"value\":[1,-42]}");
-        Assert.True(await AudioKeysRig.Until(() => settings.Gate.Parameters[0].Value == -42));
+        Assert.True(await UiThread.Until(() => settings.Gate.Parameters[0].Value == -42));
         Assert.DoesNotContain(rig.Sent, j => j.Contains("audioMixerNoiseGate\",\"type\":\"set"));
         mixer.Close();
         Assert.False(opened.IsVisible);

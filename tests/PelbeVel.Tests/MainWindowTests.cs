@@ -117,14 +117,14 @@ public class MainWindowTests
         window.IpTextBox.Text = "127.0.0.1";
         ToggleConnect(true);
         string[] inputs = { "BLK", "SDI1", "SDI2", "SDI3", "SDI4", "HDMI1", "HDMI2", "BARS", "PLAYER" };
-        Assert.True(await AudioKeysRig.Until(() => vm.ProgramButtons.Select(b => b.Text).SequenceEqual(inputs)
+        Assert.True(await UiThread.Until(() => vm.ProgramButtons.Select(b => b.Text).SequenceEqual(inputs)
             && vm.PreviewButtons.Select(b => b.Text).SequenceEqual(inputs) && vm.ProgramButtons[1].IsActive),
             "the rows did not fill from the stand-in's inputs with SDI1 on PGM");
 
         // A press as the PGM row's button makes it: the button's command with the button.
         var sdi3 = vm.ProgramButtons[3];
         sdi3.Command.Execute(sdi3);
-        Assert.True(await AudioKeysRig.Until(() => sdi3.IsActive && !vm.ProgramButtons[1].IsActive),
+        Assert.True(await UiThread.Until(() => sdi3.IsActive && !vm.ProgramButtons[1].IsActive),
             "the pressed PGM button did not light");
         ToggleConnect(false);
     });

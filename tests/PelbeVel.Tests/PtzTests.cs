@@ -59,16 +59,10 @@ public class PtzTests
 
         /// <summary>Waits up to 3 s for a sent command with this id and value.</summary>
         public async Task<bool> SentAsync(string id, string value) =>
-            await WaitAsync(() => Sent.Any(j => j.Contains($"\"id\":\"{id}\",\"type\":\"set\",\"value\":{value}")));
+            await UiThread.Until(() => Sent.Any(j => j.Contains($"\"id\":\"{id}\",\"type\":\"set\",\"value\":{value}")));
     }
 
     private static Rig? _rig;
-
-    private static async Task<bool> WaitAsync(Func<bool> condition)
-    {
-        for (int i = 0; i < 100 && !condition(); i++) await Task.Delay(30);
-        return condition();
-    }
 
     /// <summary>Runs a test on the UI thread with an open PTZ window on a connected PTZ switcher.</summary>
     private static Task RunAsync(Func<Rig, PtzWindow, Task> test) =>
@@ -80,7 +74,7 @@ public class PtzTests
             var window = new PtzWindow(_rig.Vm);
             window.Show();
             Click(window, "ViewPanelButton");
-            Assert.True(await WaitAsync(() => Cameras(window).Any(c => c.IsActive)));
+            Assert.True(await UiThread.Until(() => Cameras(window).Any(c => c.IsActive)));
             _rig.Sent.Clear();
             await test(_rig, window);
             window.Close();
@@ -98,12 +92,12 @@ public class PtzTests
     public Task ListsTheCamerasFromPtzInfoAndSelectsOne() => RunAsync(async (rig, w) =>
     {
         bool Shown(string name) => w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == name);
-        Assert.True(await WaitAsync(() => Shown("Stage left") && Shown("Stage right")));
+        Assert.True(await UiThread.Until(() => Shown("Stage left") && Shown("Stage right")));
 
         ButtonFor<PtzCameraButton>(w, c => c.Index == 1).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.True(await rig.SentAsync("ptzSelect", "[1]"));
         // The switcher reports the new selection back.
-        Assert.True(await WaitAsync(() => Cameras(w).Single(c => c.IsActive).Index == 1));
+        Assert.True(await UiThread.Until(() => Cameras(w).Single(c => c.IsActive).Index == 1));
     });
 
     [Fact]
@@ -113,7 +107,7 @@ public class PtzTests
         var centre = pad.TranslatePoint(new Point(pad.Bounds.Width / 2, pad.Bounds.Height / 2), w)!.Value;
         w.MouseDown(centre, MouseButton.Left);
         w.MouseMove(centre + new Point(0, -40));
-        Assert.True(await WaitAsync(() => rig.Sent.Any(j => j.Contains("\"ptzPanTilt\"") && !j.Contains("[0,0]"))));
+        Assert.True(await UiThread.Until(() => rig.Sent.Any(j => j.Contains("\"ptzPanTilt\"") && !j.Contains("[0,0]"))));
         w.MouseUp(centre + new Point(0, -40), MouseButton.Left);
         Assert.True(await rig.SentAsync("ptzPanTilt", "[0,0]"));
 
@@ -133,7 +127,7 @@ public class PtzTests
         Assert.True(await rig.SentAsync("ptzPresetRecord", "[3]"));
         Assert.True(await rig.SentAsync("ptzPresetRecordStop", "[]"));
         // The switcher's new preset mask marks the slot as saved; a click now runs it.
-        Assert.True(await WaitAsync(() => ((PtzPresetButton)preset().DataContext!).IsSaved));
+        Assert.True(await UiThread.Until(() => ((PtzPresetButton)preset().DataContext!).IsSaved));
         preset().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.True(await rig.SentAsync("ptzPresetRun", "[3]"));
 

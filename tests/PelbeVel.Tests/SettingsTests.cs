@@ -80,15 +80,15 @@ public class SettingsTests
     public Task TheTransitionsTabShowsTheWipePatternTheSwitcherHolds() => AudioKeysRig.RunAsync(async rig =>
     {
         await rig.Observer.SendJsonAsync("{\"id\":\"transitionWipePatternIndex\",\"type\":\"set\",\"value\":[3]}");
-        Assert.True(await AudioKeysRig.Until(() => rig.Reported("transitionWipePatternIndex", "3")));
+        Assert.True(await UiThread.Until(() => rig.Reported("transitionWipePatternIndex", "3")));
         var window = new SettingsWindow(rig.Vm);
         window.SelectTab("Transitions");
         window.Show();
         // The index is answered before the pattern list, and asked for again after it.
         var patterns = ((TransitionSettingsViewModel)window.FindControl<Control>("TransitionsContent")!.DataContext!).WipePatterns;
         var box = window.GetVisualDescendants().OfType<ComboBox>().Single(c => c.ItemsSource == patterns);
-        Assert.True(await AudioKeysRig.Until(() => patterns.Count == 6 && rig.Sent.Count(j => j.Contains("transitionWipePatternIndex")) == 2));
-        Assert.True(await AudioKeysRig.Until(() => "Box".Equals(box.SelectedItem)));
+        Assert.True(await UiThread.Until(() => patterns.Count == 6 && rig.Sent.Count(j => j.Contains("transitionWipePatternIndex")) == 2));
+        Assert.True(await UiThread.Until(() => "Box".Equals(box.SelectedItem)));
         window.Close();
     });
 
@@ -101,10 +101,10 @@ public class SettingsTests
         var box = window.FindControl<ComboBox>("DiskSelectionCombo")!;
         await rig.Observer.SendJsonAsync("{\"id\":\"diskSelectionList\",\"type\":\"set\",\"value\":[\"sdcard\",\"usb1\"]}");
         await rig.Observer.SendJsonAsync("{\"id\":\"diskSelection\",\"type\":\"set\",\"value\":[1]}");
-        Assert.True(await AudioKeysRig.Until(() => "usb1".Equals(box.SelectedItem)));
+        Assert.True(await UiThread.Until(() => "usb1".Equals(box.SelectedItem)));
         await rig.Observer.SendJsonAsync("{\"id\":\"diskSelectionList\",\"type\":\"set\",\"value\":[\"sdcard\",\"usb1\",\"usb2\"]}");
-        Assert.True(await AudioKeysRig.Until(() => box.ItemCount == 3));
-        Assert.True(await AudioKeysRig.Until(() => "usb1".Equals(box.SelectedItem)), "selected " + box.SelectedIndex);
+        Assert.True(await UiThread.Until(() => box.ItemCount == 3));
+        Assert.True(await UiThread.Until(() => "usb1".Equals(box.SelectedItem)), "selected " + box.SelectedIndex);
         window.Close();
     });
 
@@ -117,7 +117,7 @@ public class SettingsTests
             window.Show();
             window.SelectTab("Auto Switching");
             var tab = (AutoSwitchingViewModel)window.FindControl<Control>("AutoSwitchingContent")!.DataContext!;
-            Assert.True(await AudioKeysRig.Until(() => tab.ABPriority.SelectedItem != null && tab.AudioBSource.SelectedOption != null));
+            Assert.True(await UiThread.Until(() => tab.ABPriority.SelectedItem != null && tab.AudioBSource.SelectedOption != null));
             return (window, tab);
         }
         var (first, auto) = await OpenAsync();
@@ -125,7 +125,7 @@ public class SettingsTests
         Assert.Equal(2, auto.AudioBSource.SourceId);
         Assert.Equal(3, auto.VideoABMapping.SourceId);
         auto.SwitchingPeriod.SelectedItem = "Slow";
-        Assert.True(await AudioKeysRig.Until(() => rig.Sent.Contains("{\"id\":\"autoSwitchingVideoSwitchingPeriod\",\"type\":\"set\",\"value\":[\"Slow\"]}")));
+        Assert.True(await UiThread.Until(() => rig.Sent.Contains("{\"id\":\"autoSwitchingVideoSwitchingPeriod\",\"type\":\"set\",\"value\":[\"Slow\"]}")));
         first.Close();
         var (second, again) = await OpenAsync();
         Assert.Equal("Slow", again.SwitchingPeriod.SelectedItem);

@@ -6,6 +6,7 @@
  */
 using System.Runtime.CompilerServices;
 using Avalonia.Headless;
+using Avalonia.Threading;
 using PelbeVel;
 using Xunit;
 
@@ -32,4 +33,16 @@ internal static class UiThread
         await test().WaitAsync(TimeSpan.FromSeconds(seconds));
         return true;
     }, CancellationToken.None);
+
+    /// <summary>Runs UI jobs until the condition holds, for up to <paramref name="seconds"/>.</summary>
+    public static async Task<bool> Until(Func<bool> condition, int seconds = 3)
+    {
+        for (int i = 0; i < seconds * 50; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (condition()) return true;
+            await Task.Delay(20);
+        }
+        return false;
+    }
 }

@@ -55,7 +55,7 @@ public class WebApiTests
             ControllerCommands.Initialize(rig.Vm, client, () => Task.FromResult<string?>("127.0.0.1"));
             ButtonActionStore.Clear();
             await client.SendJsonAsync("{\"id\":\"inputList\",\"type\":\"get\"}");
-            Assert.True(await Until(() => rig.Vm.ProgramButtons.Any(b => b.Text == "SDI2")));
+            Assert.True(await UiThread.Until(() => rig.Vm.ProgramButtons.Any(b => b.Text == "SDI2"), 5));
 
             rig.WebPort = StandInDevice.FreePort();
             WebApiHost.Start(rig.Vm, client, rig.WebPort);
@@ -88,18 +88,6 @@ public class WebApiTests
         }
     }
 
-    /// <summary>Runs UI jobs until the condition holds, for up to 5 s.</summary>
-    static async Task<bool> Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 250; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (condition()) return true;
-            await Task.Delay(20);
-        }
-        return false;
-    }
-
     [Fact]
     public Task InputsRouteListsTheDevicesInputs() => Rig.RunAsync(async rig =>
     {
@@ -116,7 +104,7 @@ public class WebApiTests
         var response = await rig.Http.PostAsync("api/pgm/2", null);
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.True(await Until(() => rig.Reported("pgmIndex", 2)));
+        Assert.True(await UiThread.Until(() => rig.Reported("pgmIndex", 2), 5));
     });
 
     [Fact]
@@ -124,7 +112,7 @@ public class WebApiTests
     {
         using var ws = new ClientWebSocket();
         await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{rig.WebPort}/ws"), CancellationToken.None);
-        Assert.True(await Until(() => WebApiHost.HasClients));
+        Assert.True(await UiThread.Until(() => WebApiHost.HasClients, 5));
 
         // Another panel of the switcher takes input 3 to program.
         await rig.Observer.SendJsonAsync("{\"id\":\"pgmIndex\",\"type\":\"set\",\"value\":[3]}");
@@ -161,7 +149,7 @@ public class WebApiTests
             var ok = await rig.Http.GetAsync(RemoteControl.BuildControlUri("cut").TrimStart('/'));
             Assert.Equal("{\"ok\":true}", await ok.Content.ReadAsStringAsync());
             // The stand-in's cut swaps PGM 1 and PVW 2.
-            Assert.True(await Until(() => rig.Reported("pgmIndex", 2)));
+            Assert.True(await UiThread.Until(() => rig.Reported("pgmIndex", 2), 5));
         }
         finally
         {
