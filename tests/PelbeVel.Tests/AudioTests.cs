@@ -6,8 +6,6 @@
  */
 using System.Collections.Concurrent;
 using System.Globalization;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Avalonia;
@@ -47,21 +45,13 @@ internal sealed class AudioKeysRig
 
     private static async Task<AudioKeysRig> StartAsync()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var state = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "state.json")))!["switcher"]!.AsObject();
-        _ = new SwitcherStandIn.Switcher(state, Path.GetTempPath()).RunAsync("127.0.0.1", port);
-
         var rig = new AudioKeysRig();
         var incoming = new GoStreamBejovoUzenetek(rig.Vm);
         rig.Client.MessageReceived += incoming.Handle;
         rig.Observer.MessageReceived += rig.Reports.Enqueue;
         rig.Vm.OnSendJsonRequested += json => { rig.Sent.Enqueue(json); return rig.Client.SendJsonAsync(json); };
         new GoStreamCommandBridge(rig.Client, rig.Vm).RegisterAudioMixerFaderCommand();
-        for (int i = 0; i < 50 && !await rig.Client.ConnectAsync("127.0.0.1", port); i++)
-            await Task.Delay(50);
+        int port = await StandInDevice.StartSwitcherAsync(StandInDevice.SwitcherState(), Path.GetTempPath(), rig.Client);
         Assert.True(await rig.Observer.ConnectAsync("127.0.0.1", port));
         return rig;
     }

@@ -104,8 +104,7 @@ public class MainWindowTests
     [Fact]
     public Task ConnectFillsTheRowsFromTheInputsAndAPgmPressLightsOnTheEcho() => UiThread.RunAsync(async () =>
     {
-        var state = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "state.json")))!["switcher"]!.AsObject();
-        _ = new SwitcherStandIn.Switcher(state, Path.GetTempPath()).RunAsync("127.0.0.1", DeviceDiscovery.ControlPort);
+        _ = new SwitcherStandIn.Switcher(StandInDevice.SwitcherState(), Path.GetTempPath()).RunAsync("127.0.0.1", DeviceDiscovery.ControlPort);
         var window = new MainWindow();
         var vm = (MainViewModel)window.DataContext!;
         void ToggleConnect(bool on)

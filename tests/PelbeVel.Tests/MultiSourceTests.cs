@@ -6,8 +6,6 @@
  * activation.
  */
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Avalonia;
@@ -27,18 +25,10 @@ public class MultiSourceTests
     /// <summary>Starts the stand-in on a free loopback port and connects a client that records what the switcher reports back.</summary>
     private static async Task<(GoStreamClient Client, ConcurrentQueue<GoStreamMessage> Reports)> ConnectAsync()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _ = new SwitcherStandIn.Switcher(new JsonObject(), System.IO.Path.GetTempPath()).RunAsync("127.0.0.1", port);
-
         var client = new GoStreamClient();
         var reports = new ConcurrentQueue<GoStreamMessage>();
         client.MessageReceived += reports.Enqueue;
-        for (int i = 0; i < 50 && !await client.ConnectAsync("127.0.0.1", port); i++)
-            await Task.Delay(50);
-        Assert.True(client.IsConnected);
+        await StandInDevice.StartSwitcherAsync(new JsonObject(), System.IO.Path.GetTempPath(), client);
         return (client, reports);
     }
 

@@ -7,8 +7,6 @@
  * and the chosen view is written to PtzSettings.json and shown again in a new window.
  */
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Avalonia;
@@ -41,16 +39,9 @@ public class PtzTests
 
         public static async Task<Rig> StartAsync()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _ = new SwitcherStandIn.Switcher(JsonNode.Parse(State)!.AsObject(), Path.GetTempPath()).RunAsync("127.0.0.1", port);
-
             var rig = new Rig { Vm = new MainViewModel(null!, null!) };
             var client = new GoStreamClient();
-            for (int i = 0; i < 50 && !await client.ConnectAsync("127.0.0.1", port); i++) await Task.Delay(50);
-            Assert.True(client.IsConnected);
+            await StandInDevice.StartSwitcherAsync(JsonNode.Parse(State)!.AsObject(), Path.GetTempPath(), client);
             client.MessageReceived += new GoStreamBejovoUzenetek(rig.Vm).Handle;
             rig.Vm.OnSendJsonRequested += json => { rig.Sent.Enqueue(json); return client.SendJsonAsync(json); };
             rig.Vm.IsConnected = true;

@@ -37,10 +37,7 @@ public class SettingsTests
     [Fact]
     public async Task TheTitlerLinkConnectsAndACommandReachesTheTitler()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = StandInDevice.FreePort();
         using var http = new HttpListener();
         http.Prefixes.Add($"http://127.0.0.1:{port}/");
         http.Start();

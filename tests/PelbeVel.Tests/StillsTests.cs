@@ -47,6 +47,20 @@ internal sealed class StandInDevice : IDisposable
         return port;
     }
 
+    /// <summary>The switcher's state in stubs/SwitcherStandIn/state.json.</summary>
+    public static JsonObject SwitcherState() =>
+        JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "state.json")))!["switcher"]!.AsObject();
+
+    /// <summary>Starts a switcher stand-in on a free loopback port and connects the client to it; returns the port.</summary>
+    public static async Task<int> StartSwitcherAsync(JsonObject state, string storage, GoStreamClient client)
+    {
+        int port = FreePort();
+        _ = new SwitcherStandIn.Switcher(state, storage).RunAsync("127.0.0.1", port);
+        for (int i = 0; i < 50 && !await client.ConnectAsync("127.0.0.1", port); i++) await Task.Delay(50);
+        Assert.True(client.IsConnected);
+        return port;
+    }
+
     public static async Task<StandInDevice> StartAsync(bool withFtp)
     {
         string root = Path.Combine(Path.GetTempPath(), "pv-storage-" + Guid.NewGuid().ToString("N"));
@@ -57,11 +71,8 @@ internal sealed class StandInDevice : IDisposable
         foreach (var n in new[] { "1", "2", "3" }) File.WriteAllBytes(Path.Combine(images, "show", n + ".png"), Png);
         File.WriteAllBytes(Path.Combine(root, "sdcard", "videos 1", "clip1.mp4"), Enumerable.Range(0, 300_000).Select(i => (byte)i).ToArray());
 
-        int port = FreePort();
-        _ = new SwitcherStandIn.Switcher(new JsonObject(), root).RunAsync("127.0.0.1", port);
         var client = new GoStreamClient();
-        for (int i = 0; i < 50 && !await client.ConnectAsync("127.0.0.1", port); i++) await Task.Delay(50);
-        Assert.True(client.IsConnected);
+        await StartSwitcherAsync(new JsonObject(), root, client);
         // The stand-in's device type, as the program takes it when the device reports it.
         DeviceCapabilities.SetDeviceType(3);
         var vm = new MainViewModel(null!, null!) { IsConnected = true };

@@ -35,10 +35,6 @@ public class WebApiTests
         {
             var rig = new Rig();
             var client = rig.Client;
-            int port = StandInDevice.FreePort();
-            var state = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "state.json")))!["switcher"]!.AsObject();
-            _ = new SwitcherStandIn.Switcher(state, Path.GetTempPath()).RunAsync("127.0.0.1", port);
-
             // The PGM press as the main window's CreatePgmCommand makes it: through the button-action gate.
             var pgm = new RelayCommand(async p =>
             {
@@ -50,7 +46,7 @@ public class WebApiTests
             client.MessageReceived += new GoStreamBejovoUzenetek(rig.Vm).Handle;
             rig.Vm.OnSendJsonRequested += client.SendJsonAsync;
             rig.Observer.MessageReceived += rig.Reports.Enqueue;
-            for (int i = 0; i < 50 && !await client.ConnectAsync("127.0.0.1", port); i++) await Task.Delay(50);
+            int port = await StandInDevice.StartSwitcherAsync(StandInDevice.SwitcherState(), Path.GetTempPath(), client);
             Assert.True(await rig.Observer.ConnectAsync("127.0.0.1", port));
             ControllerCommands.Initialize(rig.Vm, client, () => Task.FromResult<string?>("127.0.0.1"));
             ButtonActionStore.Clear();
