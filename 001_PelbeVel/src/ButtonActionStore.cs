@@ -319,7 +319,11 @@ public static class ButtonActionStore
                     loaded = file.Actions;
             }
         }
-        catch (Exception) { }
+        catch (Exception)
+        {
+            // an unreadable file drops the profile path, so a later save cannot overwrite or delete it
+            lock (_lock) _activeProfile = "";
+        }
         // Runs even after a read or parse error, so an unreadable file leaves an empty list.
         ReplaceAll(loaded);
     }

@@ -166,6 +166,8 @@ public static class MidiMappingStore
         SaveLast();
         lock (_lock) _activeProfile = profile;
         var file = Read(LastFilePath);
+        // an unreadable file drops the profile path, so a later save cannot overwrite or delete it
+        if (file is null && File.Exists(LastFilePath)) lock (_lock) _activeProfile = "";
         ReplaceAll(file?.Mappings ?? new List<MidiMappingEntry>());
     }
 

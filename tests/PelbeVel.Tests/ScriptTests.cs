@@ -171,4 +171,25 @@ public class ScriptTests
         File.Delete(path);
         ButtonActionStore.Clear();
     }
+
+    [Fact]
+    public void AnUnreadableWorkingFileIsNotDeletedByTheNextSave()
+    {
+        // A device type whose saved steps cannot be read when it connects: the empty list that
+        // follows must not be written over them.
+        string profile = "test" + Guid.NewGuid().ToString("N");
+        var path = Path.Combine(AppPaths.DataDirectory, $"buttonactions-{profile}{ButtonActionStore.PresetExtension}");
+        File.WriteAllText(path, "{\"Actions\": [");
+        try
+        {
+            ButtonActionStore.SwitchProfile(profile);
+            ButtonActionStore.SaveLast();
+            Assert.Equal("{\"Actions\": [", File.ReadAllText(path));
+        }
+        finally
+        {
+            ButtonActionStore.SuspendProfile();
+            File.Delete(path);
+        }
+    }
 }
