@@ -154,8 +154,6 @@ public partial class ButtonActionsWindow : Window
         Button_Add.IsEnabled = true;
         EventText.Text = "Script: " + ControllerScript.Summary(script);
         SetStatus("Script ready. Set the Delay and the 'Only if' condition if needed, then press 'Add to list'. Click 'Add script…' again to change it.");
-        // Passes straight into the normal add path with the same sender and arguments.
-        OnAddClick(sender, e);
     }
 
     // Row template of the group list: label and summary, with the phase choice beside them.

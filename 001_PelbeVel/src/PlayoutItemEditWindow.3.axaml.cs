@@ -3,7 +3,7 @@
  * BeginEditStep sends script steps to the script editor and turns away wait-only steps. Any other
  * entry is loaded into the shared capture fields (_editing, _capturedEvent) and puts the Add
  * button into update mode. OnCaptureScriptClick keeps the edited script in _capturedScript and
- * passes it straight to OnAddClick. The three step-list cells (on / off box, function, 'Only if'
+ * adds it on the Add button. The three step-list cells (on / off box, function, 'Only if'
  * condition) are built here for the StepGrid columns.
  */
 using System.Globalization;
@@ -92,9 +92,6 @@ public partial class PlayoutItemEditWindow : Window
         Button_Add.IsEnabled = true;
         EventText.Text = "Script: " + ControllerScript.Summary(script);
         SetStatus("Script ready. Set the Delay and the 'Only if' condition if needed, then press the Add button.");
-        // The script is added at once, using whatever Delay and condition are set when the editor
-        // closes.
-        OnAddClick(sender, e);
     }
 
     // Step list cell: the step on / off box; the binding writes the change back and

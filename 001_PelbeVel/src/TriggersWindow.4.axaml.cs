@@ -3,7 +3,7 @@
  * script steps to the script editor and turns away wait-only steps. Any other step is loaded into
  * the Step 2 panel, with its event, step size, delay and mode, and the add button becomes an
  * update button. OnScriptClick takes a script from a modal editor, stores it in _capturedScript
- * and passes straight on to OnAddClick. The Build* methods make the trigger row and the step-grid
+ * until the add button is pressed. The Build* methods make the trigger row and the step-grid
  * cells, and each binds to named properties of its data context, so the bound item must expose
  * Enabled, Name, WhenLabel, StepsLabel, FunctionLabel and ConditionLabel.
  */
@@ -105,8 +105,6 @@ namespace PelbeVel
             Button_Add.IsEnabled = true;
             EventText.Text = "Script: " + ControllerScript.Summary(script);
             SetStatus("Script ready. Set the Delay and the 'Only if' condition if needed, then press 'Add to list'.");
-            // The script is added at once, without waiting for the user to press 'Add to list'.
-            OnAddClick(sender, e);
         }
 
         // Row of the trigger list: on / off box, name, when-label and steps-label
