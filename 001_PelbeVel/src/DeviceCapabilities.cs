@@ -66,7 +66,7 @@ public sealed class DeviceCapabilities
     /// instances, not a copy.
     /// </summary>
     public static DeviceCapabilities Current { get; private set; }
-    public static bool IsKnown => Current.DeviceType >= 0;
+    public static bool IsKnown => Current?.DeviceType >= 0;
     public static event Action? Changed;
 
     public static void SetDeviceType(int deviceType)
