@@ -103,12 +103,12 @@ public partial class DownloadWindow : Window
         {
             StatusText.Text = $"Loading {path}...";
             
-            // Stored before the listing so the folder checks used later (UpdateNewFolderButton,
-            // upload rules, path building for downloads) refer to this folder.
-            _currentPath = path;
             // The blocking FTP call runs on the thread pool; the await resumes on the UI thread,
             // so _fileList can be changed directly afterwards.
             var directories = await Task.Run(() => GetFtpDirectoryListing(path));
+            // Stored once the listing succeeds so the folder checks used later (UpdateNewFolderButton,
+            // upload rules, path building for downloads) refer to this folder.
+            _currentPath = path;
 
             // Filter to show only working folders we need (hide system folders like TextFiles, PlaylistUploader, LicensePlayer)
             _fileList.Clear();
@@ -171,7 +171,7 @@ public partial class DownloadWindow : Window
         }
         catch (Exception ex)
         {
-            // The list has already been cleared, so a failed load leaves the grid empty.
+            // A failed load keeps the previous folder and its list.
             StatusText.Text = DescribeListingError(ex);
         }
     }
@@ -445,7 +445,7 @@ public partial class DownloadWindow : Window
     private async Task DownloadFilesAsync(IEnumerable<FtpFileInfo> files)
     {
         // A second call while a download is running returns at once.
-        if (_isDownloading) return;
+        if (_isDownloading || _isUploading) return;
         
         _isDownloading = true;
         // A fresh source per batch; OnStopDownloadClick cancels it.
@@ -604,7 +604,7 @@ public partial class DownloadWindow : Window
             request.UseBinary = true;
             request.UsePassive = true;
 
-            using (var response = (FtpWebResponse)request.GetResponse())
+            using (var response = (FtpWebResponse)await request.GetResponseAsync())
             using (var ftpStream = response.GetResponseStream())
             using (var fileStream = File.Create(localPath))
             {
