@@ -72,6 +72,10 @@ namespace PelbeVel
             get
             {
                 // Turns the element back into JSON text for display, for example in ToString.
+                if (Value.ValueKind == JsonValueKind.Undefined)
+                {
+                    return string.Empty;
+                }
                 return JsonSerializer.Serialize(Value, WebJsonContext.Default.JsonElement);
             }
         }
