@@ -62,6 +62,7 @@ namespace PelbeVel
                 copyButton.IsEnabled = boxes.Any(c => c.IsChecked == true);
             }
             foreach (var b in boxes) b.Click += UpdateCopy;
+            selectAll.Click += UpdateCopy;
 
             var panel = new StackPanel { Margin = new Avalonia.Thickness(6) };
             // Select-all is added only when there are two or more boxes; with none, the panel
