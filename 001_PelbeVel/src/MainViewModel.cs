@@ -1161,6 +1161,7 @@ namespace PelbeVel
             AutoCutRunning = true;
             CurrentMode = mode;
             _autoCutCts = new CancellationTokenSource();
+            var runCts = _autoCutCts;
             var token = _autoCutCts.Token;
 
             try
@@ -1217,11 +1218,15 @@ namespace PelbeVel
             }
             finally
             {
-                // Runs on every exit path, so the flag, the label and the mode are always reset,
-                // even after StopAutoCut has already done so.
-                AutoCutRunning = false;
-                IntervalLabelText = "-";
-                CurrentMode = AutoRunMode.None;
+                // Runs on every exit path. The flag, the label and the mode are reset only while
+                // this run is still the current one; after StopAutoCut they are already reset,
+                // and a newer run keeps its own state.
+                if (ReferenceEquals(_autoCutCts, runCts))
+                {
+                    AutoCutRunning = false;
+                    IntervalLabelText = "-";
+                    CurrentMode = AutoRunMode.None;
+                }
             }
         }
 
