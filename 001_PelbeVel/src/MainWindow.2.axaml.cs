@@ -691,6 +691,8 @@ namespace PelbeVel
         protected override async void OnClosing(WindowClosingEventArgs e)
         {
             base.OnClosing(e);
+            // A Closing handler that holds the close back closes the window again itself.
+            if (e.Cancel) return;
 
             try
             {

@@ -18,16 +18,20 @@ using Avalonia.Interactivity;
 namespace PelbeVel;
 public partial class MainWindow : Window
 {
+    private bool liveSentOnClose;
+
     private async void OnWindowClosing(object? sender,
         WindowClosingEventArgs e)
     {
-        if (client.IsConnected)
+        if (client.IsConnected && !liveSentOnClose)
         {
-            // The handler returns to the closing logic at this await without setting Cancel, so
-            // closing goes on while the send runs.
+            // Closing is held back while the send runs, then the window is closed again.
+            e.Cancel = true;
             await client.SendJsonAsync("{\"id\":\"live\",\"type\":\"set\"}");
 
             StatusText.Focus();
+            liveSentOnClose = true;
+            Close();
         }
     }
 }
