@@ -71,14 +71,14 @@ public static class MultiSourceStateMonitor
                 case "multiSourcePlaceIn":
                     if (arr[0].ValueKind == JsonValueKind.String)
                         _placeIn = arr[0].GetString() ?? "Background";
-                    return;
+                    break;
 
                 // Payload is [sourceId]; the number is stored as a display name, so the cached
                 // text depends on the device capabilities in effect when the message arrives.
                 case "multiSourceFillSource":
                     if (arr[0].ValueKind == JsonValueKind.Number)
                         _fillSource = MultiSourceViewModel.GetSourceDisplayName(arr[0].GetInt32());
-                    return;
+                    break;
 
                 default:
                     // Ordinal prefix test, so matching is case-sensitive and does not depend on

@@ -80,6 +80,24 @@ public class MultiSourceTests
     });
 
     [Fact]
+    public void APlaceInReportReachesTheStateSubscribers()
+    {
+        // The animation service checks for the active preset on each change; a new place-in
+        // value is one.
+        int changes = 0;
+        Action counted = () => changes++;
+        MultiSourceStateMonitor.StateChanged += counted;
+        try
+        {
+            MultiSourceStateMonitor.Observe(JsonSerializer.Deserialize<GoStreamMessage>(
+                "{\"id\":\"multiSourcePlaceIn\",\"type\":\"set\",\"value\":[\"Foreground\"]}")!);
+            Assert.Equal("Foreground", MultiSourceStateMonitor.GetSnapshot().PlaceIn);
+            Assert.NotEqual(0, changes);
+        }
+        finally { MultiSourceStateMonitor.StateChanged -= counted; }
+    }
+
+    [Fact]
     public void PresetFileSavedByTheEditorLoadsBack()
     {
         var preset = new MultiSourcePreset
