@@ -1439,7 +1439,7 @@ public partial class MultiSourceWindow : Window
 			var newSourceX = dragStartSourcePos.X + dx;
 			var newSourceY = dragStartSourcePos.Y + dy;
 			var newX = (decimal)((double)((newSourceX ) / 100));
-			var newY = (decimal)((double)((newSourceY ) / 100));
+			var newY = (decimal)((double)((-newSourceY ) / 100));
 			
 			// Clamps to each input's own Minimum and Maximum with Min/Max.
 			PositionXNumeric.Value = Math.Max(PositionXNumeric.Minimum, Math.Min(PositionXNumeric.Maximum, newX));
@@ -1725,12 +1725,13 @@ public partial class MultiSourceWindow : Window
                 var newCropRightHBR = Math.Clamp((int)Math.Round(dragStartCropRight - deltaSourcePixelsHBR), 0, 480 - dragStartCropLeft);
                 var newCropBottomVBR = Math.Clamp((int)Math.Round(dragStartCropBottom - deltaSourcePixelsVBR), 0, 270 - dragStartCropTop);
 
-                CropRightNumeric.Value = (decimal)newCropRightHBR;
-                CropBottomNumeric.Value = (decimal)newCropBottomVBR;
+                if (dragMode == DragMode.ResizeBR)
+                {
+                    CropRightNumeric.Value = (decimal)newCropRightHBR;
+                    CropBottomNumeric.Value = (decimal)newCropBottomVBR;
+                }
 
-                // Every corner block runs whatever corner is dragged, so the last assignment to
-                // each input is the one that stays: right and left from the TR and TL blocks, top
-                // from the TL block, bottom from the BL block.
+                // Each corner block applies its crops only when that corner is dragged.
                 var deltaSourcePixelsHBL = -deltaSourcePixelsHBR;
 
                 var deltaSourcePixelsVBL = -deltaSourcePixelsVBR;
@@ -1738,8 +1739,11 @@ public partial class MultiSourceWindow : Window
                 var newCropLeftHBL = Math.Clamp((int)Math.Round(dragStartCropLeft - deltaSourcePixelsHBL), 0, 480 - dragStartCropRight);
                 var newCropBottomVBL = Math.Clamp((int)Math.Round(dragStartCropBottom - deltaSourcePixelsVBL), 0, 270 - dragStartCropTop);
 
-                CropLeftNumeric.Value = (decimal)newCropLeftHBL;
-                CropBottomNumeric.Value = (decimal)newCropBottomVBL;
+                if (dragMode == DragMode.ResizeBL)
+                {
+                    CropLeftNumeric.Value = (decimal)newCropLeftHBL;
+                    CropBottomNumeric.Value = (decimal)newCropBottomVBL;
+                }
 
                 var deltaSourcePixelsHTR = deltaSourcePixelsHBR;
 
@@ -1748,8 +1752,11 @@ public partial class MultiSourceWindow : Window
                 var newCropRightHTR = Math.Clamp((int)Math.Round(dragStartCropRight - deltaSourcePixelsHTR), 0, 480 - dragStartCropLeft);
                 var newCropTopVTR = Math.Clamp((int)Math.Round(dragStartCropTop - deltaSourcePixelsVTR), 0, 270 - dragStartCropBottom);
 
-                CropRightNumeric.Value = (decimal)newCropRightHTR;
-                CropTopNumeric.Value = (decimal)newCropTopVTR;
+                if (dragMode == DragMode.ResizeTR)
+                {
+                    CropRightNumeric.Value = (decimal)newCropRightHTR;
+                    CropTopNumeric.Value = (decimal)newCropTopVTR;
+                }
 
                 var deltaSourcePixelsHTL = -deltaSourcePixelsHBR;
 
@@ -1758,9 +1765,12 @@ public partial class MultiSourceWindow : Window
                 var newCropLeftHTL = Math.Clamp((int)Math.Round(dragStartCropLeft - deltaSourcePixelsHTL), 0, 480 - dragStartCropRight);
                 var newCropTopVTL = Math.Clamp((int)Math.Round(dragStartCropTop - deltaSourcePixelsVTL), 0, 270 - dragStartCropBottom);
 
-                // These are the final left and top values of this branch.
-                CropLeftNumeric.Value = (decimal)newCropLeftHTL;
-                CropTopNumeric.Value = (decimal)newCropTopVTL;
+                // Top-left corner crops.
+                if (dragMode == DragMode.ResizeTL)
+                {
+                    CropLeftNumeric.Value = (decimal)newCropLeftHTL;
+                    CropTopNumeric.Value = (decimal)newCropTopVTL;
+                }
             }
 		}
 	}
@@ -1922,10 +1932,10 @@ public partial class MultiSourceWindow : Window
 
 		// While updatingPanel is true, any UpdateFromRectangles call returns without adding a
 		// snapshot.
-		updatingPanel = true;
 		// UpdateFromRectangles returns a completed task, so the await continues synchronously and
 		// the flag is reset before other UI events run.
 		await UpdateFromRectangles();
+		updatingPanel = true;
 		// Clamps to the input's range; an empty input makes the cast of a null decimal throw.
 		PositionXNumeric.Value = (decimal)Math.Clamp((double)PositionXNumeric.Value!, decimal.ToDouble(PositionXNumeric.Minimum), (double)PositionXNumeric.Maximum);
 		UpdateRectangles();
@@ -1942,10 +1952,10 @@ public partial class MultiSourceWindow : Window
 		if (!Verify.Authenticated())
 			return;
 
-		updatingPanel = true;
 		// Y is clamped both before and after the undo call.
 		PositionYNumeric.Value = (decimal)Math.Clamp((double)PositionYNumeric.Value!, (double)PositionYNumeric.Minimum, (double)PositionYNumeric.Maximum);
 		await UpdateFromRectangles();
+		updatingPanel = true;
 		PositionYNumeric.Value = (decimal)Math.Clamp((double)PositionYNumeric.Value!, (double)PositionYNumeric.Minimum, (double)PositionYNumeric.Maximum);
 		UpdateRectangles();
 		updatingPanel = false;
@@ -1961,8 +1971,8 @@ public partial class MultiSourceWindow : Window
 		if (!Verify.Authenticated())
 			return;
 
-		updatingPanel = true;
 		await UpdateFromRectangles();
+		updatingPanel = true;
 		// Clamped to 15 to 100 before the rectangles are redrawn.
 		ScaleNumeric.Value = (decimal)Math.Clamp((double)ScaleNumeric.Value!, (double)ScaleNumeric.Minimum, (double)ScaleNumeric.Maximum);
 		UpdateRectangles();
@@ -1979,8 +1989,8 @@ public partial class MultiSourceWindow : Window
 		if (!Verify.Authenticated())
 			return;
 
-		updatingPanel = true;
 		await UpdateFromRectangles();
+		updatingPanel = true;
 		// Clamped to 0 to 480.
 		CornerRadiusNumeric.Value = (decimal)Math.Clamp((double)CornerRadiusNumeric.Value!, (double)CornerRadiusNumeric.Minimum, (double)CornerRadiusNumeric.Maximum);
 		UpdateRectangles();
@@ -2019,8 +2029,8 @@ public partial class MultiSourceWindow : Window
 			return;
 
 		// The same flag bracket as the other value handlers applies.
-		updatingPanel = true;
 		await UpdateFromRectangles();
+		updatingPanel = true;
 		// The clamp uses the current maximum before NormalizeCrop recomputes it; for example, left
 		// 300 then gives right a maximum of 180.
 		CropLeftNumeric.Value = (decimal)Math.Clamp((double)CropLeftNumeric.Value!, (double)CropLeftNumeric.Minimum, (double)CropLeftNumeric.Maximum);
@@ -2039,8 +2049,8 @@ public partial class MultiSourceWindow : Window
 		if (!Verify.Authenticated())
 			return;
 
-		updatingPanel = true;
 		await UpdateFromRectangles();
+		updatingPanel = true;
 		CropRightNumeric.Value = (decimal)Math.Clamp((double)CropRightNumeric.Value!, (double)CropRightNumeric.Minimum, (double)CropRightNumeric.Maximum);
 		NormalizeCrop();
 		UpdateRectangles();
@@ -2057,8 +2067,8 @@ public partial class MultiSourceWindow : Window
 		if (!Verify.Authenticated())
 			return;
 
-		updatingPanel = true;
 		await UpdateFromRectangles();
+		updatingPanel = true;
 		// NormalizeCrop recomputes bottom's maximum from the new top value.
 		NormalizeCrop();
 		UpdateRectangles();
@@ -2075,8 +2085,8 @@ public partial class MultiSourceWindow : Window
 		if (!Verify.Authenticated())
 			return;
 
-		updatingPanel = true;
 		await UpdateFromRectangles();
+		updatingPanel = true;
 		// Clamped, then the top maximum becomes 270 minus this value.
 		CropBottomNumeric.Value = (decimal)Math.Clamp((double)CropBottomNumeric.Value!, (double)CropBottomNumeric.Minimum, (double)CropBottomNumeric.Maximum);
 		NormalizeCrop();
@@ -2094,8 +2104,8 @@ public partial class MultiSourceWindow : Window
 		if (!Verify.Authenticated())
 			return;
 
-		updatingPanel = true;
 		await UpdateFromRectangles();
+		updatingPanel = true;
 		// Clamped to 0 to 10.
 		BorderWidthNumeric.Value = (decimal)Math.Clamp((double)BorderWidthNumeric.Value!, (double)BorderWidthNumeric.Minimum, (double)BorderWidthNumeric.Maximum);
 		UpdateRectangles();
@@ -2112,8 +2122,8 @@ public partial class MultiSourceWindow : Window
 		if (!Verify.Authenticated())
 			return;
 
-		updatingPanel = true;
 		await UpdateFromRectangles();
+		updatingPanel = true;
 		// Clamped to 0 to 359; the swatch is refreshed only by UpdateBorderPreview.
 		BorderHueNumeric.Value = (decimal)Math.Clamp((double)BorderHueNumeric.Value!, (double)BorderHueNumeric.Minimum, (double)BorderHueNumeric.Maximum);
 		UpdateRectangles();
@@ -2130,8 +2140,8 @@ public partial class MultiSourceWindow : Window
 		if (!Verify.Authenticated())
 			return;
 
-		updatingPanel = true;
 		await UpdateFromRectangles();
+		updatingPanel = true;
 		// Clamped to 0 to 100.
 		BorderSaturationNumeric.Value = (decimal)Math.Clamp((double)BorderSaturationNumeric.Value!, (double)BorderSaturationNumeric.Minimum, (double)BorderSaturationNumeric.Maximum);
 		UpdateRectangles();
@@ -2148,8 +2158,8 @@ public partial class MultiSourceWindow : Window
 		if (!Verify.Authenticated())
 			return;
 
-		updatingPanel = true;
 		await UpdateFromRectangles();
+		updatingPanel = true;
 		// Clamped to 0 to 100.
 		BorderBrightnessNumeric.Value = (decimal)Math.Clamp((double)BorderBrightnessNumeric.Value!, (double)BorderBrightnessNumeric.Minimum, (double)BorderBrightnessNumeric.Maximum);
 		UpdateRectangles();
@@ -2315,11 +2325,11 @@ public partial class MultiSourceWindow : Window
 		// Paste pushes an undo entry but leaves the redo list as it is.
 		undoEntries.Add(snapshot);
         
-        // Field indices follow OnCopy's order; positions use decimal.Parse and the rest int.Parse,
-        // so a fractional or empty field throws FormatException.
+        // Field indices follow OnCopy's order; positions and scale use decimal.Parse and the rest
+        // int.Parse, so a fractional or empty field there throws FormatException.
         PositionXNumeric.Value = decimal.Parse(separatedCopiedData[4]);
 	    PositionYNumeric.Value = decimal.Parse(separatedCopiedData[5]);
-	    ScaleNumeric.Value = (decimal) int.Parse(separatedCopiedData[6]);
+	    ScaleNumeric.Value = decimal.Parse(separatedCopiedData[6]);
 	    CropLeftNumeric.Value = (decimal) int.Parse(separatedCopiedData[0]);
 	    CropRightNumeric.Value = (decimal) int.Parse(separatedCopiedData[1]);
 	    CropTopNumeric.Value = (decimal) int.Parse(separatedCopiedData[2]);
