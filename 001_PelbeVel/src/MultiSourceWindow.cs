@@ -332,10 +332,10 @@ public partial class MultiSourceWindow : Window
         double cropBottom = input.CropBottom / 100.0;
         
         // Crop-olt méretek
-        double finalWidth = scaledWidth * (1.0 - cropLeft - cropRight);
+        double finalWidth = Math.Max(0.0, scaledWidth * (1.0 - cropLeft - cropRight));
         // Crops are percentages of the scaled size taken off each side. With Scale 50, CropLeft 10
         // and CropRight 10, the width is 0.5 × 0.8 = 0.4 of the canvas width.
-        double finalHeight = scaledHeight * (1.0 - cropTop - cropBottom);
+        double finalHeight = Math.Max(0.0, scaledHeight * (1.0 - cropTop - cropBottom));
         
         // Crop offset
         double offsetLeft = (CANVAS_WIDTH - scaledWidth) / 2;
