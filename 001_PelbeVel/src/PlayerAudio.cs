@@ -186,7 +186,11 @@ namespace PelbeVel
             OnPropertyChanged(nameof(Value));
             OnPropertyChanged(nameof(NumericValue));
             OnPropertyChanged(nameof(ChoiceIndex));
-            if (!_suppressUserEvent) UserChanged?.Invoke();
+            if (!_suppressUserEvent)
+            {
+                _lastRemoteValue = null;
+                UserChanged?.Invoke();
+            }
         }
 
         private int IndexOfChoice(double value)
