@@ -398,7 +398,9 @@ private async void OnGroupDrop(object? sender, DragEventArgs e)
 
     // === サーバー送信 ===
     var selectedFiles = (playerIndex == 0 ? _selectedFiles0 : _selectedFiles1).ToList();
-    // With nothing selected the drop sends nothing and no refresh happens.
+    // A dragged file outside the current selection is moved on its own.
+    if (!selectedFiles.Contains(parts[1])) selectedFiles = new List<string> { parts[1] };
+    // With nothing to move the drop sends nothing and no refresh happens.
     if (selectedFiles.Count == 0) return;
 
     var groups = playerIndex == 0 ? PlayGroup0Items : PlayGroup1Items;
