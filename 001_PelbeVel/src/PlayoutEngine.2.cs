@@ -283,7 +283,15 @@ namespace PelbeVel
                 await StartVideoAsync(item, player, token);
             }
             catch (OperationCanceledException) { }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                if (OnAir == item)
+                {
+                    SetOnAir(null, -1);
+                    StateChanged?.Invoke();
+                }
+                return Notify($"Item {item.Number} did not start: {ex.Message}");
+            }
             return null;
         }
 
