@@ -5,6 +5,7 @@
  * older file over from the exe folder.
  */
 using System;
+using System.Globalization;
 using System.IO;
 
 namespace PelbeVel
@@ -72,6 +73,16 @@ namespace PelbeVel
 
                 File.Move(src, dest);
             }
+            catch (Exception) { }
+        }
+
+        /// <summary>
+        /// Copies a saved file that could not be read to a dated .bad file beside it, so the next
+        /// save does not replace the only copy of its data.
+        /// </summary>
+        public static void KeepUnreadable(string path)
+        {
+            try { if (File.Exists(path)) File.Copy(path, path + "." + DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + ".bad", false); }
             catch (Exception) { }
         }
     }

@@ -520,9 +520,11 @@ namespace PelbeVel
             }
             catch (JsonException)
             {
+                AppPaths.KeepUnreadable(Path.Combine(AppPaths.DataDirectory, SettingsFileName));
             }
             catch (Exception)
             {
+                AppPaths.KeepUnreadable(Path.Combine(AppPaths.DataDirectory, SettingsFileName));
             }
         }
 

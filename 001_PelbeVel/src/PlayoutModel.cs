@@ -708,7 +708,8 @@ namespace PelbeVel
                     if (file != null) Apply(file);
                 }
             }
-            catch (Exception) { /* a bad file is just an empty rundown */ }
+            // A bad file is just an empty rundown, but it is first copied aside.
+            catch (Exception) { AppPaths.KeepUnreadable(FilePath); }
 
             // Guarantees one rundown after a missing, empty or bad file.
             if (Rundowns.Count == 0)

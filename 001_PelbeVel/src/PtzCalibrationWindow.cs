@@ -106,7 +106,7 @@ namespace PelbeVel
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { AppPaths.KeepUnreadable(path); }
         }
 
         private static void AddName(int camera, int preset, string name)

@@ -415,7 +415,7 @@ public static class TriggerStore
             _sortAlphabetically = file.SortAlphabetically;
             ApplySort();
         }
-        catch (Exception) { }
+        catch (Exception) { AppPaths.KeepUnreadable(FilePath); }
         Changed?.Invoke();
     }
 
