@@ -46,7 +46,7 @@ namespace PelbeVel
                     // - 260 - 8 = 1652, Y = bounds.Y + 8.
                     var bounds = screen.WorkingArea;
                     var margin = 8;
-                    var panelW = (int)Width;
+                    var panelW = (int)(Width * screen.Scaling);
                     Position = new PixelPoint(
                         bounds.X + bounds.Width - panelW - margin,
                         bounds.Y + margin);
