@@ -4,6 +4,7 @@
  */
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using System;
 using PelbeVel.Controls;
@@ -20,11 +21,11 @@ public partial class PtzWindow : Window
     /// capture is lost.</summary>
     private static void HoldButton(Button button, Action start, Action stop)
     {
-        button.PointerPressed += (_, e) =>
+        button.AddHandler(InputElement.PointerPressedEvent, (object? _, PointerPressedEventArgs e) =>
         {
             // Only a left press starts, but any release stops.
             if (e.GetCurrentPoint(button).Properties.IsLeftButtonPressed) start();
-        };
+        }, RoutingStrategies.Bubble, handledEventsToo: true);
         // Capture loss also stops, so the drive cannot continue without a release; stop may run
         // twice.
         button.PointerReleased       += (_, _) => stop();
