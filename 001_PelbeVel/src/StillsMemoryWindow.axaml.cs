@@ -76,6 +76,8 @@ namespace PelbeVel
         private StillsImageItem _selectedImage;
         private bool _isUploading; // true while images are being written to the storage
         private string _currentPath = string.Empty;
+        // Incremented by each storage scan; an older scan stops once a newer one has started.
+        private int _scanGeneration;
 
         // Cancels the currently displayed folder load.
         private CancellationTokenSource _loadCts;
@@ -751,6 +753,7 @@ namespace PelbeVel
         /// </summary>
         private async Task ScanStoragesAsync()
         {
+            int generation = ++_scanGeneration;
             SetStatus("Scanning storage devices...");
             _storages.Clear();
             _images.Clear();
@@ -774,6 +777,7 @@ namespace PelbeVel
                 return;
             }
 
+            if (generation != _scanGeneration) return;
             foreach (var storage in found)
             {
                 _storages.Add(storage);
@@ -791,6 +795,7 @@ namespace PelbeVel
             if (!_isUploading)
             {
                 await RemoveTempFoldersAsync(_storages.ToList());
+                if (generation != _scanGeneration) return;
             }
 
             // With several storages the All button is shown and all are loaded together; with
