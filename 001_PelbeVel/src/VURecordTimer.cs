@@ -57,10 +57,10 @@ namespace PelbeVel
                 }
                 else if (_recordArmed)
                 {
-                    // An armed update swaps the offset without restarting the stopwatch, so the
-                    // time already counted since the first start is added on top of the new
-                    // offset.
+                    // An armed update swaps the offset and restarts the stopwatch, so counting
+                    // continues from the new offset.
                     _baseOffset = offset;
+                    _stopwatch.Restart();
                     _recordArmed = false;
                 }
             }

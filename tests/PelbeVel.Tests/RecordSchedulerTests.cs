@@ -33,6 +33,19 @@ public class RecordSchedulerTests
     }
 
     [Fact]
+    public void TheRecordClockCountsOnFromTheDevicesTimeAfterAStatusReport()
+    {
+        // Recording runs from 10 s; a later record status arms the clock, and the next duration
+        // report (60 s) is where it counts on from.
+        VURecordTimer.StartOrUpdateOffset(TimeSpan.FromSeconds(10));
+        Thread.Sleep(500);
+        VURecordTimer.Arm();
+        VURecordTimer.StartOrUpdateOffset(TimeSpan.FromSeconds(60));
+        Assert.InRange(VURecordTimer.VURecordTime, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60.4));
+        VURecordTimer.Stop();
+    }
+
+    [Fact]
     public async Task AScheduleAMinuteAheadSendsRecordStartAtItsTime()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
