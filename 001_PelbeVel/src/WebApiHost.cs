@@ -39,6 +39,8 @@ namespace PelbeVel
         private static CancellationTokenSource? _cts;
         // Connected WebSocket clients (for pushing PGM/PVW)
         private static readonly List<WebSocket> _wsClients = new();
+        // Broadcasts are sent one after another, so no socket has two sends outstanding
+        private static readonly SemaphoreSlim _wsSendLock = new(1, 1);
 
         // Clients that asked for no meter values (?meters=0); they do not
         // count towards HasClients, so they never start the meter timer.
@@ -63,7 +65,8 @@ namespace PelbeVel
 
         private static async void Broadcast(object payload)
         {
-            var clients = _wsClients.ToArray();
+            WebSocket[] clients;
+            lock (_wsClients) clients = _wsClients.ToArray();
             if (clients.Length == 0) return;
 
             // Use the typed AOT context; runtime-type serialization would
@@ -72,10 +75,25 @@ namespace PelbeVel
                 payload, payload.GetType(), WebJsonContext.Default);
             byte[] data = System.Text.Encoding.UTF8.GetBytes(json);
 
-            foreach (var ws in clients)
+            await _wsSendLock.WaitAsync();
+            try
             {
-                if (ws.State == WebSocketState.Open)
-                    await ws.SendAsync(data, WebSocketMessageType.Text, true, CancellationToken.None);
+                foreach (var ws in clients)
+                {
+                    try
+                    {
+                        if (ws.State == WebSocketState.Open)
+                            await ws.SendAsync(data, WebSocketMessageType.Text, true, CancellationToken.None);
+                    }
+                    catch
+                    {
+                        // Client dropped mid-send; the /ws handler removes it
+                    }
+                }
+            }
+            finally
+            {
+                _wsSendLock.Release();
             }
         }
 
@@ -720,7 +738,7 @@ namespace PelbeVel
                 var ws = await context.WebSockets.AcceptWebSocketAsync();
                 bool meterless = context.Request.Query["meters"] == "0";
                 if (meterless) Interlocked.Increment(ref _wsMeterlessClients);
-                _wsClients.Add(ws);
+                lock (_wsClients) _wsClients.Add(ws);
                 Dispatcher.UIThread.Post(() => UpdateAudioMeterTimer());
 
                 // Keep alive: block on receive so the socket never closes silently
@@ -739,7 +757,7 @@ namespace PelbeVel
                 }
                 finally
                 {
-                    _wsClients.Remove(ws);
+                    lock (_wsClients) _wsClients.Remove(ws);
                     if (meterless) Interlocked.Decrement(ref _wsMeterlessClients);
                     Dispatcher.UIThread.Post(() => UpdateAudioMeterTimer());
                     if (ws.State == WebSocketState.Open || ws.State == WebSocketState.CloseReceived)
@@ -766,7 +784,9 @@ namespace PelbeVel
                 return;
 
             _started = false;
-            foreach (var ws in _wsClients.ToArray())
+            WebSocket[] open;
+            lock (_wsClients) open = _wsClients.ToArray();
+            foreach (var ws in open)
             {
                 try
                 {
@@ -778,7 +798,7 @@ namespace PelbeVel
                     // Socket may already be gone
                 }
             }
-            _wsClients.Clear();
+            lock (_wsClients) _wsClients.Clear();
 
             _cts?.Cancel();
             await _app.StopAsync();
