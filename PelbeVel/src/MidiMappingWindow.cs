@@ -22,6 +22,7 @@ using static PelbeVel.MidiService;
 
 namespace PelbeVel;
 
+/// <summary>Learn MIDI bindings, change values</summary>
 public partial class MidiMappingWindow : Window
 {
     // ---------- mode selection ----------

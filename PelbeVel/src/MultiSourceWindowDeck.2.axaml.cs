@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-
-namespace PelbeVel
-{
-    public partial class MultiSourceWindowDeck : Window
-    {
-    }
-}

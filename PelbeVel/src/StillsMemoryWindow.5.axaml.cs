@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace PelbeVel;
-
-public partial class StillsMemoryWindow : Window
-{
-}
