@@ -1,5 +1,5 @@
 /*
- * Loads the playout window's layout: InitializeComponent runs PopulateLayout (PlayoutWindow.2.cs),
+ * Loads the playout window's layout: InitializeComponent runs PopulateLayout (PlayoutWindow.PopulateLayout.cs),
  * which builds every control and registers the named ones in the window's name scope, and then
  * reads the named controls back into the fields the rest of the window class works with. The tile
  * frame is the control template of the "tile" buttons that the styles in PopulateLayout set.

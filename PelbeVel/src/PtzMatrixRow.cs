@@ -1,7 +1,7 @@
 /*
  * The preset matrix of the PTZ window: one row per camera, one cell per preset slot. PtzViewModel
  * builds the rows once and refreshes every cell through Update; the cell buttons (PtzTemplates in
- * PtzWindow.3.axaml.cs) bind the flags and name, and their clicks read Camera and Preset back.
+ * PtzWindow.CameraRow.cs) bind the flags and name, and their clicks read Camera and Preset back.
  */
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,7 +1,7 @@
 /*
- * Puts the code-built templates of SettingsWindow.4 and SettingsWindow.6 into the window's
- * resources, where the tab layout picks them up by key, and holds the Remote tab's switch,
- * connection and close handlers that InitRemoteTab attaches.
+ * Puts the code-built templates of SettingsWindow.Templates and SettingsWindow.Builders into the
+ * window's resources, where the tab layout picks them up by key, and holds the Remote tab's
+ * switch, connection and close handlers that InitRemoteTab attaches.
  */
 using System;
 using Avalonia;

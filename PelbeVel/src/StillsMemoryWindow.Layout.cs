@@ -6,7 +6,7 @@
  * events to handlers of this partial class, and returns the root control to place. After every
  * builder has run, the fields are registered in a NameScope attached to the window, so the
  * controls can also be found by name. The four item lists take their item views from the tile
- * builders of StillsMemoryWindow.7.axaml.cs.
+ * builders of StillsMemoryWindow.SlotView.cs.
  */
 using Avalonia;
 using Avalonia.Controls;
