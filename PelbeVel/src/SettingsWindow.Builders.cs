@@ -19,9 +19,9 @@ namespace PelbeVel
 {
     public partial class SettingsWindow : Window
     {
-        private partial class XamlClosure_18
+        private partial class NdiAndIsoTemplates
         {
-            public static object Build_12(IServiceProvider param)
+            public static object BuildNdiTitle(IServiceProvider param)
             {
                 var title = new TextBlock();
                 title.Bind(TextBlock.TextProperty, new ReflectionBinding("Title"));
@@ -29,7 +29,7 @@ namespace PelbeVel
                 return title;
             }
 
-            public static object Build_13(IServiceProvider param)
+            public static object BuildNdiSlot(IServiceProvider param)
             {
                 // The provider must supply an IRootObjectProvider whose root is a SettingsWindow,
                 // or this cast throws; the handlers wired below run on that window instance.
@@ -84,7 +84,7 @@ namespace PelbeVel
                 return panel;
             }
 
-            public static object Build_14(IServiceProvider param)
+            public static object BuildIsoChannelsPanel(IServiceProvider param)
             {
                 var grid = new UniformGrid();
                 // Set at Template priority, so a local value on the grid still overrides these.
@@ -95,7 +95,7 @@ namespace PelbeVel
                 return grid;
             }
 
-            public static object Build_15(IServiceProvider param)
+            public static object BuildIsoChannel(IServiceProvider param)
             {
                 var panel = new StackPanel
                 {

@@ -37,10 +37,10 @@ public partial class SettingsWindow : Window
         Resources["InfoRowTemplate"] = Row();
         Resources["BottomBarItemTemplate"] = new FuncDataTemplate<object>((_, _) => HotkeyRow());
         Resources["BottomBarGroupTemplate"] = new FuncDataTemplate<object>((_, _) => HotkeyGroup());
-        Resources["NdiTitleTemplate"] = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_18.Build_12(root));
-        Resources["NdiSlotTemplate"] = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_18.Build_13(root));
-        Resources["IsoChannelsPanel"] = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_18.Build_14(root));
-        Resources["IsoChannelTemplate"] = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_18.Build_15(root));
+        Resources["NdiTitleTemplate"] = new FuncDataTemplate<object>((_, _) => (Control)NdiAndIsoTemplates.BuildNdiTitle(root));
+        Resources["NdiSlotTemplate"] = new FuncDataTemplate<object>((_, _) => (Control)NdiAndIsoTemplates.BuildNdiSlot(root));
+        Resources["IsoChannelsPanel"] = new FuncTemplate<Panel?>(() => (Panel)NdiAndIsoTemplates.BuildIsoChannelsPanel(root));
+        Resources["IsoChannelTemplate"] = new FuncDataTemplate<object>((_, _) => (Control)NdiAndIsoTemplates.BuildIsoChannel(root));
     }
 
     private void OnTitlerToggle(object? sender, AvaloniaPropertyChangedEventArgs e)
