@@ -70,7 +70,7 @@ namespace PelbeVel
         /// <summary>
         /// Aszinkron csatlakozás a GoStreamhez.
         /// </summary>
-        public async Task<bool> ConnectAsync(string ip, int port = 19010)
+        public async Task<bool> ConnectAsync(string ip, int port = DeviceDiscovery.ControlPort)
         {
             // Any connect error, such as an unresolvable host or a refused port, ends in a false
             // result rather than an exception.

@@ -44,7 +44,7 @@ public partial class MainWindow : Window
                 viewModel.StatusText = "USB device not found";
             // The && short-circuits, so ConnectAsync is never called when resolution returned
             // null.
-            var connected = resolvedHost != null && await client.ConnectAsync(resolvedHost, 19010);
+            var connected = resolvedHost != null && await client.ConnectAsync(resolvedHost, DeviceDiscovery.ControlPort);
             // Cleared on failure so the stored host never outlives a connection that did not
             // succeed.
             _connectedHost = connected ? resolvedHost : null;
