@@ -518,10 +518,6 @@ namespace PelbeVel
                 PlayerStateStore.LoadSettings(settings.Player);
                 viewModel.SavedButtonOrder = settings.Buttons;
             }
-            catch (JsonException)
-            {
-                AppPaths.KeepUnreadable(Path.Combine(AppPaths.DataDirectory, SettingsFileName));
-            }
             catch (Exception)
             {
                 AppPaths.KeepUnreadable(Path.Combine(AppPaths.DataDirectory, SettingsFileName));
