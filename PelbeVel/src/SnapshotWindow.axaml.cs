@@ -113,6 +113,9 @@ namespace PelbeVel
                             catch { /* ignore single-frame decode errors */ }
                         });
                     });
+                // A device opened for a selection that has since changed, for a window that is
+                // closing, or after another start already stored one, is released at once.
+                if (_isClosing || _device != null || CameraCombo.SelectedItem != descriptor) { device.Dispose(); return; }
                 // Stored before StartAsync so that if starting throws, the next StopCameraAsync
                 // still disposes the device.
                 _device = device;
